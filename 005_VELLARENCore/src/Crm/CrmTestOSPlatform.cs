@@ -1,0 +1,10 @@
+namespace VELLAREN.Core.Crm
+{
+    public enum CrmTestOSPlatform
+    {
+        Linux,
+        OSX,
+        Windows,
+        NotDefined
+    }
+}

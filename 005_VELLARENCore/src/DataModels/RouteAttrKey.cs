@@ -1,0 +1,7 @@
+namespace VELLAREN.Core.DataModels
+{
+    public enum RouteAttrKey
+    {
+        LINUX_PREFSRC = 1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace VELLAREN.Core
+{
+    public interface IUpdater
+    {
+        void StartUpdateChecks();
+    }
+}

@@ -1,0 +1,7 @@
+namespace VELLAREN.Core.Metadata
+{
+    public static class MetadataSchemaVersion
+    {
+        public const string MVP = "1";
+    }
+}

@@ -1,0 +1,7 @@
+namespace VELLAREN.Core.Metrics
+{
+    public static class MetricsAttributesSchemaVersion
+    {
+        public const string MVP = "1";
+    }
+}

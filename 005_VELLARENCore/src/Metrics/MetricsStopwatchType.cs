@@ -1,0 +1,9 @@
+namespace VELLAREN.Core.Metrics
+{
+    public enum MetricsStopwatchType
+    {
+        ConnectionInitialization,
+        ConnectionDuration,
+        TunnelProvisioning
+    }
+}

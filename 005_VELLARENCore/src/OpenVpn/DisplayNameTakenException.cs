@@ -1,0 +1,11 @@
+using System;
+
+namespace VELLAREN.Core.OpenVpn
+{
+    public class DisplayNameTakenException : Exception
+    {
+        public DisplayNameTakenException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VELLAREN.Core.Utils
+{
+    public interface IAddressFamilyAware
+    {
+        AddressFamily AddressFamily { get; }
+    }
+}
