@@ -289,6 +289,10 @@ namespace VELLAREN.GTK
                 {
                     md.Response += (object b, ResponseArgs e) =>
                     {
+                        if (e.ResponseId != ResponseType.Ok)
+                        {
+                            return;
+                        }
                         Log.Debug("Copying reference number to clipboard");
                         CopyReferenceIdToClipboardAndShowPopup(mainWindow, refId);
                     };

@@ -28,6 +28,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using CoreStrings = VELLAREN.Core.Strings;
+using ExceptionEventArgs = VELLAREN.Core.Preferences.ExceptionEventArgs;
 
 namespace VELLAREN.WPF
 {
@@ -364,9 +365,6 @@ namespace VELLAREN.WPF
             Log.Debug("OpenManageProfilesWindow()");
             ManageProfilesWindow.Owner = ConnectWindow;
             ManageProfilesWindow.ShowDialog();
-            // ShowDialog blocks until the profiles window closes, so Activate runs only
-            // afterwards.
-            ManageProfilesWindow.Activate();
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
-using VELLAREN.WPF.Models;
 
 namespace VELLAREN.WPF
 {

@@ -5,6 +5,7 @@ using VELLAREN.Core.DI;
 using GLib;
 using Gtk;
 using WindowPosition = Gtk.WindowPosition;
+using Credentials = VELLAREN.Core.DataModels.Credentials;
 
 namespace VELLAREN.GTK.ViewControllers
 {

@@ -74,7 +74,7 @@ namespace VELLAREN.GTK.ViewControllers
                 deleteProfileButton.Sensitive = profileTreeView.Selection.CountSelectedRows() > 0;
             };
 
-            profileManager.ProfileListChanged += (_, _) =>
+            EventHandler<ProfileListChangedEventArgs> onProfileListChanged = (_, _) =>
             {
                 profileListStore.Clear();
                 foreach (var profile in profileManager.GetProfiles())
@@ -82,6 +82,8 @@ namespace VELLAREN.GTK.ViewControllers
                     profileListStore.AppendValues(profile.ProfileName);
                 }
             };
+            profileManager.ProfileListChanged += onProfileListChanged;
+            Destroyed += (_, _) => profileManager.ProfileListChanged -= onProfileListChanged;
         }
 
         [ConnectBefore]
@@ -112,7 +114,7 @@ namespace VELLAREN.GTK.ViewControllers
                     metricsClient.RecordAnalytic("PROFILE_DELETE_ERROR", 1, e.ToString(), "");
                     Application.Invoke((_, _) =>
                     {
-                        var errorDialog = new MessageDialog(this, DialogFlags.Modal, MessageType.Warning, ButtonsType.Ok, Strings.RemoveProfileError);
+                        var errorDialog = new MessageDialog(this, DialogFlags.Modal, MessageType.Warning, ButtonsType.Ok, Strings.RemoveProfileError, profileName);
                         errorDialog.Run();
                         errorDialog.Dispose();
                     });

@@ -96,7 +96,7 @@ namespace VELLAREN.WPF.Views
 
                 // A listed profile in any state other than CONNECTED is shown but greyed out and
                 // can't be clicked.
-                profileMenuItem.Enabled = profile.ConnectionState == Core.DataModels.ConnectionState.CONNECTED;
+                profileMenuItem.Enabled = profile.ConnectionState == Core.DataModels.ConnectionState.Connected;
                 profileMenuItem.Click += (s, e) =>
                 {
                     _metricsClient.RecordAnalytic("CLICK_TRAY_DISCONNECT", 1, "");

@@ -23,11 +23,11 @@ namespace VELLAREN.WinInstallerActions
             }
         }
 
-        private static readonly string AppInstallationFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\MelnoRo";
+        private static readonly string AppInstallationFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client";
         private static readonly string OpenVpnResourcesFolder = AppInstallationFolder + @"\Resources\openvpn";
-        private static readonly string WinServiceLogsFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\MelnoRo\WinServiceLogs";
+        private static readonly string WinServiceLogsFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client\WinServiceLogs";
 
-        private static Regex WinServiceLogRegex => new Regex("win_service_aws_client_vpn_connect_([0-9_]+)\\.log");
+        private static Regex WinServiceLogRegex => new Regex("win_service_bellatia_client_vpn_connect_([0-9_]+)\\.log");
 
         // Deleting these files will ensure that MSI is able to clear these directories.
         [CustomAction]
@@ -116,8 +116,8 @@ namespace VELLAREN.WinInstallerActions
         {
             try
             {
-                // Run devcon.exe "remove \"aws-cvpn-tap\""
-                var args = "remove \"aws-cvpn-tap\"";
+                // Run devcon.exe "remove \"bellatia-cvpn-tap\""
+                var args = "remove \"bellatia-cvpn-tap\"";
 
                 using var removeAdaptersProcess = new Process();
                 removeAdaptersProcess.StartInfo = new ProcessStartInfo

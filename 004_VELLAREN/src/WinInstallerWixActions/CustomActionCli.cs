@@ -6,7 +6,7 @@ namespace VELLAREN.WinInstallerWixActions
 {
     internal class CustomActionCli
     {
-        static readonly string _appInstallationFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\MelnoRo";
+        static readonly string _appInstallationFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client";
         static readonly string _openVpnResourcesFolder = _appInstallationFolder + @"\Resources\openvpn";
 
         static readonly Dictionary<string, (Func<int> Action, string HelpText)> _commands =
@@ -59,7 +59,7 @@ namespace VELLAREN.WinInstallerWixActions
                 {
                     Console.WriteLine("Creating Fips module configuration. Running command: " + generateFipsConfigProcess.StartInfo.FileName + " " + generateFipsConfigProcess.StartInfo.Arguments);
 
-                    generateFipsConfigProcess.StartInfo.EnvironmentVariables["OPENSSL_CONF"] = $"\"{_openVpnResourcesFolder}\\openssl.cnf\"";
+                    generateFipsConfigProcess.StartInfo.EnvironmentVariables["OPENSSL_CONF"] = $"{_openVpnResourcesFolder}\\openssl.cnf";
 
                     generateFipsConfigProcess.Start();
 

@@ -87,10 +87,10 @@ public class GtkRoutingTableUtils
     private static readonly GtkRoutingTableUtilsWrapper gtkRoutingTableUtilsWrapper = new();
 
     private const string CMonitorRoutingTableLibrary =
-        "gtk_routing_table_listener.dylib";
+        "gtk_routing_table_listener";
 
     private const string CScanRoutingTableLibrary =
-        "gtk_routing_table_utils.dylib";
+        "gtk_routing_table_utils";
 
     public const string IpRouteAddAction = "add";
     public const string IpRouteDeleteAction = "del";
@@ -401,7 +401,7 @@ public class GtkRoutingTableUtils
 
                 if (returnCode > 0)
                 {
-                    throw new GtkSystemRoutesFailedToDeleteException(
+                    throw new GtkVpnRouteFailedToAddException(
                         $"Could not create a route. Netlink error code: {returnCode}");
                 }
 

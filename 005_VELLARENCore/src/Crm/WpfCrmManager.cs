@@ -296,7 +296,7 @@ namespace VELLAREN.Core.Crm
                     }
                     else if (crmResult.SkippedBackupRoutes != null && crmResult.SkippedBackupRoutes.Count > 0)
                     {
-                        var message = "Couldn't backup some of deleted routes. Check service log for more details. Routes: $" + String.Join(";", crmResult.SkippedBackupRoutes) + ".";
+                        var message = "Couldn't backup some of deleted routes. Check service log for more details. Routes: " + String.Join(";", crmResult.SkippedBackupRoutes) + ".";
                         Log.Debug(message);
                         this.metricsClient.RecordMetric("CRM_BACKUP_ROUTES_FAILED", 1L, addressFamily);
                         this.metricsClient.RecordAnalytic("CRM_BACKUP_ROUTES_FAILED", 1L, addressFamily, message, this.CvpnEndpointId);

@@ -9,6 +9,17 @@ namespace VELLAREN.Core.DataModels
         Disconnected,
         UsernamePasswordIncorrect,
         WaitingForIdentity,
-        Cancelling
+        Cancelling,
+        Pausing,
+        Paused,
+        ConnectionCancelled,
+        ConnectPending,
+        // The GTK program names the states in which its button connects, cancels or re-prompts
+        // differently from the WPF program; both read the same values.
+        ReadyToConnect = Disconnected,
+        Applying = Cancelling,
+        Acquiring = Pausing,
+        AwaitingCredentials = Paused,
+        AuthenticationFailed = Paused
     }
 }

@@ -5,7 +5,6 @@ using Amazon.Pinpoint;
 using Amazon.Pinpoint.Model;
 using Amazon.S3.Transfer;
 using VELLAREN.Core.Auth;
-using VELLAREN.Core.Common;
 using VELLAREN.Core.Logging;
 using VELLAREN.Core.Metadata;
 using VELLAREN.Core.Utils;
@@ -41,7 +40,7 @@ namespace VELLAREN.Core.Metrics
         /// <summary>
         /// RecordMetric [CW] sends a singular metric to the DB for CSV generation and upload.
         /// </summary>
-        void RecordMetric(string metricEvent, long metricValue);
+        void RecordMetric(string metricEvent, long metricValue = 1);
 
         /// <summary>
         /// RecordMetric [CW] sends a singular metric to the DB for CSV generation and upload.
@@ -53,12 +52,12 @@ namespace VELLAREN.Core.Metrics
         /// <summary>
         /// RecordAnalytic [CWL] sends a single analytic event to the DB for CSV generation and upload.
         /// </summary>
-        void RecordAnalytic(string analyticEvent, long analyticValue, string analyticMessage = "", string cvpnEndpointId = "");
+        void RecordAnalytic(string analyticEvent, long analyticValue = 1, string message = "", string endpointId = "");
 
         /// <summary>
         /// RecordAnalytic [CWL] sends a single analytic event to the DB for CSV generation and upload.
         /// </summary>
-        void RecordAnalytic(string analyticEvent, long analyticValue, AddressFamily addressFamily, string analyticMessage, string cvpnEndpointId);
+        void RecordAnalytic(string analyticEvent, long analyticValue, AddressFamily addressFamily, string message = "", string endpointId = "");
 
         /// <summary>
         /// RecordConnectionProfileType [CWL] records the VPN connection profile to the metrics database.

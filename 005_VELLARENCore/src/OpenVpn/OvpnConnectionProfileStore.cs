@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VELLAREN.Core.Metadata;
 
 namespace VELLAREN.Core.OpenVpn
 {

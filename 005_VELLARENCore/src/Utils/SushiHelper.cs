@@ -9,6 +9,12 @@ namespace VELLAREN.Core.Utils
 
         public static string GetSushiEndpoint(string bellatiaRegion)
         {
+            // A configured endpoint (see README) takes the place of the regional ones.
+            var configuredEndpoint = Environment.GetEnvironmentVariable("MELNORO_LOG_EVENTS_ENDPOINT");
+            if (!string.IsNullOrEmpty(configuredEndpoint))
+            {
+                return configuredEndpoint;
+            }
             // Only the text before the first hyphen is used, so "eu-west-1" maps to "eu"; a null
             // region throws here.
             var bellatiaRegionPrefix = bellatiaRegion.Split('-')[0];

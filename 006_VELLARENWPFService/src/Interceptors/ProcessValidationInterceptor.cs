@@ -3,6 +3,7 @@ using Grpc.Core.Interceptors;
 using VELLAREN.Core.Logging;
 using VELLAREN.WPF.Service.Utils;
 using VELLAREN.WPF.Service.Wcf;
+using Logger = VELLAREN.WPF.Service.Wcf.Logger;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -74,7 +75,6 @@ public class ProcessValidationInterceptor : Interceptor
             Log.Verbose($"Process validation successful for PID: {processId} (validated and cached in {stopwatch.ElapsedMilliseconds}ms)");
 
             context.UserState["ClientProcessId"] = processId;
-            return await continuation(request, context);
         }
         catch (RpcException)
         {
@@ -86,5 +86,7 @@ public class ProcessValidationInterceptor : Interceptor
             Log.Error("Authentication failed", ex);
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Authentication failed"));
         }
+
+        return await continuation(request, context);
     }
 }

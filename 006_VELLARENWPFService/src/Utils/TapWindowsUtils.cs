@@ -478,7 +478,8 @@ public class TapWindowsUtils
             int intMaxAvailableTapPlusOne = GetMaxAvailableTapNumber();
             Core.Logging.Log.Debug($"Max available TAP adapter number: {intMaxAvailableTapPlusOne}");
             
-            for (int attempt = 0; attempt < maxAttempts; attempt++) {
+            bool renamed = false;
+            for (int attempt = 0; attempt < maxAttempts && !renamed; attempt++) {
                 string newTapAdapterFormatted = FormatNextTapAdapterName(intMaxAvailableTapPlusOne);
                 Core.Logging.Log.Information($"Attempt {attempt + 1}: Trying to rename {name} to {newTapAdapterFormatted}");
                 
@@ -486,7 +487,7 @@ public class TapWindowsUtils
                 var (stdout, stderr, exitCode) = NetworkUtils.RenameWindowsNetworkInterface(name, newTapAdapterFormatted);
                 if (exitCode.Equals(0)) {
                     Core.Logging.Log.Debug($"Successfully renamed {name} to {newTapAdapterFormatted}.\nStdout: {stdout}\nStderr: {stderr}");
-                    return; // Success, exit the method
+                    renamed = true; // Success, go on with the next adapter
                 }
                 else if (exitCode == 1) {
                     Core.Logging.Log.Warning($"Attempt {attempt + 1} failed due to duplicate name. Retrying with a new name.");
@@ -501,6 +502,7 @@ public class TapWindowsUtils
                 }
             }
             
+            if (renamed) continue;
             // If we exhaust all attempts, throw an error
             Core.Logging.Log.Error($"Failed to rename {name} after {maxAttempts} attempts due to duplicate names.");
             // Reached only after three consecutive clashes; any other non-zero exit has already

@@ -3,6 +3,7 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.File;
+using Log = VELLAREN.Core.Logging.Log;
 
 namespace VELLAREN.WPF.Service.Wcf;
 
@@ -47,7 +48,7 @@ public static class Logger
         var levelSwitch = new LoggingLevelSwitch(logLevel);
         var logFilePath = Path.Combine(serviceLogsFolder, $"{LogFilePrefix}.log");
 
-        Log.Logger = new LoggerConfiguration()
+        Serilog.Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(levelSwitch)
                 .WriteTo.File(logFilePath,
                         outputTemplate: OutputTemplate,
@@ -57,7 +58,7 @@ public static class Logger
                         rollOnFileSizeLimit: true)
                 .CreateLogger();
 
-        Log.Logger.Information("Logger initialized");
+        Log.Information("Logger initialized");
 
         RemoveLargeLogFiles(serviceLogsFolder);
     }

@@ -24,12 +24,15 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                 case ConnectionState.Connecting:
                     return false;
 
+                case ConnectionState.Cancelling:
                 case ConnectionState.Connected:
                     return true;
 
                 case ConnectionState.Reconnecting:
                     return true;
 
+                case ConnectionState.Pausing:
+                case ConnectionState.Paused:
                 case ConnectionState.Disconnecting:
                     return false;
 

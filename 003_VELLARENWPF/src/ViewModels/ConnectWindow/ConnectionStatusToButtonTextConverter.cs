@@ -31,12 +31,15 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                 case ConnectionState.Disconnecting:
                     return Strings.Disconnecting;
 
+                case ConnectionState.Paused:
                 case ConnectionState.Disconnected:
                     return Strings.Connect;
 
                 case ConnectionState.UsernamePasswordIncorrect:
                     return Strings.Connected;
 
+                case ConnectionState.Cancelling:
+                case ConnectionState.Pausing:
                 case ConnectionState.WaitingForIdentity:
                     return Strings.Cancel;
 

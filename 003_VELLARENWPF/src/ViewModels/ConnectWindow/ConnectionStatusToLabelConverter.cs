@@ -19,6 +19,9 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
         {
             switch ((ConnectionState)value)
             {
+                case ConnectionState.Cancelling:
+                case ConnectionState.Pausing:
+                case ConnectionState.Paused:
                 case ConnectionState.Connecting:
                     return Strings.ConnectingEllipsis;
 

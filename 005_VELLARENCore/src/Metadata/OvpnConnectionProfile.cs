@@ -1,4 +1,4 @@
-namespace VELLAREN.Core.OpenVpn
+namespace VELLAREN.Core.Metadata
 {
     public class OvpnConnectionProfile
     {

@@ -1,0 +1,15 @@
+using VELLAREN.Core.DataModels;
+using VELLAREN.Core.Utils;
+
+namespace VELLAREN.Core
+{
+    public class RouteMonitoringEvent
+    {
+        public RouteMonitoringEventType Type { get; set; }
+        public AddressFamily AddressFamily { get; set; }
+        public RouteInfo Route { get; set; }
+        /// <summary>"add" or "delete" for a system route change.</summary>
+        public string Action { get; set; }
+        public Exception Exception { get; set; }
+    }
+}
