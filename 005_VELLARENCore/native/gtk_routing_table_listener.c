@@ -112,7 +112,7 @@ static int listen_for_events(int family, unsigned int groups, struct listener_st
                 goto done;
             }
             if (parsed > 0) {
-                if (0) on_route(route.dest_ip, route.netmask_ip, route.gw_ip, route.itf_name, route.src_ip,
+                on_route(route.dest_ip, route.netmask_ip, route.gw_ip, route.itf_name, route.src_ip,
                          header->nlmsg_type == RTM_NEWROUTE ? "add" : "del");
             }
         }

@@ -45,8 +45,9 @@ namespace VELLAREN.Stubs.GtkService
                 try
                 {
                     var args = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0', StringSplitOptions.RemoveEmptyEntries);
-                    var isApp = File.ReadAllText($"/proc/{pid}/comm").Trim() == AppProcessName
-                        || args.Any(a => Path.GetFileName(a) == AppProcessName + ".dll");
+                    var command = File.ReadAllText($"/proc/{pid}/comm").Trim();
+                    var isApp = command == AppProcessName
+                        || (command == "dotnet" && args.Skip(1).Any(a => Path.GetFileName(a) == AppProcessName + ".dll"));
                     var owner = isApp ? UserName(Uid(pid)) : null;
                     if (isApp && owner != username)
                     {

@@ -28,6 +28,7 @@ stop_service() {
 # A system bus.
 if ! bus_call org.freedesktop.DBus.GetId >/dev/null 2>&1; then
     mkdir -p /run/dbus
+    dbus-uuidgen --ensure
     rm -f /run/dbus/pid
     dbus-daemon --system --fork
     for _ in $(seq 50); do bus_call org.freedesktop.DBus.GetId >/dev/null 2>&1 && break; sleep 0.1; done

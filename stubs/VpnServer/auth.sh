@@ -5,8 +5,10 @@
 # Test users (see README):
 #   testuser / testpass            (client-password.ovpn)
 #   mfauser  / testpass, code 123456 (client-mfa.ovpn)
+# Federated (SAML) logins go to saml-auth.sh (client-saml.ovpn).
 user=$(sed -n 1p "$1")
 pass=$(sed -n 2p "$1")
+case "$pass" in ACS::*|CRV1::*) exec "$(dirname "$0")/saml-auth.sh" "$1" ;; esac
 code=
 case "$pass" in
     SCRV1:*)

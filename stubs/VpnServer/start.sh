@@ -44,8 +44,13 @@ in_ns ip link set vlrvpn1 up
 in_ns ip link set lo up
 in_ns ip addr replace 10.215.0.1/24 dev lo
 
-# Server configuration; the banner is pushed as echo lines.
-BANNER=$(sed 's/^/push "echo /; s/$/"/' "$HERE/banner.txt")
+# Server configuration. The banner (banner.txt) is pushed as echo lines
+# "banner-message PART/PARTS SHA256 CHUNK", the chunks being its UTF-8 bytes in Base64.
+TEXT=$(cat "$HERE/banner.txt")
+SUM=$(printf '%s' "$TEXT" | sha256sum | cut -d' ' -f1)
+CHUNKS=$(printf '%s' "$TEXT" | base64 -w0 | fold -w 100)
+PARTS=$(echo "$CHUNKS" | wc -l)
+BANNER=$(echo "$CHUNKS" | awk -v n="$PARTS" -v sum="$SUM" '{ printf "push \"echo banner-message %d/%d %s %s\"\n", NR, n, sum, $0 }')
 sed -e "s|@STATE@|$STATE|g" -e "s|@HERE@|$HERE|g" "$HERE/server.conf" | while IFS= read -r line; do
     if [ "$line" = "@BANNER@" ]; then printf '%s\n' "$BANNER"; else printf '%s\n' "$line"; fi
 done > "$STATE/server.conf"

@@ -1,3 +1,4 @@
+using VELLAREN.Core;
 using VELLAREN.Core.Logging;
 using VELLAREN.Core.Utils;
 using Gtk;

@@ -1,3 +1,4 @@
+using VELLAREN.Core;
 using VELLAREN.Core.Logging;
 using Gtk;
 using System;

@@ -203,13 +203,9 @@ public class ConnectableProfileBox : Box
         await this.HandleConnectionError(@event);
         ConnectionState = @event.ConnectionState; 
         Log.Debug($" Connection state {ConnectionState}, Profile Name: {OvpnProfile.ProfileName}");
-        if (ConnectionState == ConnectionState.AwaitingCredentials)
+        if (ConnectionState == ConnectionState.AwaitingCredentials && _connectionManager != null)
         {
             await _connectionManager.Connect((task, args) => GetCredentials(task, args, @event.ConnectionState));
-        }
-        else
-        {
-            this.OnProfileStateChanged();
         }
     }
 

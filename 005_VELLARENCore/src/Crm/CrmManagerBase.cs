@@ -18,16 +18,18 @@ namespace VELLAREN.Core.Crm
     public abstract class CrmManagerBase : ICrmManager
     {
         private static readonly Regex PUSH_REPLY_REGEX = new Regex("PUSH_REPLY,(?<options>[^'\"]*)");
-        private static readonly Regex REMOTE_ADDRESS_REGEX = new Regex(@"link remote: \[AF_INET6?\](?<address>[^\s\]]+?):\d+");
+        private static readonly Regex REMOTE_ADDRESS_REGEX = new Regex(@"link remote: \[AF_INET6?\](?<address>\S+):\d+\s*$");
 
         protected readonly IMetricsClient metricsClient;
         protected readonly CrmTestOSPlatform osPlatform;
         private readonly ICrmEventDispatcher dispatcher;
         private readonly object crmLock = new object();
+        private readonly object stateLock = new object();
 
         private IConnectionManager connectionManager;
         private CrmInfo collectingCrmInfo = new CrmInfo();
         private volatile CrmInfo currentCrmInfo;
+        private CrmInfo startingCrmInfo;
 
         protected CrmManagerBase(IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager, CrmTestOSPlatform osPlatform)
         {
@@ -197,6 +199,11 @@ namespace VELLAREN.Core.Crm
             {
                 var crmInfo = collectingCrmInfo;
                 collectingCrmInfo = new CrmInfo { RemoteAddress = crmInfo.RemoteAddress, VpnNetworkInterfaceId = crmInfo.VpnNetworkInterfaceId };
+                lock (stateLock)
+                {
+                    startingCrmInfo = crmInfo;
+                }
+
                 Task.Run(() => StartCrm(crmInfo));
             }
             else if (@event.ConnectionState != ConnectionState.Connecting && @event.ConnectionState != ConnectionState.ConnectPending)
@@ -226,16 +233,31 @@ namespace VELLAREN.Core.Crm
             {
                 InitCrm(OvpnPid, crmInfo);
             }
+            catch (Exception e) when (e is not Exceptions.CrmNonFatalException)
+            {
+                metricsClient.RecordMetric("CRM_INIT_UNHANDLED_ERROR");
+                HandleCrmException(new Exceptions.CrmFatalException("The privileged service failed to initialize CRM", "CRM_FATAL_ERROR", e));
+                return;
+            }
             catch (Exception e)
             {
-                if (e is not Exceptions.CrmNonFatalException) metricsClient.RecordMetric("CRM_INIT_UNHANDLED_ERROR");
                 HandleCrmException(e);
                 return;
             }
 
-            currentCrmInfo = crmInfo;
+            lock (stateLock)
+            {
+                // The connection may have gone down meanwhile.
+                if (startingCrmInfo != crmInfo)
+                {
+                    return;
+                }
+
+                currentCrmInfo = crmInfo;
+                dispatcher.Subscribe(this);
+            }
+
             metricsClient.RecordMetric("CRM_ENABLED");
-            dispatcher.Subscribe(this);
             if (crmInfo.IsIPv4) ScanRoutingTable(true, AddressFamily.IPv4);
             if (crmInfo.IsIPv6) ScanRoutingTable(true, AddressFamily.IPv6);
             metricsClient.RecordMetric("CRM_CONNECTED_EVENT_PROCESSING_TIME", timer.ElapsedMilliseconds);
@@ -243,13 +265,18 @@ namespace VELLAREN.Core.Crm
 
         private void StopCrm()
         {
-            if (currentCrmInfo == null)
+            lock (stateLock)
             {
-                return;
+                startingCrmInfo = null;
+                if (currentCrmInfo == null)
+                {
+                    return;
+                }
+
+                currentCrmInfo = null;
+                dispatcher.Unsubscribe(this);
             }
 
-            currentCrmInfo = null;
-            dispatcher.Unsubscribe(this);
             Log.Debug("Route monitoring stopped for the connection");
         }
     }

@@ -8,7 +8,7 @@ namespace VELLAREN.Core
         public RouteMonitoringEventType Type { get; set; }
         public AddressFamily AddressFamily { get; set; }
         public RouteInfo Route { get; set; }
-        /// <summary>"add" or "delete" for a system route change.</summary>
+        /// <summary>The listener's action of a system route change: "add", or "del" (Linux) / "delete" (Windows).</summary>
         public string Action { get; set; }
         public Exception Exception { get; set; }
     }

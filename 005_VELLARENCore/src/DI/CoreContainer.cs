@@ -14,6 +14,7 @@ namespace VELLAREN.Core.DI
         public static void RegisterTypes(ContainerBuilder builder)
         {
             builder.RegisterType<OpenVpn.GtkServiceClient>().As<OpenVpn.IGtkServiceClient>().SingleInstance().PreserveExistingDefaults();
+            builder.RegisterType<OpenVpn.OvpnManagement>().AsSelf().InstancePerLifetimeScope().PreserveExistingDefaults();
             builder.RegisterType<ConnectionProfileManager>().As<IConnectionProfileManager>().SingleInstance();
             builder.RegisterType<Utils.ProcessUtilsWrapper>().AsSelf().SingleInstance().PreserveExistingDefaults();
             builder.RegisterType<Crm.Dispatcher.CrmEventDispatcher>().As<Crm.Dispatcher.ICrmEventDispatcher>().SingleInstance().PreserveExistingDefaults();
@@ -30,6 +31,11 @@ namespace VELLAREN.Core.DI
             builder.RegisterType<Metrics.DiskUsageReporter>().AsSelf().SingleInstance();
             builder.RegisterType<Diagnostics.DiagnosticLogsUtility>().AsSelf().SingleInstance();
             builder.RegisterType<Metrics.CrashManager>().AsSelf().SingleInstance();
+            builder.RegisterType<ConnectionManager>().As<IConnectionManager>().InstancePerDependency().ExternallyOwned();
+            builder.RegisterType<ConnectionCoordinator>().As<IConnectionCoordinator>().SingleInstance();
+            builder.RegisterType<Auth.AuthenticatorFactory>().As<Auth.IAuthenticatorFactory>().SingleInstance();
+            builder.RegisterType<Auth.AuthenticationManager>().As<Auth.IAuthenticationManager>().SingleInstance();
+            builder.RegisterType<Utils.BannerMessageMetricsUtility>().AsSelf().SingleInstance();
         }
     }
 }

@@ -32,14 +32,19 @@ namespace VELLAREN.Core.Metrics
                 var logsSize = new DirectoryInfo(Logger.logsFolder).GetFiles().Sum(f => f.Length);
                 metricsClient.RecordMetric(MetricNames.LogDiskUsage, logsSize);
 
-                using var connection = DatabaseUtils.OpenConnection(metricsClient.DatabaseFilePath);
-                using var command = connection.CreateCommand();
-                command.CommandText = "SELECT page_count, freelist_count FROM pragma_page_count(), pragma_freelist_count()";
-                using var reader = command.ExecuteReader();
-                if (reader.Read() && reader.GetInt64(0) > 0)
+                long pages, freePages;
+                using (var connection = DatabaseUtils.OpenConnection(metricsClient.DatabaseFilePath))
+                using (var command = connection.CreateCommand())
                 {
-                    var pages = reader.GetInt64(0);
-                    metricsClient.RecordMetric(MetricNames.SQLitePageUsagePercentage, (pages - reader.GetInt64(1)) * 100 / pages);
+                    command.CommandText = "SELECT page_count, freelist_count FROM pragma_page_count(), pragma_freelist_count()";
+                    using var reader = command.ExecuteReader();
+                    reader.Read();
+                    pages = reader.GetInt64(0);
+                    freePages = reader.GetInt64(1);
+                }
+                if (pages > 0)
+                {
+                    metricsClient.RecordMetric(MetricNames.SQLitePageUsagePercentage, (pages - freePages) * 100 / pages);
                 }
             }
             catch (Exception e)

@@ -12,7 +12,7 @@ namespace VELLAREN.Core.Metrics
     {
         private readonly IRegionManager regionManager;
         private readonly AmazonCognitoIdentityClient identityClient;
-        private readonly object identityLock = new object();
+        private readonly SemaphoreSlim identityLock = new SemaphoreSlim(1, 1);
         private string identityId;
 
         public MelnoRoCredentials(IRegionManager regionManager)
@@ -27,16 +27,25 @@ namespace VELLAREN.Core.Metrics
 
         public string GetIdentityId()
         {
-            lock (identityLock)
+            return Task.Run(GetIdentityIdAsync).GetAwaiter().GetResult();
+        }
+
+        private async Task<string> GetIdentityIdAsync()
+        {
+            await identityLock.WaitAsync().ConfigureAwait(false);
+            try
             {
                 if (identityId == null)
                 {
                     var poolId = regionManager.GetIdentityPoolId()
                         ?? throw new InvalidOperationException("No identity pool is configured");
-                    identityId = Task.Run(() => identityClient.GetIdAsync(new GetIdRequest { IdentityPoolId = poolId }))
-                        .GetAwaiter().GetResult().IdentityId;
+                    identityId = (await identityClient.GetIdAsync(new GetIdRequest { IdentityPoolId = poolId }).ConfigureAwait(false)).IdentityId;
                 }
                 return identityId;
+            }
+            finally
+            {
+                identityLock.Release();
             }
         }
 
@@ -47,7 +56,7 @@ namespace VELLAREN.Core.Metrics
 
         protected override async Task<CredentialsRefreshState> GenerateNewCredentialsAsync()
         {
-            var id = await Task.Run(GetIdentityId).ConfigureAwait(false);
+            var id = await GetIdentityIdAsync().ConfigureAwait(false);
             var response = await identityClient.GetCredentialsForIdentityAsync(new GetCredentialsForIdentityRequest { IdentityId = id }).ConfigureAwait(false);
             var credentials = response.Credentials;
             return new CredentialsRefreshState(

@@ -44,8 +44,9 @@ namespace VELLAREN.Core.OpenVpn
                 // The service reads both files itself, as the calling user.
                 result = await grpcClient.StartAsync(ovpnConfigPath, managementPortPasswordFile, shouldSkipDns);
             }
-            catch (RpcException e) when (e.StatusCode == StatusCode.Unavailable)
+            catch (RpcException e) when (e.StatusCode == StatusCode.Unavailable || e.Status.DebugException is HttpRequestException)
             {
+                // The call never reached the service: no pipe, or nobody answering on it.
                 Log.Error("The Windows service is not available", e);
                 throw new WindowsOvpnServiceNotAvailableException(e.Status.Detail);
             }

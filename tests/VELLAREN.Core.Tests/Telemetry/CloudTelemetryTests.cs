@@ -162,12 +162,12 @@ namespace VELLAREN.Core.Tests.Telemetry
             var utility = container.Resolve<DiagnosticLogsUtility>();
             await Assert.ThrowsAsync<FileListNullOrEmptyException>(() => utility.SendDiagnosticLogs());
 
-            WriteLog("unreachable"); var sw = System.Diagnostics.Stopwatch.StartNew();
+            WriteLog("unreachable");
             Environment.SetEnvironmentVariable("MELNORO_CLOUD_ENDPOINT", "http://127.0.0.1:9");
             try
             {
                 var unreachable = new DiagnosticLogsUtility(new ClientManager(new RegionManager()), new RegionManager(), metricsClient);
-                var ex = await Assert.ThrowsAsync<AmazonS3Exception>(() => unreachable.SendDiagnosticLogs()); File.WriteAllText("/tmp/probe.txt", sw.Elapsed + "\n" + ex);
+                await Assert.ThrowsAsync<AmazonS3Exception>(() => unreachable.SendDiagnosticLogs());
             }
             finally
             {
@@ -181,7 +181,8 @@ namespace VELLAREN.Core.Tests.Telemetry
         {
             WriteLog(new string('x', 1000));
             container.Resolve<DiskUsageReporter>().Start();
-            WaitUntil(() => MetricsClientTests.Rows(metricsClient.DatabaseFilePath, "metrics").Any(r => r.name == MetricNames.LogDiskUsage && r.value == 1000));
+            WaitUntil(() => MetricsClientTests.Rows(metricsClient.DatabaseFilePath, "metrics").Any(r => r.name == MetricNames.LogDiskUsage && r.value == 1000)
+                && MetricsClientTests.Rows(metricsClient.DatabaseFilePath, "metrics").Any(r => r.name == MetricNames.SQLitePageUsagePercentage));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Net.Http;
 using System.Security.Principal;
+using System.Text;
 using Google.Protobuf.Collections;
 using Grpc.Core.Interceptors;
 using Grpc.Net.Client;
@@ -48,6 +49,9 @@ namespace VELLAREN.Core.Client.Wpf
         {
             var handler = new SocketsHttpHandler
             {
+                // Profile names (the log context header) may hold any letter; the service reads
+                // request headers as UTF-8.
+                RequestHeaderEncodingSelector = (_, _) => Encoding.UTF8,
                 ConnectCallback = async (_, cancellationToken) =>
                 {
                     // Impersonation lets the service read the caller's identity from the pipe.

@@ -1,0 +1,179 @@
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows.Controls;
+using System.Windows.Media;
+using VELLAREN.Core;
+using VELLAREN.Core.DataModels;
+using VELLAREN.WPF.Mvvm;
+using VELLAREN.WPF.Utils;
+using VELLAREN.WPF.ViewModels;
+using VELLAREN.WPF.ViewModels.ConnectWindow;
+using Xunit;
+
+namespace VELLAREN.Wpf.Tests;
+
+/// <summary>
+/// The Windows program's own classes that run without WPF: the profile row converters, the login
+/// window's rules, the notices window, the menu command and the single-instance hand-off.
+/// </summary>
+public class WpfRuleTests
+{
+    [Theory]
+    [InlineData(ConnectionState.Disconnected, nameof(Strings.Connect), true, nameof(Strings.Disconnected))]
+    [InlineData(ConnectionState.Connecting, nameof(Strings.Connecting), false, nameof(Strings.ConnectingEllipsis))]
+    [InlineData(ConnectionState.Connected, nameof(Strings.Disconnect), true, nameof(Strings.Connected))]
+    [InlineData(ConnectionState.Cancelling, nameof(Strings.Cancel), true, nameof(Strings.ConnectingEllipsis))]
+    [InlineData(ConnectionState.Pausing, nameof(Strings.Cancel), false, nameof(Strings.ConnectingEllipsis))]
+    [InlineData(ConnectionState.Paused, nameof(Strings.Connect), false, nameof(Strings.ConnectingEllipsis))]
+    [InlineData(ConnectionState.Disconnecting, nameof(Strings.Disconnecting), false, nameof(Strings.DisconnectingEllipsis))]
+    public void ProfileRow_ShowsWhatAClickDoesInEachState(ConnectionState state, string buttonText, bool buttonEnabled, string label)
+    {
+        string Text(string name) => (string)typeof(Strings).GetProperty(name).GetValue(null);
+
+        Assert.Equal(Text(buttonText), new ConnectionStatusToButtonTextConverter().Convert(state, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal(buttonEnabled, new ConnectionStatusToButtonIsEnabledConverter().Convert(state, typeof(bool), null, CultureInfo.InvariantCulture));
+        Assert.Equal(Text(label), new ConnectionStatusToLabelConverter().Convert(state, typeof(string), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void ProfileRow_UnknownState_ShowsItsNumberAndDisablesTheButton()
+    {
+        var unknown = (ConnectionState)42;
+
+        Assert.Equal("42", new ConnectionStatusToButtonTextConverter().Convert(unknown, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("42", new ConnectionStatusToLabelConverter().Convert(unknown, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal(false, new ConnectionStatusToButtonIsEnabledConverter().Convert(unknown, typeof(bool), null, CultureInfo.InvariantCulture));
+    }
+
+    private static (LoginWindowViewModel ViewModel, TaskCompletionSource<Credentials> Task, Func<bool> Closed) Login(bool usingMfa = false, string echo = "1", string error = null)
+    {
+        var task = new TaskCompletionSource<Credentials>();
+        var closed = false;
+        var viewModel = new LoginWindowViewModel(task, usingMfa, null, echo, error) { CloseAction = () => closed = true };
+        return (viewModel, task, () => closed);
+    }
+
+    [Fact]
+    public async Task Login_Ok_HandsTheCredentialsToTheConnection()
+    {
+        var (viewModel, task, closed) = Login();
+        viewModel.Username = "alice";
+
+        viewModel.OkButtonCommand.Execute(new object[] { new PasswordBox { Password = "pw" }, new PasswordBox() });
+
+        var credentials = await task.Task;
+        Assert.Equal(("alice", "pw", null), (credentials.Username, credentials.Password, credentials.ChallengeResponse));
+        Assert.True(closed());
+        viewModel.OnWindowClose();
+    }
+
+    [Fact]
+    public void Login_MissingInput_KeepsTheWindowOpenWithAWarning()
+    {
+        var (viewModel, task, closed) = Login(usingMfa: true, echo: "1");
+        viewModel.Username = "alice";
+
+        viewModel.OkButtonCommand.Execute(new object[] { new PasswordBox { Password = "pw" }, new PasswordBox() });
+
+        Assert.False(task.Task.IsCompleted);
+        Assert.False(closed());
+        Assert.Equal(Strings.MissingInputFields, viewModel.Message);
+        Assert.Same(Brushes.DarkRed, viewModel.MessageColor);
+    }
+
+    [Fact]
+    public async Task Login_HiddenChallenge_IsReadFromTheSecureBox()
+    {
+        var (viewModel, task, _) = Login(usingMfa: true, echo: "0");
+        viewModel.Username = "alice";
+        viewModel.ChallengeResponse = "typed in the plain box";
+
+        viewModel.OkButtonCommand.Execute(new object[] { new PasswordBox { Password = "pw" }, new PasswordBox { Password = "123456" } });
+
+        Assert.Equal("123456", (await task.Task).ChallengeResponse);
+        Assert.Equal(("Visible", "Collapsed", "Visible"), (viewModel.UsingMFA, viewModel.ChallengePlainText, viewModel.ChallengeHidden));
+    }
+
+    [Fact]
+    public void Login_AfterAWrongPassword_ShowsTheErrorInRed_AndCancelCancelsTheConnect()
+    {
+        var (viewModel, task, closed) = Login(error: Strings.UsernamePasswordIncorrectMessage);
+
+        Assert.Equal((Strings.UsernamePasswordIncorrectMessage, Brushes.DarkRed), (viewModel.Message, viewModel.MessageColor));
+        Assert.Equal(("Collapsed", "Collapsed"), (viewModel.UsingMFA, viewModel.ChallengeHidden));
+
+        viewModel.CancelButtonCommand.Execute(null);
+        viewModel.OnWindowClose();
+
+        Assert.True(task.Task.IsCanceled);
+        Assert.True(closed());
+    }
+
+    [Fact]
+    public void ThirdPartyNotices_AreReadFromTheFileBesideTheProgram()
+    {
+        var viewModel = new AttributionWindowViewModel();
+
+        Assert.StartsWith("THIRD PARTY NOTICES", viewModel.AttributionContent);
+        Assert.Contains("Grpc.Net.Client", viewModel.AttributionContent);
+    }
+
+    private class Flag : INotifyPropertyChanged
+    {
+        public bool Enabled;
+        public event PropertyChangedEventHandler PropertyChanged;
+        public void Set(bool enabled)
+        {
+            Enabled = enabled;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Enabled)));
+        }
+    }
+
+    [Fact]
+    public void MenuCommand_FollowsItsViewModel()
+    {
+        var flag = new Flag();
+        object executedWith = null;
+        var command = new Command(parameter => executedWith = parameter, () => flag.Enabled, flag);
+        var changes = 0;
+        command.CanExecuteChanged += (_, _) => changes++;
+
+        flag.Set(true);
+        command.Execute("menu");
+
+        Assert.Equal(1, changes);
+        Assert.True(command.CanExecute(null));
+        Assert.Equal("menu", executedWith);
+    }
+
+    private class QueueContext : SynchronizationContext
+    {
+        public readonly TaskCompletionSource<bool> Posted = new TaskCompletionSource<bool>();
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            d(state);
+            Posted.TrySetResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task SecondLaunch_BringsTheFirstInstanceToTheFront()
+    {
+        var context = new QueueContext();
+        var broughtToFront = false;
+        var server = new DeDuplicateNamedPipeServer();
+        server.StartNamedPipeServer(context, () => broughtToFront = true);
+        try
+        {
+            DeDuplicateNamedPipeServer.ShowConnectWindowOfExistingInstance();
+            await context.Posted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            server.Stop();
+        }
+
+        Assert.True(broughtToFront);
+        Assert.Empty(System.Windows.MessageBox.Shown);
+    }
+}
