@@ -93,6 +93,7 @@ namespace VELLAREN.Core
             public bool ProcessStarted;
             public bool SkipDns;
             public bool Connected;
+            public bool Exited;
             public int Stopping;
             public readonly Stopwatch Stopwatch = Stopwatch.StartNew();
             public readonly List<string> BannerLines = new List<string>();
@@ -302,11 +303,10 @@ namespace VELLAREN.Core
                 try
                 {
                     var stopResult = await _processManager.Stop(run.Pid, _crmManager?.RoutesBackupChecksum);
-                    if (!stopResult.Succeeded)
+                    if (!stopResult.Succeeded && !run.Exited)
                     {
                         _metricsClient.RecordMetric(MetricNames.OpenVpnStopError);
-                        Log.Error($"OpenVPN {run.Pid} could not be stopped");
-                        RaiseState(run, ConnectionState.Disconnecting, new OvpnProcessStillRunningException($"OpenVPN process {run.Pid} is still running"));
+                        Log.Warning($"OpenVPN {run.Pid} was not stopped by this request (it may have ended already)");
                     }
                 }
                 catch (Exception e)
@@ -374,10 +374,11 @@ namespace VELLAREN.Core
         private void OnProcessStateChanged(object sender, ProcessStateArgs args)
         {
             var run = CurrentRun();
-            if (run == null || run.Pid != args.ProcessId || run.Stopping != 0)
+            if (run == null || run.Pid != args.ProcessId)
             {
                 return;
             }
+            run.Exited = true;
             Fail(run, new OvpnProcessDiedException($"OpenVPN process {args.ProcessId}: {args.ProcessState}"));
         }
 
@@ -443,6 +444,8 @@ namespace VELLAREN.Core
                 else if (message.StartsWith(">FATAL:"))
                 {
                     Log.Error("OpenVPN: " + message);
+                    run.Exited = true;
+                    Fail(run, new OvpnProcessDiedException("OpenVPN failed: " + message.Substring(">FATAL:".Length)));
                 }
                 else
                 {
@@ -539,6 +542,7 @@ namespace VELLAREN.Core
                     }
                     break;
                 case nameof(OpenVpnConnectionState.EXITING):
+                    run.Exited = true;
                     if (description.Contains("inactive"))
                     {
                         Fail(run, new InactivityTimeoutException("OpenVPN exited after its inactivity timeout"));

@@ -16,7 +16,7 @@ namespace VELLAREN.Core
     /// </summary>
     public class ConnectionProfileManager : IConnectionProfileManager
     {
-        public const int MaxProfileNameLength = 64;
+        private const int MaxProfileNameLength = 64;
         private const string MetadataFileName = "metadata.json";
         private const string ConfigFileExtension = ".ovpn";
 

@@ -2,7 +2,7 @@
 # Starts the VPN server stand-in (stubs/VpnServer): Debian's openvpn in server mode inside the network
 # namespace "vellaren-vpn", linked to this machine by the veth pair vlrvpn0 (host, 10.213.0.1/30) /
 # vlrvpn1 (namespace, 10.213.0.2/30). Clients reach it at 10.213.0.2 udp 1194 and get the route
-# 10.215.0.0/24 (an address inside the namespace); nothing is forwarded, no traffic leaves this machine.
+# 10.215.0.0/24 (mfauser: 10.216.0.0/24, see ccd/; addresses inside the namespace); nothing is forwarded, no traffic leaves this machine.
 # Certificates are made on the first run in /var/lib/vellaren-vpn-server/pki. Idempotent; run as root.
 # Users: see auth.sh. Sample client configurations: client-password.ovpn, client-mfa.ovpn. Stop: stop.sh.
 set -e
@@ -43,6 +43,7 @@ in_ns ip addr replace 10.213.0.2/30 dev vlrvpn1
 in_ns ip link set vlrvpn1 up
 in_ns ip link set lo up
 in_ns ip addr replace 10.215.0.1/24 dev lo
+in_ns ip addr replace 10.216.0.1/24 dev lo
 
 # Server configuration. The banner (banner.txt) is pushed as echo lines
 # "banner-message PART/PARTS SHA256 CHUNK", the chunks being its UTF-8 bytes in Base64.

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using VELLAREN.Core.DataModels;
@@ -101,7 +102,8 @@ namespace VELLAREN.Core.Crm
 
                 var interfaceId = FindInterface(crmInfo, out _)?.Id;
                 var vpnRoutes = crmInfo.GetVpnRoutes(addressFamily, interfaceId);
-                result.ConflictRoutes = routes.Where(r => crmInfo.IsConflictingRoute(r, vpnRoutes, interfaceId)).ToList();
+                var otherVpnInterfaces = OtherVpnInterfaceIds(ovpnPid);
+                result.ConflictRoutes = routes.Where(r => !otherVpnInterfaces.Contains(r.NetworkInterfaceId) && crmInfo.IsConflictingRoute(r, vpnRoutes, interfaceId)).ToList();
                 result.MissedVpnRoutes = vpnRoutes.Where(v => !CrmInfo.ContainsRoute(routes, v)).ToList();
                 Log.Debug($"Scan found {result.ConflictRoutes.Count} conflicting and {result.MissedVpnRoutes.Count} missing VPN route(s)".Prepend(addressFamily));
 
@@ -175,7 +177,8 @@ namespace VELLAREN.Core.Crm
                 var interfaceId = FindInterface(crmInfo, out _)?.Id;
                 var vpnRoutes = crmInfo.GetVpnRoutes(addressFamily, interfaceId);
                 var deletedVpnRoute = IsDeleteAction(action) ? vpnRoutes.FirstOrDefault(v => CrmInfo.ContainsRoute(new[] { route }, v)) : null;
-                var conflicting = !IsDeleteAction(action) && crmInfo.IsConflictingRoute(route, vpnRoutes, interfaceId);
+                var conflicting = !IsDeleteAction(action) && !OtherVpnInterfaceIds(ovpnPid).Contains(route.NetworkInterfaceId)
+                                  && crmInfo.IsConflictingRoute(route, vpnRoutes, interfaceId);
                 if (deletedVpnRoute == null && !conflicting)
                 {
                     result.RouteChangeResponse = "The route change doesn't conflict with the VPN routes";
@@ -196,10 +199,14 @@ namespace VELLAREN.Core.Crm
                     if (conflicting)
                     {
                         // The table's own entry carries what restores the route later.
-                        var tableRoute = GetSystemRoutes(addressFamily).FirstOrDefault(r => r.Equals(route)) ?? route;
-                        BackupRoutes(ovpnPid, addressFamily, new List<RouteInfo> { tableRoute }, out _);
-                        DeleteRoute(tableRoute);
-                        result.RouteChangeResponse = $"Deleted the conflicting route {route}";
+                        var tableRoute = GetSystemRoutes(addressFamily).FirstOrDefault(r => r.Equals(route));
+                        if (tableRoute != null)
+                        {
+                            BackupRoutes(ovpnPid, addressFamily, new List<RouteInfo> { tableRoute }, out _);
+                            DeleteRoute(tableRoute);
+                        }
+
+                        result.RouteChangeResponse = tableRoute != null ? $"Deleted the conflicting route {route}" : $"The conflicting route {route} is gone already";
                     }
                     else
                     {
@@ -251,9 +258,10 @@ namespace VELLAREN.Core.Crm
                 var skipped = new List<RouteInfo>();
                 if (!string.IsNullOrEmpty(checksum))
                 {
-                    var routes = ReadRoutesBackup(path, out var fileChecksum);
+                    // The backup only grows: the client's checksum may be that of an earlier part of it.
+                    var routes = ReadRoutesBackup(path, out var checksums);
                     missingFile = routes == null;
-                    checksumMismatch = !missingFile && fileChecksum != checksum;
+                    checksumMismatch = !missingFile && !checksums.Contains(checksum);
                     if (!missingFile && !checksumMismatch)
                     {
                         skipped.AddRange(routes.Where(route => !RestoreRoute(route)));
@@ -271,18 +279,25 @@ namespace VELLAREN.Core.Crm
         }
 
         /// <summary>
-        /// The routes of a backup file and the checksum RoutesBackupWriter gave them; null when there is no file.
+        /// The routes of a backup file, null when there is no file, and the checksums RoutesBackupWriter
+        /// gives its first route, first two routes, ..., all routes.
         /// </summary>
-        public static List<RouteInfo> ReadRoutesBackup(string path, out string checksum)
+        public static List<RouteInfo> ReadRoutesBackup(string path, out List<string> checksums)
         {
-            checksum = null;
+            checksums = new List<string>();
             if (!File.Exists(path))
             {
                 return null;
             }
 
             var lines = File.ReadAllLines(path);
-            checksum = lines.Length == 0 ? null : CrmInfo.Sha256Hex(string.Concat(lines.Select(line => line + Environment.NewLine)));
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            foreach (var line in lines)
+            {
+                hash.AppendData(Encoding.UTF8.GetBytes(line + Environment.NewLine));
+                checksums.Add(Convert.ToHexString(hash.GetCurrentHash()).ToLowerInvariant());
+            }
+
             return lines.Select(JsonConvert.DeserializeObject<RouteInfo>).ToList();
         }
 
@@ -367,6 +382,26 @@ namespace VELLAREN.Core.Crm
             return networkInterface == null ? null : (networkInterface, RouteInterfaceId(networkInterface, interfaceIndex));
         }
 
+        /// <summary>The interfaces of the other connections this service monitors: their routes are VPN routes too.</summary>
+        private HashSet<string> OtherVpnInterfaceIds(int ovpnPid)
+        {
+            var ids = new HashSet<string>();
+            foreach (var path in Directory.Exists(stateFolder) ? Directory.GetFiles(stateFolder, "connection-info-*") : Array.Empty<string>())
+            {
+                try
+                {
+                    var id = path != ConnectionInfoFilePath(ovpnPid) ? FindInterface(CrmInfo.Deserialize(File.ReadAllText(path)), out _)?.Id : null;
+                    if (id != null) ids.Add(id);
+                }
+                catch (Exception e)
+                {
+                    Log.Warning($"Skipping the connection info file {path}: {e.Message}");
+                }
+            }
+
+            return ids;
+        }
+
         /// <summary>
         /// Before changing routes: the connection's OpenVPN process runs and its interface exists
         /// with the pushed address. The codes are the same for scan and validate.
@@ -408,7 +443,8 @@ namespace VELLAREN.Core.Crm
         private string BackupRoutes(int ovpnPid, AddressFamily addressFamily, List<RouteInfo> routes, out List<RouteInfo> skipped)
         {
             var path = RoutesBackupFilePath(ovpnPid, addressFamily);
-            var backedUp = ReadRoutesBackup(path, out var checksum) ?? new List<RouteInfo>();
+            var backedUp = ReadRoutesBackup(path, out var checksums) ?? new List<RouteInfo>();
+            var checksum = checksums.LastOrDefault();
             skipped = new List<RouteInfo>();
             if (routes.Count == 0)
             {

@@ -86,7 +86,7 @@ namespace VELLAREN.Core.Tests.Crm
                 netns.Ip("route del 10.215.0.0/24 via 10.214.0.1 dev vpn0");
                 WaitFor(() => netns.Ip("route").Contains("10.215.0.0/24 via 10.214.0.1 dev vpn0"), "the VPN route to be added back");
                 // The scan after the changes brings the checksum of the whole backup.
-                WaitFor(() => manager.RoutesBackupChecksum.IPv4 == CrmPrivilegedOperations.ReadRoutesBackup(operations.RoutesBackupFilePath(Environment.ProcessId, AddressFamily.IPv4), out var c).Count switch { 2 => c, _ => null }, "the checksum of both backed-up routes");
+                WaitFor(() => manager.RoutesBackupChecksum.IPv4 == CrmPrivilegedOperations.ReadRoutesBackup(operations.RoutesBackupFilePath(Environment.ProcessId, AddressFamily.IPv4), out var c).Count switch { 2 => c[1], _ => null }, "the checksum of both backed-up routes");
 
                 connection.Raise(ConnectionState.Disconnecting);
                 netns.Ip("route del 10.215.0.0/24 via 10.214.0.1 dev vpn0");

@@ -99,14 +99,18 @@ namespace VELLAREN.Core.Tests.Crm
                 Assert.True(tampered.CrmRestoreRoutesChecksumMismatchV4);
                 Assert.DoesNotContain(conflict, operations.Table);
 
-                // The backup is removed with the first restore.
+                // The backup is removed with the first restore. A route fixed after the client's
+                // last scan is in the backup too.
                 operations.InitCrm(pid, crmInfo.Serialized);
                 operations.Table.Add(conflict);
                 var checksum = operations.ScanRoutingTable(pid, crmInfo.SHA256Checksum, true, AddressFamily.IPv4).RoutesBackupChecksum;
+                var later = Route("10.215.0.128", "255.255.255.128", "192.168.1.1", "eth0");
+                operations.Table.Add(later);
+                Assert.False(operations.ValidateRouteChange(later, "add", crmInfo.SHA256Checksum, pid).IsRouteChangeValid);
                 var stop = new GtkServiceStopResult();
                 operations.RestoreRoutes(pid, checksum, null, stop);
                 Assert.False(stop.CrmRestoreRoutesChecksumMismatchV4 || stop.CrmRestoreRoutesMissingFileV4);
-                Assert.Contains(conflict, operations.Table);
+                Assert.Equal(2, operations.Table.Count(r => r.Equals(conflict) || r.Equals(later)));
                 Assert.False(File.Exists(operations.ConnectionInfoFilePath(pid)));
             }
             finally
