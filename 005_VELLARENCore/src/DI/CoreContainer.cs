@@ -31,6 +31,9 @@ namespace VELLAREN.Core.DI
             builder.RegisterType<Metrics.DiskUsageReporter>().AsSelf().SingleInstance();
             builder.RegisterType<Diagnostics.DiagnosticLogsUtility>().AsSelf().SingleInstance();
             builder.RegisterType<Metrics.CrashManager>().AsSelf().SingleInstance();
+            builder.RegisterType<Saml.SamlAcs>().As<Saml.ISamlAcs>();
+            builder.RegisterType<Saml.SamlManager>().As<Saml.ISamlManager>();
+            builder.RegisterType<Saml.SamlAuthenticator>().AsSelf();
             builder.RegisterType<ConnectionManager>().As<IConnectionManager>().InstancePerDependency().ExternallyOwned();
             builder.RegisterType<ConnectionCoordinator>().As<IConnectionCoordinator>().SingleInstance();
             builder.RegisterType<Auth.AuthenticatorFactory>().As<Auth.IAuthenticatorFactory>().SingleInstance();
