@@ -481,9 +481,9 @@ namespace VELLAREN.Core
         private void OnVerificationFailed(Run run, string message)
         {
             Log.Warning("OpenVPN: " + message);
-            if (message.Contains("CRV1:"))
+            if (message.Contains("CRV1:") || AuthenticationManager.IsFederated(_profile))
             {
-                // The server's challenge of a federated login: answered by the authenticator.
+                // The server's challenge or refusal of a federated login: handled by the authenticator.
                 Authenticate(run, message);
                 return;
             }

@@ -42,7 +42,7 @@ namespace VELLAREN.Core.Auth
             return _inProgress.ContainsKey(connectionProfile);
         }
 
-        private static bool IsFederated(OvpnConnectionProfile connectionProfile)
+        internal static bool IsFederated(OvpnConnectionProfile connectionProfile)
         {
             try
             {

@@ -4,10 +4,10 @@ namespace VELLAREN.Core.Constants
     {
         /// <summary>
         /// Base address of the update distribution; the environment setting
-        /// VELLAREN_UPDATES_BASE_URL points it at another server.
+        /// MELNORO_UPDATES_BASE_URL points it at another server.
         /// </summary>
         public static string DefaultFallbackBaseUrl =>
-            Environment.GetEnvironmentVariable("VELLAREN_UPDATES_BASE_URL") ?? "https://updates.example";
+            Environment.GetEnvironmentVariable("MELNORO_UPDATES_BASE_URL") ?? "https://updates.example";
 
         public static string GetProdBaseUrl(string parentRegion)
         {

@@ -24,9 +24,10 @@ namespace VELLAREN.Core.Saml
 
         private readonly IProcessManager processManager;
         private readonly ISamlManager samlManager;
-        private SamlLoginInfo loginInfo;
-        private Task<SamlAssertion> login;
-        private bool assertionSent;
+        private readonly object sync = new object();
+        // Set while a login is under way (port sent): completed by the server's CRV1 challenge. The
+        // management messages may be handled out of order, so the next credential request waits for it.
+        private TaskCompletionSource<(SamlLoginInfo Info, Task<SamlAssertion> Login)> challenge;
         private CancellationTokenRegistration stopOnCancel;
 
         public SamlAuthenticator(IProcessManager processManager, ISamlManager samlManager)
@@ -43,14 +44,24 @@ namespace VELLAREN.Core.Saml
                 if (ovpnMsg != null && ovpnMsg.StartsWith(VerificationFailed))
                 {
                     StartLogin(ovpnMsg);
+                    return;
                 }
-                else if (loginInfo == null)
+                TaskCompletionSource<(SamlLoginInfo, Task<SamlAssertion>)> pending;
+                lock (sync)
+                {
+                    pending = challenge;
+                    if (pending == null)
+                    {
+                        challenge = new TaskCompletionSource<(SamlLoginInfo, Task<SamlAssertion>)>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    }
+                }
+                if (pending == null)
                 {
                     await SendAcsPort(authCancellationToken);
                 }
                 else
                 {
-                    await AnswerChallenge(authCancellationToken);
+                    await AnswerChallenge(pending.Task, authCancellationToken);
                 }
             }
             catch
@@ -62,34 +73,38 @@ namespace VELLAREN.Core.Saml
 
         private async Task SendAcsPort(CancellationToken cancellationToken)
         {
-            assertionSent = false;
             var port = samlManager.Start();
             if (port == -1)
             {
                 throw new AcsNoPortAvailableException($"No port of {string.Join(", ", SamlUtils.SamlPortRange)} is free for the assertion consumer service");
             }
-            stopOnCancel = cancellationToken.Register(samlManager.Stop);
+            stopOnCancel = cancellationToken.Register(EndLogin);
             await SendUsername(cancellationToken);
             Send(SamlUtils.GetSamlPortString(port), "Failed to send saml port details");
         }
 
         private void StartLogin(string ovpnMsg)
         {
-            if (assertionSent)
+            TaskCompletionSource<(SamlLoginInfo, Task<SamlAssertion>)> pending;
+            lock (sync)
+            {
+                pending = challenge;
+            }
+            if (pending == null)
             {
                 throw new SamlLoginFailedException("The VPN server refused the SAML assertion: " + ovpnMsg);
             }
-            loginInfo = SamlUtils.GetSamlLoginInfo(ovpnMsg);
+            var info = SamlUtils.GetSamlLoginInfo(ovpnMsg);
             Log.Information("Received the SAML challenge, opening the identity provider's page");
-            login = samlManager.Login(loginInfo.Url);
+            pending.TrySetResult((info, samlManager.Login(info.Url)));
         }
 
-        private async Task AnswerChallenge(CancellationToken cancellationToken)
+        private async Task AnswerChallenge(Task<(SamlLoginInfo Info, Task<SamlAssertion> Login)> pending, CancellationToken cancellationToken)
         {
+            var (info, login) = await pending.WaitAsync(cancellationToken);
             var assertion = await login.WaitAsync(cancellationToken);
             Stop();
-            var password = SamlUtils.GetSamlAssertionString(loginInfo.StateId, assertion.Assertion);
-            loginInfo = null;
+            var password = SamlUtils.GetSamlAssertionString(info.StateId, assertion.Assertion);
             if (password.Length - PasswordCommandPrefix.Length > OvpnMaxParameterLength)
             {
                 throw new SAMLAssertionTooLongException(
@@ -98,7 +113,6 @@ namespace VELLAREN.Core.Saml
             }
             await SendUsername(cancellationToken);
             Send(password, "Failed to send saml assertion");
-            assertionSent = true;
         }
 
         /// <summary>Sends the SAML user name and waits for the management interface to accept it.</summary>
@@ -145,6 +159,17 @@ namespace VELLAREN.Core.Saml
         private void Stop()
         {
             stopOnCancel.Dispose();
+            EndLogin();
+        }
+
+        /// <summary>Ends the login under way: the assertion consumer service stops, a wait is cancelled.</summary>
+        private void EndLogin()
+        {
+            lock (sync)
+            {
+                challenge?.TrySetCanceled();
+                challenge = null;
+            }
             samlManager.Stop();
         }
     }

@@ -46,7 +46,7 @@ namespace VELLAREN.Core.Updater
         /// </summary>
         private static string GetLegacyAppCastUrl()
         {
-            string baseUrl = "https://updates.example";
+            string baseUrl = UpdateConstants.DefaultFallbackBaseUrl;
             var arch = RuntimeInformation.ProcessArchitecture;
             if (arch == Architecture.Arm64)
                 return baseUrl + "/WPF_ARM64/latest/appcast.xml";
