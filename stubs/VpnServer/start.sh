@@ -4,7 +4,8 @@
 # vlrvpn1 (namespace, 10.213.0.2/30). Clients reach it at 10.213.0.2 udp 1194 and get the route
 # 10.215.0.0/24 (mfauser: 10.216.0.0/24, see ccd/; addresses inside the namespace); nothing is forwarded, no traffic leaves this machine.
 # Certificates are made on the first run in /var/lib/vellaren-vpn-server/pki. Idempotent; run as root.
-# Users: see auth.sh. Sample client configurations: client-password.ovpn, client-mfa.ovpn. Stop: stop.sh.
+# Users: see auth.sh. Sample client configurations: client-password.ovpn, client-mfa.ovpn, client-saml.ovpn. Stop: stop.sh.
+# IDP_URL: the identity-provider stand-in's address for federated logins (saml-auth.sh; default https://127.0.0.1:8443).
 set -e
 if [ "$(id -u)" != 0 ]; then
     exec sudo "$0" "$@"
@@ -56,7 +57,7 @@ sed -e "s|@STATE@|$STATE|g" -e "s|@HERE@|$HERE|g" "$HERE/server.conf" | while IF
     if [ "$line" = "@BANNER@" ]; then printf '%s\n' "$BANNER"; else printf '%s\n' "$line"; fi
 done > "$STATE/server.conf"
 
-in_ns openvpn --config "$STATE/server.conf" --daemon vellaren-vpn-server --writepid "$STATE/server.pid" --log "$STATE/server.log"
+in_ns openvpn --config "$STATE/server.conf" ${IDP_URL:+--setenv IDP_URL "$IDP_URL"} --daemon vellaren-vpn-server --writepid "$STATE/server.pid" --log "$STATE/server.log"
 for _ in $(seq 50); do
     grep -q "Initialization Sequence Completed" "$STATE/server.log" 2>/dev/null && break
     sleep 0.1

@@ -162,12 +162,8 @@ namespace VELLAREN.Core.Tests.Saml
         [Fact]
         public async Task LoginFailuresRaiseTheirOwnExceptions()
         {
-            StartIdp(auto: false);
-
-            // No xdg-open to open the identity provider's page with.
-            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            // No identity provider runs yet: the stand-in xdg-open fails, as a browser that cannot start does.
             var noBrowser = await ChallengeAndAnswer(Authenticator(openVpn));
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(IdpFolder, "bin") + ":" + path);
             await Assert.ThrowsAsync<UnableToStartBrowserException>(() => noBrowser);
 
             // A refusal of the port without a challenge, then a refusal once the login has ended.
@@ -179,6 +175,7 @@ namespace VELLAREN.Core.Tests.Saml
             await Assert.ThrowsAsync<SamlLoginFailedException>(() => authenticator.Authenticate(CancellationToken.None, ">PASSWORD:Verification Failed: 'Auth'"));
 
             // A post to the consumer service without an assertion.
+            StartIdp(auto: false);
             openVpn.Sent.Clear();
             var answer = await ChallengeAndAnswer(Authenticator(openVpn));
             using (var client = new HttpClient())
