@@ -119,6 +119,7 @@ namespace VELLAREN.Core
         private async Task SetUpAsync(Run run, int timeoutMilliseconds)
         {
             await Task.Yield();
+            Log.ConnectionProfileName = _profile.ProfileName;
             Log.Information($"Connecting profile {_profile.ProfileName}");
             ConnectionMetadata = new ConnectionMetadata { Profile = _profile };
             RaiseState(run, ConnectionState.ConnectPending);
@@ -289,6 +290,7 @@ namespace VELLAREN.Core
         /// <summary>Stops the run's OpenVPN (once its start has returned) and releases what it held.</summary>
         private async Task StopRunAsync(Run run)
         {
+            Log.ConnectionProfileName = _profile.ProfileName;
             var stopwatch = Stopwatch.StartNew();
             try
             {

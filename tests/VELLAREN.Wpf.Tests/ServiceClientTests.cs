@@ -51,7 +51,7 @@ public class ServiceClientTests : IAsyncLifetime
         Service.StartResponse = new StartResponse { Pid = 4321, OvpnMgmtPort = 50123, LocalNetworkCidrsString = "192.168.1.0/24", ImpersonationTimeMs = 7 };
         Service.StopResponse = new StopResponse { Succeeded = true, CrmRestoreRoutesChecksumMismatchV6 = true };
         Service.StopResponse.CrmRestoreRoutesSkippedV4.Add(new RouteInfo { IpAddress = "10.1.0.0", Netmask = "255.255.0.0", Payload = new byte[] { 1, 2 } }.ToGrpcRouteInfo());
-        var manager = new OvpnWpfProcessManager(client);
+        var manager = new OvpnWpfProcessManager(client, new OvpnManagement());
 
         Log.ConnectionProfileName = "Büro 東京";
         var started = await manager.Start(@"C:\profiles\office.ovpn", passwordFile, true);
@@ -87,7 +87,7 @@ public class ServiceClientTests : IAsyncLifetime
     {
         Service.StartResponse = new StartResponse { FailureReason = failureReason };
 
-        var e = await Record.ExceptionAsync(() => new OvpnWpfProcessManager(client).Start("a.ovpn", passwordFile, false));
+        var e = await Record.ExceptionAsync(() => new OvpnWpfProcessManager(client, new OvpnManagement()).Start("a.ovpn", passwordFile, false));
 
         Assert.IsType(expected, e);
     }
@@ -96,7 +96,7 @@ public class ServiceClientTests : IAsyncLifetime
     public async Task ServiceThatRefusesTheCall_CannotStartOpenVpn_AndCountsAFailedCall()
     {
         Service.RefuseWith = StatusCode.Unauthenticated;
-        var manager = new OvpnWpfProcessManager(client);
+        var manager = new OvpnWpfProcessManager(client, new OvpnManagement());
 
         await Assert.ThrowsAsync<WindowsOvpnServiceNotAvailableToStartOvpnException>(() => manager.Start("a.ovpn", passwordFile, false));
         var stopped = await manager.Stop(1, null);
@@ -111,14 +111,14 @@ public class ServiceClientTests : IAsyncLifetime
         await host.DisposeAsync();
         host = null;
 
-        await Assert.ThrowsAsync<WindowsOvpnServiceNotAvailableException>(() => new OvpnWpfProcessManager(client).Start("a.ovpn", passwordFile, false));
+        await Assert.ThrowsAsync<WindowsOvpnServiceNotAvailableException>(() => new OvpnWpfProcessManager(client, new OvpnManagement()).Start("a.ovpn", passwordFile, false));
     }
 
     [Fact]
     public async Task ProcessThatDies_IsReported()
     {
         Service.StartResponse = new StartResponse { Pid = 77 };
-        var manager = new OvpnWpfProcessManager(client);
+        var manager = new OvpnWpfProcessManager(client, new OvpnManagement());
         var reported = new TaskCompletionSource<ProcessStateArgs>();
         manager.ProcessStateHandler += (_, args) => reported.TrySetResult(args);
 

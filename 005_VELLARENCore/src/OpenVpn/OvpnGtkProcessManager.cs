@@ -73,7 +73,7 @@ namespace VELLAREN.Core.OpenVpn
             };
         }
 
-        private static void ThrowOnFailure(string failureReason)
+        internal static void ThrowOnFailure(string failureReason)
         {
             switch (failureReason)
             {

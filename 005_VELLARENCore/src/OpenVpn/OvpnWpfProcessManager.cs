@@ -1,4 +1,3 @@
-using System.Text;
 using Grpc.Core;
 using VELLAREN.Core.Client.Wpf;
 using VELLAREN.Core.DataModels;
@@ -18,22 +17,25 @@ namespace VELLAREN.Core.OpenVpn
         public const string FailureTap = "tap failure";
         public const string FailureStart = "failed to start";
 
-        private const string ManagementHost = "127.0.0.1";
         private const int AlivePollIntervalMilliseconds = 1000;
 
         private readonly IOvpnGrpcClient grpcClient;
-        private readonly object socketLock = new object();
-        private IOvpnSocket socket;
+        private readonly OvpnManagement management;
         private string managementPassword;
         private int connectTimeoutMilliseconds;
         private CancellationTokenSource monitorCancellation;
 
         public event EventHandler<ProcessStateArgs> ProcessStateHandler;
-        public event EventHandler<string> MessageHandler;
+        public event EventHandler<string> MessageHandler
+        {
+            add => management.MessageHandler += value;
+            remove => management.MessageHandler -= value;
+        }
 
-        public OvpnWpfProcessManager(IOvpnGrpcClient grpcClient)
+        public OvpnWpfProcessManager(IOvpnGrpcClient grpcClient, OvpnManagement management)
         {
             this.grpcClient = grpcClient;
+            this.management = management;
         }
 
         public async Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000)
@@ -74,25 +76,13 @@ namespace VELLAREN.Core.OpenVpn
         {
             switch (failureReason)
             {
-                case null:
-                case "":
-                    return;
-                case OvpnGtkProcessManager.FailureExecutableNotFound:
-                    throw new OvpnExecutableNotFoundException(failureReason);
-                case OvpnGtkProcessManager.FailureConfigurationNotFound:
-                    throw new OvpnConfigurationNotFoundException(failureReason);
-                case OvpnGtkProcessManager.FailureManagementPasswordNotFound:
-                    throw new OvpnManagementPasswordNotFoundException(failureReason);
-                case OvpnGtkProcessManager.FailurePortTaken:
-                    throw new OvpnPortTakenException(failureReason);
-                case OvpnGtkProcessManager.FailureProcessDied:
-                    throw new OvpnProcessDiedException(failureReason);
                 case FailureTap:
                     throw new TapFailureException(failureReason);
                 case FailureStart:
                     throw new WindowsOvpnServiceNotAvailableToStartOvpnException(failureReason);
                 default:
-                    throw new OvpnProcessFailedToStartException(failureReason);
+                    OvpnGtkProcessManager.ThrowOnFailure(failureReason);
+                    return;
             }
         }
 
@@ -138,7 +128,7 @@ namespace VELLAREN.Core.OpenVpn
                 Log.Error($"The Windows service could not stop OpenVPN {vpnProcessId}", e);
                 result = new WcfServiceStopResult();
             }
-            CloseSocket();
+            management.Close();
             return new VpnProcessStopResult
             {
                 Succeeded = result.Succeeded,
@@ -148,90 +138,14 @@ namespace VELLAREN.Core.OpenVpn
             };
         }
 
-        public async Task ConnectToManagementPortAsync(VpnProcessStartResult startResult)
+        public Task ConnectToManagementPortAsync(VpnProcessStartResult startResult)
         {
-            CloseSocket();
-            var newSocket = new OvpnSocket(startResult.VpnProcessId, managementPassword);
-            var deadline = DateTime.UtcNow.AddMilliseconds(connectTimeoutMilliseconds);
-            while (true)
-            {
-                try
-                {
-                    await newSocket.ConnectAsync(ManagementHost, startResult.OvpnMgmtPort);
-                    break;
-                }
-                catch (System.Net.Sockets.SocketException e) when (DateTime.UtcNow < deadline)
-                {
-                    Log.Debug($"Management port {startResult.OvpnMgmtPort} not ready yet: {e.Message}");
-                    await Task.Delay(100);
-                }
-                catch (System.Net.Sockets.SocketException e)
-                {
-                    newSocket.Dispose();
-                    throw new OvpnManagementCommunicationException($"Could not connect to the management port {startResult.OvpnMgmtPort}: {e.Message}");
-                }
-            }
-            lock (socketLock)
-            {
-                socket = newSocket;
-            }
-            _ = Task.Run(() => ReadMessagesAsync(newSocket));
-        }
-
-        private async Task ReadMessagesAsync(IOvpnSocket source)
-        {
-            var buffer = new byte[4096];
-            var pending = new StringBuilder();
-            int received;
-            while ((received = await Task.Factory.FromAsync(source.BeginReceive(buffer, 0, buffer.Length, System.Net.Sockets.SocketFlags.None, null, null), source.EndReceive)) > 0)
-            {
-                pending.Append(Encoding.UTF8.GetString(buffer, 0, received));
-                var text = pending.ToString();
-                var lineEnd = text.LastIndexOf('\n');
-                if (lineEnd < 0)
-                {
-                    continue;
-                }
-                pending.Clear().Append(text, lineEnd + 1, text.Length - lineEnd - 1);
-                foreach (var line in text.Substring(0, lineEnd).Split('\n'))
-                {
-                    MessageHandler?.Invoke(this, line.TrimEnd('\r'));
-                }
-            }
-            Log.Debug($"Management connection of OpenVPN {source.OvpnPid} closed");
+            return management.ConnectAsync(startResult.VpnProcessId, startResult.OvpnMgmtPort, managementPassword, connectTimeoutMilliseconds);
         }
 
         public void Send(string message)
         {
-            lock (socketLock)
-            {
-                if (socket == null)
-                {
-                    throw new OvpnManagementCommunicationException("Not connected to the management port");
-                }
-                socket.Send(Encoding.UTF8.GetBytes(message.EndsWith("\n") ? message : message + "\n"));
-            }
-        }
-
-        private void CloseSocket()
-        {
-            lock (socketLock)
-            {
-                if (socket == null)
-                {
-                    return;
-                }
-                try
-                {
-                    socket.Disconnect(false);
-                }
-                catch (Exception e)
-                {
-                    Log.Debug("Management connection already closed: " + e.Message);
-                }
-                socket.Dispose();
-                socket = null;
-            }
+            management.Send(message);
         }
     }
 }
