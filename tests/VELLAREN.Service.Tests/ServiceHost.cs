@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
+using VELLAREN.Core.Crm;
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.Utils;
 using VELLAREN.Ovpn;
@@ -112,22 +113,35 @@ public class TestRunner : OvpnProcessRunner
 
     internal override string FindTapAdapterId(int activeOvpnProcessesCount) => "{tap}";
 
-    internal override List<RouteInfo> GetSystemRoutes(AddressFamily addressFamily)
-    {
-        if (FailRoutingTableRead) throw new IOException("table unreadable");
-        return Routes.Where(r => r.AddressFamily == addressFamily).ToList();
-    }
+    internal override WpfCrmPrivilegedOperations CreateCrm(string folder) => new ListCrm(this, folder);
 
-    internal override void AddSystemRoute(RouteInfo route)
+    /// <summary>The library's Windows CRM operations, as the runner creates them, on the list.</summary>
+    private class ListCrm : WpfCrmPrivilegedOperations
     {
-        if (FailRouteChanges) throw new IOException("add refused");
-        Routes.Add(route);
-    }
+        private readonly TestRunner runner;
 
-    internal override void DeleteSystemRoute(RouteInfo route)
-    {
-        if (FailRouteChanges) throw new IOException("delete refused");
-        Routes.Remove(route);
+        public ListCrm(TestRunner runner, string folder) : base(folder, runner.IsAlive, runner.ProtectFile)
+        {
+            this.runner = runner;
+        }
+
+        protected override List<RouteInfo> GetSystemRoutes(AddressFamily addressFamily)
+        {
+            if (runner.FailRoutingTableRead) throw new IOException("table unreadable");
+            return runner.Routes.Where(r => r.AddressFamily == addressFamily).ToList();
+        }
+
+        protected override void AddVpnRoute(RouteInfo route)
+        {
+            if (runner.FailRouteChanges) throw new IOException("add refused");
+            runner.Routes.Add(route);
+        }
+
+        protected override void DeleteRoute(RouteInfo route)
+        {
+            if (runner.FailRouteChanges) throw new IOException("delete refused");
+            runner.Routes.Remove(route);
+        }
     }
 }
 

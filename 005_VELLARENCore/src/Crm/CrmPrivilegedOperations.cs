@@ -45,6 +45,31 @@ namespace VELLAREN.Core.Crm
             return networkInterface.Name;
         }
 
+        /// <summary>Whether the connection's OpenVPN process still runs.</summary>
+        protected virtual bool IsOvpnProcessRunning(int ovpnPid)
+        {
+            try
+            {
+                using var process = Process.GetProcessById(ovpnPid);
+                return true;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Limits a CRM file just written to the service's own account.</summary>
+        protected virtual void ProtectFile(string path)
+        {
+        }
+
+        /// <summary>What ValidateRouteChange answers when it deleted a conflicting route or added a VPN route back.</summary>
+        protected virtual string RouteChangeFixResponse(bool deletedConflictingRoute, RouteInfo route)
+        {
+            return deletedConflictingRoute ? $"Deleted the conflicting route {route}" : $"Added the VPN route {route} back";
+        }
+
         public string ConnectionInfoFilePath(int ovpnPid) => Path.Combine(stateFolder, $"connection-info-{ovpnPid}");
 
         public string RoutesBackupFilePath(int ovpnPid, AddressFamily addressFamily) => Path.Combine(stateFolder, $"routes-backup-{ovpnPid}-{addressFamily}");
@@ -53,7 +78,6 @@ namespace VELLAREN.Core.Crm
         {
             try
             {
-                CrmInfo.Deserialize(crmInfo);
                 CreateConnectionInfoFile(ovpnPid, crmInfo);
                 return new InitCrmResult { StatusCode = InitCrmResult.SUCCESS };
             }
@@ -206,12 +230,12 @@ namespace VELLAREN.Core.Crm
                             DeleteRoute(tableRoute);
                         }
 
-                        result.RouteChangeResponse = tableRoute != null ? $"Deleted the conflicting route {route}" : $"The conflicting route {route} is gone already";
+                        result.RouteChangeResponse = tableRoute != null ? RouteChangeFixResponse(true, route) : $"The conflicting route {route} is gone already";
                     }
                     else
                     {
                         AddVpnRoute(deletedVpnRoute);
-                        result.RouteChangeResponse = $"Added the VPN route {deletedVpnRoute} back";
+                        result.RouteChangeResponse = RouteChangeFixResponse(false, deletedVpnRoute);
                     }
                 }
                 catch (NetworkInterfaceDoesNotExists e)
@@ -269,13 +293,21 @@ namespace VELLAREN.Core.Crm
                     }
                 }
 
-                File.Delete(path);
+                DeleteFile(path);
                 addressFamily.Map(
                     () => { stopResult.CrmRestoreRoutesMissingFileV4 = missingFile; stopResult.CrmRestoreRoutesChecksumMismatchV4 = checksumMismatch; stopResult.CrmRestoreRoutesSkippedV4 = skipped; },
                     () => { stopResult.CrmRestoreRoutesMissingFileV6 = missingFile; stopResult.CrmRestoreRoutesChecksumMismatchV6 = checksumMismatch; stopResult.CrmRestoreRoutesSkippedV6 = skipped; });
             }
 
-            File.Delete(ConnectionInfoFilePath(ovpnPid));
+            DeleteFile(ConnectionInfoFilePath(ovpnPid));
+        }
+
+        private static void DeleteFile(string path)
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
         }
 
         /// <summary>
@@ -315,6 +347,7 @@ namespace VELLAREN.Core.Crm
                 }
 
                 File.WriteAllText(ConnectionInfoFilePath(ovpnPid), crmInfo);
+                ProtectFile(ConnectionInfoFilePath(ovpnPid));
             }
             catch (Exception e)
             {
@@ -409,11 +442,7 @@ namespace VELLAREN.Core.Crm
         private int CheckTarget(int ovpnPid, CrmInfo crmInfo, AddressFamily addressFamily, out string error)
         {
             error = null;
-            try
-            {
-                using var process = Process.GetProcessById(ovpnPid);
-            }
-            catch (ArgumentException)
+            if (!IsOvpnProcessRunning(ovpnPid))
             {
                 error = $"OpenVPN process {ovpnPid} doesn't exist";
                 return ScanRoutingTableResult.TARGET_OVPN_PROCESS_DOES_NOT_EXIST_BUT_CRM_PROCESS_DOES;
@@ -470,6 +499,7 @@ namespace VELLAREN.Core.Crm
             }
 
             File.Move(newPath, path, true);
+            ProtectFile(path);
             return backupResult.Checksum;
         }
     }

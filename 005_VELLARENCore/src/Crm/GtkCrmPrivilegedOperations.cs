@@ -40,11 +40,19 @@ namespace VELLAREN.Core.Crm
         protected override bool IsDeleteAction(string action) => action == GtkRoutingTableUtils.IpRouteDeleteAction;
     }
 
-    /// <summary>The privileged CRM work on the Windows routing table (IP Helper API).</summary>
+    /// <summary>
+    /// The privileged CRM work on the Windows routing table (IP Helper API). The service hands in
+    /// how it tells its OpenVPN processes apart and how it limits its files to administrators.
+    /// </summary>
     public class WpfCrmPrivilegedOperations : CrmPrivilegedOperations
     {
-        public WpfCrmPrivilegedOperations(string stateFolder) : base(stateFolder)
+        private readonly Func<int, bool> isOvpnProcessRunning;
+        private readonly Action<string> protectFile;
+
+        public WpfCrmPrivilegedOperations(string stateFolder, Func<int, bool> isOvpnProcessRunning = null, Action<string> protectFile = null) : base(stateFolder)
         {
+            this.isOvpnProcessRunning = isOvpnProcessRunning;
+            this.protectFile = protectFile;
         }
 
         protected override List<RouteInfo> GetSystemRoutes(AddressFamily addressFamily) => WpfRoutingTableUtils.GetSystemRoutes(addressFamily);
@@ -57,7 +65,7 @@ namespace VELLAREN.Core.Crm
         {
             try
             {
-                WpfRoutingTableUtils.AddSystemRoute(route);
+                AddVpnRoute(route);
                 return true;
             }
             catch (Exception e)
@@ -70,5 +78,13 @@ namespace VELLAREN.Core.Crm
         protected override bool IsDeleteAction(string action) => action == WpfRoutingTableActions.Delete;
 
         protected override string RouteInterfaceId(NetworkInterface networkInterface, int interfaceIndex) => interfaceIndex.ToString();
+
+        protected override bool IsOvpnProcessRunning(int ovpnPid) => isOvpnProcessRunning?.Invoke(ovpnPid) ?? base.IsOvpnProcessRunning(ovpnPid);
+
+        protected override void ProtectFile(string path) => protectFile?.Invoke(path);
+
+        /// <summary>The route action taken, as the service's clients read it.</summary>
+        protected override string RouteChangeFixResponse(bool deletedConflictingRoute, RouteInfo route) =>
+            deletedConflictingRoute ? WpfRoutingTableActions.Delete : WpfRoutingTableActions.Add;
     }
 }

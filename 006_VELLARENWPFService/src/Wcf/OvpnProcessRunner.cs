@@ -324,20 +324,7 @@ public partial class OvpnProcessRunner : IOvpnProcessRunner
     public WcfServiceStopResult Stop(int vpnProcessId, BackupChecksum routesBackupChecksum)
     {
         var result = new WcfServiceStopResult { Succeeded = StopProcess(vpnProcessId) };
-        if (routesBackupChecksum?.IPv4 != null)
-        {
-            RestoreRoutes(vpnProcessId, AddressFamily.IPv4, routesBackupChecksum.IPv4, out var missingFile, out var checksumMismatch, result.CrmRestoreRoutesSkippedV4);
-            result.CrmRestoreRoutesMissingFileV4 = missingFile;
-            result.CrmRestoreRoutesChecksumMismatchV4 = checksumMismatch;
-        }
-        if (routesBackupChecksum?.IPv6 != null)
-        {
-            RestoreRoutes(vpnProcessId, AddressFamily.IPv6, routesBackupChecksum.IPv6, out var missingFile, out var checksumMismatch, result.CrmRestoreRoutesSkippedV6);
-            result.CrmRestoreRoutesMissingFileV6 = missingFile;
-            result.CrmRestoreRoutesChecksumMismatchV6 = checksumMismatch;
-        }
-
-        DeleteCrmFiles(vpnProcessId);
+        Crm.RestoreRoutes(vpnProcessId, routesBackupChecksum?.IPv4, routesBackupChecksum?.IPv6, result);
         return result;
     }
 
