@@ -6,7 +6,7 @@ namespace VELLAREN.Core.OpenVpn
     /// <summary>
     /// Runs OpenVPN through the privileged Linux service; its management interface goes through OvpnManagement.
     /// </summary>
-    public class OvpnGtkProcessManager : IProcessManager
+    public class OvpnGtkProcessManager : OvpnProcessManagerBase
     {
         // FailureReason values of the service's StartVpn answer.
         public const string FailureExecutableNotFound = "executable not found";
@@ -16,28 +16,14 @@ namespace VELLAREN.Core.OpenVpn
         public const string FailurePortTaken = "port in use";
         public const string FailureProcessDied = "process died";
 
-        private const int AlivePollIntervalMilliseconds = 1000;
-
         private readonly IGtkServiceClient gtkServiceClient;
-        private readonly OvpnManagement management;
-        private string managementPassword;
-        private int connectTimeoutMilliseconds;
-        private CancellationTokenSource monitorCancellation;
 
-        public event EventHandler<ProcessStateArgs> ProcessStateHandler;
-        public event EventHandler<string> MessageHandler
-        {
-            add => management.MessageHandler += value;
-            remove => management.MessageHandler -= value;
-        }
-
-        public OvpnGtkProcessManager(IGtkServiceClient gtkServiceClient, OvpnManagement management)
+        public OvpnGtkProcessManager(IGtkServiceClient gtkServiceClient, OvpnManagement management) : base(management)
         {
             this.gtkServiceClient = gtkServiceClient;
-            this.management = management;
         }
 
-        public async Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000)
+        public override async Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000)
         {
             if (!File.Exists(ovpnConfigPath))
             {
@@ -59,18 +45,7 @@ namespace VELLAREN.Core.OpenVpn
                 throw new OvpnProcessFailedToStartException("Service unavailable: " + e.Message);
             }
             ThrowOnFailure(result.FailureReason);
-            Log.Information($"OpenVPN started with pid {result.Pid}, management port {result.OvpnMgmtPort}");
-
-            managementPassword = passwordFileContents.FirstOrDefault();
-            connectTimeoutMilliseconds = timeoutMilliseconds;
-            MonitorProcess(result.Pid);
-            return new VpnProcessStartResult
-            {
-                VpnProcessId = result.Pid,
-                OvpnMgmtPort = result.OvpnMgmtPort,
-                LocalNetworkCidrsString = result.LocalNetworkCidrsString,
-                OvpnStartedWithNoLanCidrsFlag = result.OvpnStartedWithNoLanCidrsFlag
-            };
+            return Started(result, passwordFileContents.FirstOrDefault(), timeoutMilliseconds);
         }
 
         internal static void ThrowOnFailure(string failureReason)
@@ -97,66 +72,22 @@ namespace VELLAREN.Core.OpenVpn
             }
         }
 
-        private void MonitorProcess(int pid)
+        protected override Task<bool> IsAliveAsync(int pid)
         {
-            monitorCancellation?.Cancel();
-            var cancellation = monitorCancellation = new CancellationTokenSource();
-            Task.Run(async () =>
-            {
-                var state = ProcessState.Running;
-                while (state == ProcessState.Running)
-                {
-                    await Task.Delay(AlivePollIntervalMilliseconds);
-                    try
-                    {
-                        state = await gtkServiceClient.IsAliveAsync(pid) ? ProcessState.Running : ProcessState.ProcessDied;
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error($"Could not ask the service whether OpenVPN {pid} is alive", e);
-                        state = ProcessState.Error;
-                    }
-                    if (cancellation.IsCancellationRequested)
-                    {
-                        return;
-                    }
-                }
-                Log.Warning($"OpenVPN process {pid}: {state}");
-                ProcessStateHandler?.Invoke(this, new ProcessStateArgs { ProcessState = state, ProcessId = pid });
-            });
+            return gtkServiceClient.IsAliveAsync(pid);
         }
 
-        public async Task<VpnProcessStopResult> Stop(int vpnProcessId, BackupChecksum routesBackupChecksum)
+        protected override async Task<GtkServiceStopResult> StopProcessAsync(int vpnProcessId, BackupChecksum routesBackupChecksum)
         {
-            monitorCancellation?.Cancel();
-            GtkServiceStopResult result;
             try
             {
-                result = await gtkServiceClient.StopVpnAsync(vpnProcessId, routesBackupChecksum?.IPv4, routesBackupChecksum?.IPv6);
+                return await gtkServiceClient.StopVpnAsync(vpnProcessId, routesBackupChecksum?.IPv4, routesBackupChecksum?.IPv6);
             }
             catch (Exception e)
             {
                 Log.Error($"The service could not stop OpenVPN {vpnProcessId}", e);
-                result = new GtkServiceStopResult();
+                return null;
             }
-            management.Close();
-            return new VpnProcessStopResult
-            {
-                Succeeded = result.Succeeded,
-                CrmRestoreRoutesMissingFile = result.CrmRestoreRoutesMissingFileV4 || result.CrmRestoreRoutesMissingFileV6,
-                CrmRestoreRoutesChecksumMismatch = result.CrmRestoreRoutesChecksumMismatchV4 || result.CrmRestoreRoutesChecksumMismatchV6,
-                CrmRestoreRoutesSkipped = result.CrmRestoreRoutesSkippedV4.Concat(result.CrmRestoreRoutesSkippedV6).ToList()
-            };
-        }
-
-        public Task ConnectToManagementPortAsync(VpnProcessStartResult startResult)
-        {
-            return management.ConnectAsync(startResult.VpnProcessId, startResult.OvpnMgmtPort, managementPassword, connectTimeoutMilliseconds);
-        }
-
-        public void Send(string message)
-        {
-            management.Send(message);
         }
     }
 }

@@ -10,35 +10,21 @@ namespace VELLAREN.Core.OpenVpn
     /// A service that cannot be reached, or that answers with a failure, becomes the exception the
     /// profile row shows.
     /// </summary>
-    public class OvpnWpfProcessManager : IProcessManager
+    public class OvpnWpfProcessManager : OvpnProcessManagerBase
     {
         // FailureReason values of the Windows service's Start besides the ones it shares with the
         // Linux service (OvpnGtkProcessManager).
         public const string FailureTap = "tap failure";
         public const string FailureStart = "failed to start";
 
-        private const int AlivePollIntervalMilliseconds = 1000;
-
         private readonly IOvpnGrpcClient grpcClient;
-        private readonly OvpnManagement management;
-        private string managementPassword;
-        private int connectTimeoutMilliseconds;
-        private CancellationTokenSource monitorCancellation;
 
-        public event EventHandler<ProcessStateArgs> ProcessStateHandler;
-        public event EventHandler<string> MessageHandler
-        {
-            add => management.MessageHandler += value;
-            remove => management.MessageHandler -= value;
-        }
-
-        public OvpnWpfProcessManager(IOvpnGrpcClient grpcClient, OvpnManagement management)
+        public OvpnWpfProcessManager(IOvpnGrpcClient grpcClient, OvpnManagement management) : base(management)
         {
             this.grpcClient = grpcClient;
-            this.management = management;
         }
 
-        public async Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000)
+        public override async Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000)
         {
             WcfServiceStartResult result;
             try
@@ -58,18 +44,7 @@ namespace VELLAREN.Core.OpenVpn
                 throw new WindowsOvpnServiceNotAvailableToStartOvpnException(e.Status.Detail);
             }
             ThrowOnFailure(result.FailureReason);
-            Log.Information($"OpenVPN started with pid {result.Pid}, management port {result.OvpnMgmtPort}");
-
-            managementPassword = File.ReadLines(managementPortPasswordFile).FirstOrDefault();
-            connectTimeoutMilliseconds = timeoutMilliseconds;
-            MonitorProcess(result.Pid);
-            return new VpnProcessStartResult
-            {
-                VpnProcessId = result.Pid,
-                OvpnMgmtPort = result.OvpnMgmtPort,
-                LocalNetworkCidrsString = result.LocalNetworkCidrsString,
-                OvpnStartedWithNoLanCidrsFlag = result.OvpnStartedWithNoLanCidrsFlag
-            };
+            return Started(result, File.ReadLines(managementPortPasswordFile).FirstOrDefault(), timeoutMilliseconds);
         }
 
         private static void ThrowOnFailure(string failureReason)
@@ -86,66 +61,22 @@ namespace VELLAREN.Core.OpenVpn
             }
         }
 
-        private void MonitorProcess(int pid)
+        protected override Task<bool> IsAliveAsync(int pid)
         {
-            monitorCancellation?.Cancel();
-            var cancellation = monitorCancellation = new CancellationTokenSource();
-            Task.Run(async () =>
-            {
-                var state = ProcessState.Running;
-                while (state == ProcessState.Running)
-                {
-                    await Task.Delay(AlivePollIntervalMilliseconds);
-                    try
-                    {
-                        state = grpcClient.IsAlive(pid) ? ProcessState.Running : ProcessState.ProcessDied;
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error($"Could not ask the Windows service whether OpenVPN {pid} is alive", e);
-                        state = ProcessState.Error;
-                    }
-                    if (cancellation.IsCancellationRequested)
-                    {
-                        return;
-                    }
-                }
-                Log.Warning($"OpenVPN process {pid}: {state}");
-                ProcessStateHandler?.Invoke(this, new ProcessStateArgs { ProcessState = state, ProcessId = pid });
-            });
+            return Task.FromResult(grpcClient.IsAlive(pid));
         }
 
-        public async Task<VpnProcessStopResult> Stop(int vpnProcessId, BackupChecksum routesBackupChecksum)
+        protected override async Task<GtkServiceStopResult> StopProcessAsync(int vpnProcessId, BackupChecksum routesBackupChecksum)
         {
-            monitorCancellation?.Cancel();
-            WcfServiceStopResult result;
             try
             {
-                result = await grpcClient.StopAsync(vpnProcessId, routesBackupChecksum);
+                return await grpcClient.StopAsync(vpnProcessId, routesBackupChecksum);
             }
             catch (RpcException e)
             {
                 Log.Error($"The Windows service could not stop OpenVPN {vpnProcessId}", e);
-                result = new WcfServiceStopResult();
+                return null;
             }
-            management.Close();
-            return new VpnProcessStopResult
-            {
-                Succeeded = result.Succeeded,
-                CrmRestoreRoutesMissingFile = result.CrmRestoreRoutesMissingFileV4 || result.CrmRestoreRoutesMissingFileV6,
-                CrmRestoreRoutesChecksumMismatch = result.CrmRestoreRoutesChecksumMismatchV4 || result.CrmRestoreRoutesChecksumMismatchV6,
-                CrmRestoreRoutesSkipped = result.CrmRestoreRoutesSkippedV4.Concat(result.CrmRestoreRoutesSkippedV6).ToList()
-            };
-        }
-
-        public Task ConnectToManagementPortAsync(VpnProcessStartResult startResult)
-        {
-            return management.ConnectAsync(startResult.VpnProcessId, startResult.OvpnMgmtPort, managementPassword, connectTimeoutMilliseconds);
-        }
-
-        public void Send(string message)
-        {
-            management.Send(message);
         }
     }
 }
