@@ -32,7 +32,6 @@ namespace VELLAREN.Core
         private const string PasswordRequestPrefix = ">PASSWORD:";
         private const string VerificationFailed = ">PASSWORD:Verification Failed: 'Auth'";
         private static readonly Regex VerificationFailedReason = new Regex(@"^>PASSWORD:Verification Failed: 'Auth' \['(.*)'\]$", RegexOptions.Singleline);
-        private static readonly Regex PushReplyRegex = new Regex("PUSH_REPLY,(?<options>[^'\"]*)");
 
         private readonly OvpnConnectionProfile _profile;
         private readonly IProcessManager _processManager;
@@ -46,6 +45,7 @@ namespace VELLAREN.Core
         private ConnectionStateEvent _connectionStateEvent = new ConnectionStateEvent(ConnectionState.ReadyToConnect);
         private DetailsHandler _detailsHandler;
         private bool _reportingDetails;
+        private string _protocol;
         private GetCredentialsCallback _lastCredentialsCallback;
 
         public event EventHandler<ConnectionStateEvent> StateHandler;
@@ -130,6 +130,7 @@ namespace VELLAREN.Core
                 {
                     throw new OvpnConfigurationNotFoundException($"Configuration file {_profile.OvpnConfigFilePath} not found");
                 }
+                _protocol = ReadProtocol();
                 var holder = _coordinator.AppliedDnsConnectionManager;
                 run.SkipDns = holder != null && holder != this;
 
@@ -437,7 +438,7 @@ namespace VELLAREN.Core
                 {
                     var text = message.Split(',', 3).ElementAtOrDefault(2) ?? message;
                     Log.Debug("OpenVPN: " + text);
-                    var pushReply = PushReplyRegex.Match(text);
+                    var pushReply = CrmManagerBase.PUSH_REPLY_REGEX.Match(text);
                     if (pushReply.Success)
                     {
                         OnPushReply(run, pushReply.Groups["options"].Value);
@@ -632,14 +633,15 @@ namespace VELLAREN.Core
             return string.Join(Environment.NewLine,
                 $"{Strings.ConnectionStatus} {Strings.Connected}",
                 $"{Strings.Endpoint}: {metadata.RemoteAddress}",
-                $"{Strings.Protocol}: {GetProtocol()}",
+                $"{Strings.Protocol}: {_protocol}",
                 $"IPv4: {metadata.LocalIpv4Address}",
                 $"Connected since: {since:yyyy-MM-dd HH:mm:ss} ({(int)duration.TotalHours:00}:{duration:mm\\:ss})",
                 $"Bytes received: {metadata.BytesIn}",
                 $"Bytes sent: {metadata.BytesOut}");
         }
 
-        private string GetProtocol()
+        /// <summary>The configuration's protocol, read once a connection: the details are reported at each byte count.</summary>
+        private string ReadProtocol()
         {
             try
             {

@@ -2,6 +2,10 @@ using VELLAREN.WinInstallerActions;
 using WixToolset.Dtf.WindowsInstaller;
 using Xunit;
 
+// The custom actions' tests set %ProgramW6432% for the process and write scripts that are run
+// at once (a script written while another test starts a process may be busy), so none runs in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VELLAREN.Installer.Tests;
 
 // The custom actions resolve their folders from %ProgramW6432% once, so it points at a

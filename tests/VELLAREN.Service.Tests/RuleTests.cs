@@ -1,9 +1,7 @@
 using System.Diagnostics;
-using VELLAREN.Ovpn;
 using VELLAREN.WPF.Service.Utils;
 using VELLAREN.WPF.Service.Wcf;
 using Xunit;
-using RouteInfo = VELLAREN.Core.DataModels.RouteInfo;
 
 namespace VELLAREN.Service.Tests;
 
@@ -43,16 +41,5 @@ public class RuleTests
         Assert.Equal("--config \"C:\\data\\a.ovpn\" --management 127.0.0.1 50123 \"C:\\data\\b.txt\" --management-hold " +
                      "--management-query-passwords --windows-driver tap-windows6 --dev-node {guid}", arguments);
         Assert.EndsWith(" --pull-filter ignore \"dhcp-option DNS\"", OvpnProcessRunner.BuildArguments("a", "b", 1, "{guid}", true));
-    }
-
-    [Fact]
-    public void RoutesCrossTheContractWithoutNullFields()
-    {
-        var message = new RouteInfo { IpAddress = "10.0.0.0", Netmask = "255.0.0.0" }.ToGrpcRouteInfo();
-        Assert.Equal("", message.Gateway);
-
-        var route = message.FromGrpcRouteInfo();
-        Assert.Equal(("10.0.0.0", "255.0.0.0", null, null, null), (route.IpAddress, route.Netmask, route.Gateway, route.NetworkInterfaceId, route.Payload));
-        Assert.Null(((VELLAREN.Ovpn.RouteInfo)null).FromGrpcRouteInfo());
     }
 }

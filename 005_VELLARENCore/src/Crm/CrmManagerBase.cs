@@ -17,7 +17,7 @@ namespace VELLAREN.Core.Crm
     /// </summary>
     public abstract class CrmManagerBase : ICrmManager
     {
-        private static readonly Regex PUSH_REPLY_REGEX = new Regex("PUSH_REPLY,(?<options>[^'\"]*)");
+        internal static readonly Regex PUSH_REPLY_REGEX = new Regex("PUSH_REPLY,(?<options>[^'\"]*)");
         private static readonly Regex REMOTE_ADDRESS_REGEX = new Regex(@"link remote: \[AF_INET6?\](?<address>\S+):\d+\s*$");
 
         protected readonly IMetricsClient metricsClient;

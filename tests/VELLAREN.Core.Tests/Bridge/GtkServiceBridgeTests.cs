@@ -117,7 +117,11 @@ namespace VELLAREN.Core.Tests.Bridge
             using var other = Process.Start("setpriv", $"--reuid=nobody --regid=nogroup --clear-groups {app} 30");
             try
             {
-                await Task.Delay(300);
+                // Until setpriv has become the app: a fixed wait is too short on a busy machine.
+                for (var i = 0; i < 100 && File.ReadAllText($"/proc/{other.Id}/comm").Trim() != "melnoro"; i++)
+                {
+                    await Task.Delay(100);
+                }
                 Assert.False(await client.IsExclusiveAppInstanceAsync());
             }
             finally

@@ -13,11 +13,18 @@ using Xunit;
 
 namespace VELLAREN.Core.Tests.Saml
 {
+    [CollectionDefinition(nameof(SamlCollection), DisableParallelization = true)]
+    public class SamlCollection
+    {
+    }
+
     /// <summary>
     /// Federated login through the program's SamlAuthenticator, SamlManager and SamlAcs, with the
     /// identity-provider stand-in (stubs/IdP, opened through its xdg-open) posting to the ACS; the test
-    /// plays OpenVPN and the VPN server's challenge.
+    /// plays OpenVPN and the VPN server's challenge. They change PATH and the ACS port range for the
+    /// whole process, so they run alone.
     /// </summary>
+    [Collection(nameof(SamlCollection))]
     public class SamlLoginTests : IDisposable
     {
         private const string NeedAuth = ">PASSWORD:Need 'Auth' username/password";
