@@ -30,10 +30,6 @@ namespace FontAwesome.WPF
             nameof(Spin), typeof(bool), typeof(ImageAwesome),
             new PropertyMetadata(false, (element, _) => ((ImageAwesome)element).UpdateSpin()));
 
-        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register(
-            nameof(Foreground), typeof(Brush), typeof(ImageAwesome),
-            new FrameworkPropertyMetadata(Brushes.DimGray, FrameworkPropertyMetadataOptions.AffectsRender));
-
         private readonly RotateTransform rotation = new RotateTransform();
 
         public ImageAwesome()
@@ -52,12 +48,6 @@ namespace FontAwesome.WPF
         {
             get => (bool)GetValue(SpinProperty);
             set => SetValue(SpinProperty, value);
-        }
-
-        public Brush Foreground
-        {
-            get => (Brush)GetValue(ForegroundProperty);
-            set => SetValue(ForegroundProperty, value);
         }
 
         protected override Size MeasureOverride(Size availableSize)
@@ -81,7 +71,7 @@ namespace FontAwesome.WPF
                 var angle = 2 * Math.PI * i / DotCount;
                 var dot = new Point(center.X + (radius - dotRadius) * Math.Sin(angle), center.Y - (radius - dotRadius) * Math.Cos(angle));
                 drawingContext.PushOpacity(1.0 - (double)i / DotCount);
-                drawingContext.DrawEllipse(Foreground, null, dot, dotRadius, dotRadius);
+                drawingContext.DrawEllipse(Brushes.DimGray, null, dot, dotRadius, dotRadius);
                 drawingContext.Pop();
             }
         }

@@ -10,12 +10,6 @@ namespace VELLAREN.Stubs.GtkService
     {
         public static async Task<int> Main(string[] args)
         {
-            if (args.Length > 0 && args[0] == "--bus-name")
-            {
-                Console.WriteLine(GtkServiceClient.BusName);
-                return 0;
-            }
-
             var service = new OvpnGtkService();
             var connection = new Connection(Address.System);
             await connection.ConnectAsync();

@@ -180,11 +180,8 @@ namespace NetSparkleUpdater.SignatureVerifiers
 
         public Ed25519Checker(SecurityMode mode, string publicKey)
         {
-            SecurityMode = mode;
             this.publicKey = new Ed25519PublicKeyParameters(Convert.FromBase64String(publicKey));
         }
-
-        public SecurityMode SecurityMode { get; }
 
         public bool VerifySignature(string signature, byte[] data)
         {

@@ -479,7 +479,7 @@ public class TapWindowsUtils
             Core.Logging.Log.Debug($"Max available TAP adapter number: {intMaxAvailableTapPlusOne}");
             
             bool renamed = false;
-            for (int attempt = 0; attempt < maxAttempts && !renamed; attempt++) {
+            for (int attempt = 0; attempt < maxAttempts; attempt++) {
                 string newTapAdapterFormatted = FormatNextTapAdapterName(intMaxAvailableTapPlusOne);
                 Core.Logging.Log.Information($"Attempt {attempt + 1}: Trying to rename {name} to {newTapAdapterFormatted}");
                 
@@ -488,6 +488,7 @@ public class TapWindowsUtils
                 if (exitCode.Equals(0)) {
                     Core.Logging.Log.Debug($"Successfully renamed {name} to {newTapAdapterFormatted}.\nStdout: {stdout}\nStderr: {stderr}");
                     renamed = true; // Success, go on with the next adapter
+                    break;
                 }
                 else if (exitCode == 1) {
                     Core.Logging.Log.Warning($"Attempt {attempt + 1} failed due to duplicate name. Retrying with a new name.");

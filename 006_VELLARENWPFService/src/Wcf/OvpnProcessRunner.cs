@@ -22,16 +22,17 @@ namespace VELLAREN.WPF.Service.Wcf;
 /// </summary>
 public partial class OvpnProcessRunner : IOvpnProcessRunner
 {
-    // FailureReason values of Start: the texts the Linux service answers, plus the Windows-only ones.
-    public const string FailureExecutableNotFound = "executable not found";
-    public const string FailureConfigurationNotFound = "configuration not found";
-    public const string FailureManagementPasswordNotFound = "management password not found";
-    public const string FailurePortTaken = "port in use";
-    public const string FailureProcessDied = "process died";
+    // FailureReason values of Start: the texts the client reads (OvpnGtkProcessManager and
+    // OvpnWpfProcessManager), plus the validation failures.
+    public const string FailureExecutableNotFound = OvpnGtkProcessManager.FailureExecutableNotFound;
+    public const string FailureConfigurationNotFound = OvpnGtkProcessManager.FailureConfigurationNotFound;
+    public const string FailureManagementPasswordNotFound = OvpnGtkProcessManager.FailureManagementPasswordNotFound;
+    public const string FailurePortTaken = OvpnGtkProcessManager.FailurePortTaken;
+    public const string FailureProcessDied = OvpnGtkProcessManager.FailureProcessDied;
     public const string FailureValidation = "validation failed";
     public const string FailureChecksumValidation = "openvpn checksum validation failed";
-    public const string FailureTap = "tap failure";
-    public const string FailureStart = "failed to start";
+    public const string FailureTap = OvpnWpfProcessManager.FailureTap;
+    public const string FailureStart = OvpnWpfProcessManager.FailureStart;
 
     internal const string OvpnProcessName = "vellaren-openvpn";
     private const string ManagementHost = "127.0.0.1";
