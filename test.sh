@@ -5,20 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-export DEBIAN_FRONTEND=noninteractive
-apt-get update -q
-apt-get install -y -q --no-install-recommends \
-    dbus openvpn iproute2 openssl gcc make libc6-dev procps util-linux
-
-# The telemetry tests run moto (the cloud stand-in) with python3: use the Python that has it.
-if ! python3 -c "import moto" 2>/dev/null; then
-    for shims in "$HOME/.pyenv/shims" /root/.pyenv/shims; do
-        if [ -x "$shims/python3" ] && "$shims/python3" -c "import moto" 2>/dev/null; then
-            export PATH="$shims:$PATH"
-            break
-        fi
-    done
-fi
+. ./deps.sh
 
 dotnet build VELLAREN.slnx -nologo -v q
 
@@ -26,4 +13,8 @@ dotnet build VELLAREN.slnx -nologo -v q
 bash stubs/GtkService/start.sh
 bash stubs/VpnServer/start.sh
 
-dotnet test VELLAREN.slnx --no-build -nologo
+# The GTK tests run the program under Xvfb; it reads its images and texts from /opt/melnoro/Resources.
+# One test project at a time (-m:1): the program's start ends every OpenVPN process the service runs.
+mkdir -p /opt/melnoro/Resources
+cp 001_VELLARENGTK/Resources/* /opt/melnoro/Resources/
+xvfb-run -a -s "-screen 0 1280x800x24" dotnet test VELLAREN.slnx --no-build -nologo -m:1

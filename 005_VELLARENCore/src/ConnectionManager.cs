@@ -25,7 +25,8 @@ namespace VELLAREN.Core
     /// Connect), Disconnecting then ReadyToConnect. A failure is raised with its exception in
     /// Acquiring (while connecting) or Disconnecting (once connected), then OpenVPN is stopped and
     /// ReadyToConnect follows. Connect, Disconnect and CancelConnection report errors as events
-    /// and do not throw.
+    /// and do not throw. With wpfStateNames (the WPF program's container) ConnectPending is raised
+    /// as Connecting, Connecting as Reconnecting, and a failure while connecting with ReadyToConnect.
     /// </summary>
     public class ConnectionManager : IConnectionManager
     {
@@ -39,6 +40,7 @@ namespace VELLAREN.Core
         private readonly IAuthenticationManager _authenticationManager;
         private readonly IMetricsClient _metricsClient;
         private readonly ICrmManager _crmManager;
+        private readonly bool _wpfStateNames;
         private readonly object _lock = new object();
 
         private Run _run;
@@ -53,7 +55,7 @@ namespace VELLAREN.Core
         public event EventHandler<NonFatalErrorEvent> NonFatalErrorHandler;
 
         public ConnectionManager(OvpnConnectionProfile profile, IProcessManager processManager, IConnectionCoordinator coordinator,
-            IAuthenticationManager authenticationManager, IMetricsClient metricsClient, ICrmManager crmManager = null)
+            IAuthenticationManager authenticationManager, IMetricsClient metricsClient, ICrmManager crmManager = null, bool wpfStateNames = false)
         {
             _profile = profile;
             _processManager = processManager;
@@ -61,6 +63,7 @@ namespace VELLAREN.Core
             _authenticationManager = authenticationManager;
             _metricsClient = metricsClient;
             _crmManager = crmManager;
+            _wpfStateNames = wpfStateNames;
             _processManager.MessageHandler += OnManagementMessage;
             _processManager.ProcessStateHandler += OnProcessStateChanged;
             if (_crmManager != null)
@@ -176,7 +179,8 @@ namespace VELLAREN.Core
                 {
                     _metricsClient.RecordMetric(MetricNames.OvpnConnectTimeoutError);
                 }
-                await FailAsync(run, e);
+                // Not awaited: the stop waits for this set-up to end.
+                _ = FailAsync(run, e);
             }
         }
 
@@ -351,9 +355,10 @@ namespace VELLAREN.Core
                 return;
             }
             Log.Error($"Connection of {_profile.ProfileName} failed", exception);
-            RaiseState(run, run.Connected ? ConnectionState.Disconnecting : ConnectionState.Acquiring, exception);
+            var raiseOnceStopped = _wpfStateNames && !run.Connected;
+            RaiseState(run, run.Connected ? ConnectionState.Disconnecting : ConnectionState.Acquiring, raiseOnceStopped ? null : exception);
             await StopRunAsync(run);
-            RaiseState(null, ConnectionState.ReadyToConnect);
+            RaiseState(null, ConnectionState.ReadyToConnect, raiseOnceStopped ? exception : null);
         }
 
         private void Fail(Run run, Exception exception)
@@ -367,6 +372,11 @@ namespace VELLAREN.Core
                 && state != ConnectionState.Disconnecting && state != ConnectionState.Acquiring && state != ConnectionState.AwaitingCredentials)
             {
                 return;
+            }
+            if (_wpfStateNames)
+            {
+                state = state == ConnectionState.ConnectPending ? ConnectionState.Connecting
+                    : state == ConnectionState.Connecting ? ConnectionState.Reconnecting : state;
             }
             var @event = new ConnectionStateEvent(state, exception);
             _connectionStateEvent = @event;

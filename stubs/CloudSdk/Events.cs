@@ -66,16 +66,10 @@ namespace Amazon.Pinpoint
             var results = new Dictionary<string, ItemResponse>();
             foreach (var (endpointId, result) in answer["Results"]?.AsObject() ?? new JsonObject())
             {
-                var endpointResponse = result?["EndpointItemResponse"];
                 results[endpointId] = new ItemResponse
                 {
-                    EndpointItemResponse = endpointResponse == null ? null : new EndpointItemResponse
-                    {
-                        StatusCode = (int?)endpointResponse["StatusCode"],
-                        Message = (string)endpointResponse["Message"]
-                    },
                     EventsItemResponse = (result?["EventsItemResponse"]?.AsObject() ?? new JsonObject()).ToDictionary(
-                        e => e.Key, e => new EventItemResponse { StatusCode = (int?)e.Value?["StatusCode"], Message = (string)e.Value?["Message"] })
+                        e => e.Key, e => new EventItemResponse { StatusCode = (int?)e.Value?["StatusCode"] })
                 };
             }
             return new PutEventsResponse { HttpStatusCode = HttpStatusCode.Accepted, EventsResponse = new EventsResponse { Results = results } };
@@ -137,19 +131,11 @@ namespace Amazon.Pinpoint.Model
 
     public class ItemResponse
     {
-        public EndpointItemResponse EndpointItemResponse { get; set; }
         public Dictionary<string, EventItemResponse> EventsItemResponse { get; set; }
-    }
-
-    public class EndpointItemResponse
-    {
-        public int? StatusCode { get; set; }
-        public string Message { get; set; }
     }
 
     public class EventItemResponse
     {
         public int? StatusCode { get; set; }
-        public string Message { get; set; }
     }
 }

@@ -49,17 +49,10 @@ namespace Amazon.CloudWatchLogs
             }
             var body = new JsonObject { ["logGroupName"] = request.LogGroupName, ["logStreamName"] = request.LogStreamName, ["logEvents"] = events };
             var answer = await transport.SendJsonAsync("/", ContentType, TargetPrefix + "PutLogEvents", body, cancellationToken).ConfigureAwait(false);
-            var rejected = answer["rejectedLogEventsInfo"];
             return new PutLogEventsResponse
             {
                 HttpStatusCode = HttpStatusCode.OK,
-                NextSequenceToken = (string)answer["nextSequenceToken"],
-                RejectedLogEventsInfo = rejected == null ? null : new RejectedLogEventsInfo
-                {
-                    TooNewLogEventStartIndex = (int?)rejected["tooNewLogEventStartIndex"],
-                    TooOldLogEventEndIndex = (int?)rejected["tooOldLogEventEndIndex"],
-                    ExpiredLogEventEndIndex = (int?)rejected["expiredLogEventEndIndex"]
-                }
+                RejectedLogEventsInfo = answer["rejectedLogEventsInfo"] == null ? null : new RejectedLogEventsInfo()
             };
         }
 
@@ -96,16 +89,10 @@ namespace Amazon.CloudWatchLogs.Model
         public List<InputLogEvent> LogEvents { get; set; } = new List<InputLogEvent>();
     }
 
-    public class RejectedLogEventsInfo
-    {
-        public int? TooNewLogEventStartIndex { get; set; }
-        public int? TooOldLogEventEndIndex { get; set; }
-        public int? ExpiredLogEventEndIndex { get; set; }
-    }
+    public class RejectedLogEventsInfo { }
 
     public class PutLogEventsResponse : AmazonWebServiceResponse
     {
-        public string NextSequenceToken { get; set; }
         public RejectedLogEventsInfo RejectedLogEventsInfo { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace VELLAREN.Stubs.GtkService
 {
     public partial class OvpnGtkService
     {
-        private static readonly string CrmFolder = Environment.GetEnvironmentVariable("GTK_SERVICE_CRM_DIR") ?? "/run/vellaren-gtk-service/crm";
+        private const string CrmFolder = "/run/vellaren-gtk-service/crm";
 
         private readonly CrmPrivilegedOperations crm = new GtkCrmPrivilegedOperations(CrmFolder);
 

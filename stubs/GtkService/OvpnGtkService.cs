@@ -20,7 +20,7 @@ namespace VELLAREN.Stubs.GtkService
         private const int SigKill = 9;
 
         /// <summary>Root-only folder with one sub-folder (config, management password, log, pid) per OpenVPN process.</summary>
-        private static readonly string VpnFolder = Environment.GetEnvironmentVariable("GTK_SERVICE_VPN_DIR") ?? "/run/vellaren-gtk-service/vpn";
+        private const string VpnFolder = "/run/vellaren-gtk-service/vpn";
 
         private readonly SemaphoreSlim vpnLock = new SemaphoreSlim(1, 1);
         private readonly Dictionary<int, Process> children = new Dictionary<int, Process>();

@@ -39,7 +39,6 @@ namespace NetSparkleUpdater
         private readonly ISignatureVerifier signatureVerifier;
         private readonly string referenceAssembly;
         private CancellationTokenSource checkLoop;
-        private string skippedVersion;
 
         public SparkleUpdater(string appcastUrl, ISignatureVerifier signatureVerifier, string referenceAssembly)
         {
@@ -91,7 +90,7 @@ namespace NetSparkleUpdater
             var appcast = XDocument.Parse(await Http.GetStringAsync(AppCastUrl));
             var newest = appcast.Descendants("item")
                 .Select(ReadItem)
-                .Where(item => Version.TryParse(item.Version, out var version) && version > current && item.Version != skippedVersion)
+                .Where(item => Version.TryParse(item.Version, out var version) && version > current)
                 .OrderByDescending(item => Version.Parse(item.Version))
                 .FirstOrDefault();
             if (newest == null || UIFactory == null)
@@ -100,11 +99,7 @@ namespace NetSparkleUpdater
             }
 
             var choice = Application.Current.Dispatcher.Invoke(() => UIFactory.ShowUpdateAvailable(newest, current.ToString()));
-            if (choice == UpdateChoice.Skip)
-            {
-                skippedVersion = newest.Version;
-            }
-            else if (choice == UpdateChoice.Install)
+            if (choice == UpdateChoice.Install)
             {
                 await DownloadAndInstall(newest);
             }

@@ -110,11 +110,8 @@ def create_resources(endpoint, region):
     project = session.client("pinpoint", endpoint_url=endpoint).create_app(CreateApplicationRequest={"Name": "melnoro"})
     return {
         "MELNORO_CLOUD_ENDPOINT": endpoint,
-        "MELNORO_CLOUD_REGION": region,
         "MELNORO_IDENTITY_POOL_ID": pool["IdentityPoolId"],
         "MELNORO_ANALYTICS_PROJECT_ID": project["ApplicationResponse"]["Id"],
-        "MELNORO_LOGS_BUCKET": BUCKET,
-        "MELNORO_ANALYTICS_LOG_GROUP": LOG_GROUP,
         "MELNORO_LOG_EVENTS_ENDPOINT": endpoint + LOG_EVENTS_PATH,
     }
 
@@ -122,14 +119,13 @@ def create_resources(endpoint, region):
 def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--port", type=int, default=5055)
-    parser.add_argument("--region", default="us-east-1")
     parser.add_argument("--env-file", required=True)
     args = parser.parse_args()
 
     os.environ.setdefault("MOTO_PORT", str(args.port))
     server = make_server("127.0.0.1", args.port, StandIn(), threaded=True)
     threading.Thread(target=server.serve_forever, daemon=True).start()
-    settings = create_resources(f"http://127.0.0.1:{args.port}", args.region)
+    settings = create_resources(f"http://127.0.0.1:{args.port}", "us-east-1")
     temp = args.env_file + ".tmp"
     with open(temp, "w") as env_file:
         env_file.writelines(f"export {name}={value}\n" for name, value in settings.items())

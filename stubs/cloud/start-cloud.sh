@@ -5,6 +5,7 @@
 # /tmp/melnoro-cloud.env): source that file before starting the program. Its process id goes to
 # $1.pid; `kill $(cat $1.pid)` stops it.
 set -e
+. "$(dirname "$0")/../../deps.sh"
 ENV_FILE="${1:-/tmp/melnoro-cloud.env}"
 PORT="${MELNORO_CLOUD_PORT:-5055}"
 rm -f "$ENV_FILE"

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Principal;
 using Grpc.Core;
 using Grpc.Net.Client;
@@ -33,6 +34,9 @@ public sealed class ServiceHost : IAsyncDisposable
     private readonly GrpcChannel channel;
 
     public OvpnProcessService.OvpnProcessServiceClient Client { get; }
+
+    /// <summary>The channel for the library's own client (OvpnGrpcClient).</summary>
+    public GrpcChannel Channel => channel;
 
     public ServiceHost(IOvpnProcessRunner runner, IProcessValidator processValidator = null)
     {
@@ -162,5 +166,26 @@ public sealed class FakeOvpnProcess : IDisposable
     {
         if (!Process.HasExited) Process.Kill();
         Process.Dispose();
+    }
+}
+
+/// <summary>
+/// Any of the program's interfaces (connection, process manager, dispatcher): does nothing, and
+/// raises the one event the test needs to the handler the program added.
+/// </summary>
+public class Events : DispatchProxy
+{
+    private Delegate handler;
+
+    public static void Raise(object proxy, object args) => ((Events)proxy).handler.DynamicInvoke(proxy, args);
+
+    protected override object Invoke(MethodInfo method, object[] args)
+    {
+        if (method.Name.StartsWith("add_"))
+        {
+            handler = Delegate.Combine(handler, (Delegate)args[0]);
+        }
+
+        return null;
     }
 }

@@ -1,8 +1,16 @@
+using System.Diagnostics;
+using System.Reflection;
 using Grpc.Core;
+using VELLAREN.Core;
+using VELLAREN.Core.Client.Wpf;
 using VELLAREN.Core.Crm;
+using VELLAREN.Core.Crm.Dispatcher;
 using VELLAREN.Core.DataModels;
+using VELLAREN.Core.Metrics;
+using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Utils;
 using VELLAREN.Ovpn;
+using VELLAREN.WPF.Service;
 using VELLAREN.WPF.Service.Wcf;
 using Xunit;
 using RouteInfo = VELLAREN.Core.DataModels.RouteInfo;
@@ -111,6 +119,72 @@ public class ServiceJobTests : IDisposable
         Assert.True(ovpn.Process.HasExited);
         var restored = runner.Routes.Single(r => r.IpAddress == "10.1.0.0");
         Assert.Equal(ConflictingRoute.Payload, restored.Payload);
+    }
+
+    [Fact]
+    public async Task StartThatFailsAfterOpenVpnStartedLeavesNoProcessAndNoCopies()
+    {
+        await using var host = new ServiceHost(runner);
+        var config = Path.Combine(folder, "profile.ovpn");
+        var password = Path.Combine(folder, "password.txt");
+        File.WriteAllText(config, "client\nremote vpn.example.com 443\nauth-user-pass\n");
+        File.WriteAllText(password, "secret\n");
+        // OpenVPN stands in as a script that stays up; the checksums are those of the test's binaries.
+        Directory.CreateDirectory(runner.OpenVpnResourcesFolder);
+        var released = new Dictionary<string, string>(Checksums.Resources);
+        foreach (var name in released.Keys)
+        {
+            var path = Path.Combine(runner.OpenVpnResourcesFolder, name);
+            File.WriteAllText(path, "#!/bin/sh\nsleep 30\n");
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Checksums.Resources[name] = CryptoUtils.GetSHA256Checksum(path);
+        }
+
+        try
+        {
+            // The netstat.exe that Start asks for the owner of the management port is missing here: Start throws after OpenVPN started.
+            var processManager = new OvpnWpfProcessManager(new OvpnGrpcClient(host.Channel), new OvpnManagement());
+            await Assert.ThrowsAsync<WindowsOvpnServiceNotAvailableToStartOvpnException>(() => processManager.Start(config, password, false));
+        }
+        finally
+        {
+            foreach (var (name, checksum) in released)
+            {
+                Checksums.Resources[name] = checksum;
+            }
+        }
+
+        Assert.Empty(Process.GetProcessesByName(OvpnProcessRunner.OvpnProcessName + ".exe"));
+        Assert.Empty(Directory.GetFiles(runner.DataFolder));
+    }
+
+    [Fact]
+    public async Task StopRestoresTheBackupAfterAFailedScan()
+    {
+        await using var host = new ServiceHost(runner);
+        using var ovpn = new FakeOvpnProcess(folder);
+        var otherConflictingRoute = new RouteInfo { IpAddress = "10.4.0.0", Netmask = "255.255.0.0", Gateway = "192.168.1.1", NetworkInterfaceId = "7" };
+        runner.Routes.Add(otherConflictingRoute);
+        var client = new OvpnGrpcClient(host.Channel);
+        var processManager = DispatchProxy.Create<IProcessManager, Events>();
+        var connection = DispatchProxy.Create<IConnectionManager, Events>();
+        var metrics = new MetricsClient(null, null, null, Path.Combine(folder, "metrics.db"));
+        var manager = new WpfCrmManager(client, new OvpnManagement(), new ProcessUtilsWrapper(), metrics, DispatchProxy.Create<ICrmEventDispatcher, Events>(), processManager)
+        {
+            OvpnPid = ovpn.Process.Id, ConnectionManager = connection
+        };
+        Events.Raise(processManager, ">LOG:1700000000,,tap-windows6 device [lo] opened");
+        Events.Raise(processManager, ">LOG:1700000000,,PUSH: Received control message: 'PUSH_REPLY," + crmInfo.PushReply + "'");
+        Events.Raise(connection, new ConnectionStateEvent(ConnectionState.Connected));
+        for (var i = 0; i < 50 && manager.RoutesBackupChecksum.IPv4 == null; i++) Thread.Sleep(100);
+        Assert.DoesNotContain(otherConflictingRoute, runner.Routes);
+
+        runner.FailRoutingTableRead = true;
+        manager.ScanRoutingTable(true, AddressFamily.IPv4);
+        await new OvpnWpfProcessManager(client, new OvpnManagement()).Stop(ovpn.Process.Id, manager.RoutesBackupChecksum);
+
+        Assert.Contains(ConflictingRoute, runner.Routes);
+        Assert.Contains(otherConflictingRoute, runner.Routes);
     }
 
     [Fact]

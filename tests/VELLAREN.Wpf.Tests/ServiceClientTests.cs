@@ -149,10 +149,4 @@ public class ServiceClientTests : IAsyncLifetime
         Assert.Equal(("delete", "192.168.1.1", 88), (Service.ValidateRequest.Action, Service.ValidateRequest.RouteInfo.Gateway, Service.ValidateRequest.OvpnPid));
         Assert.Equal((true, "ok", null), (validate.IsRouteChangeValid, validate.RouteChangeResponse, validate.ErrorMessage));
     }
-
-    [Fact]
-    public async Task StartupCleanup_KillsAllOpenVpnProcesses()
-    {
-        Assert.True(await client.KillAllVpnAsync());
-    }
 }

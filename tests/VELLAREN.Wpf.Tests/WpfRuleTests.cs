@@ -1,9 +1,15 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Autofac;
 using VELLAREN.Core;
 using VELLAREN.Core.DataModels;
+using VELLAREN.Core.DI;
+using VELLAREN.Core.Metrics;
+using VELLAREN.WPF;
+using VELLAREN.WPF.DI;
 using VELLAREN.WPF.Mvvm;
 using VELLAREN.WPF.Utils;
 using VELLAREN.WPF.ViewModels;
@@ -43,6 +49,72 @@ public class WpfRuleTests
         Assert.Equal("42", new ConnectionStatusToButtonTextConverter().Convert(unknown, typeof(string), null, CultureInfo.InvariantCulture));
         Assert.Equal("42", new ConnectionStatusToLabelConverter().Convert(unknown, typeof(string), null, CultureInfo.InvariantCulture));
         Assert.Equal(false, new ConnectionStatusToButtonIsEnabledConverter().Convert(unknown, typeof(bool), null, CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>OpenVPN as the test plays it: it starts at once and its management lines are raised by hand.</summary>
+    private class ScriptedProcessManager : IProcessManager
+    {
+        public event EventHandler<ProcessStateArgs> ProcessStateHandler;
+        public event EventHandler<string> MessageHandler;
+        public void Raise(string line) => MessageHandler?.Invoke(this, line);
+        public Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000) => Task.FromResult(new VpnProcessStartResult());
+        public Task<VpnProcessStopResult> Stop(int vpnProcessId, BackupChecksum routesBackupChecksum) => Task.FromResult(new VpnProcessStopResult());
+        public Task ConnectToManagementPortAsync(VpnProcessStartResult startResult) => Task.CompletedTask;
+        public void Send(string message) { }
+    }
+
+    [Fact]
+    public void ProfileRow_FollowsTheLibrarysConnection_ACancelledLoginLeavesItConnectableAndAReconnectKeepsItConnected()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "a.ovpn"), "client\nremote 192.0.2.1 1194\nauth-user-pass\n");
+        var profiles = new ConnectionProfileManager(Path.Combine(folder, "profiles"));
+        profiles.AddProfile("row", Path.Combine(folder, "a.ovpn"));
+        var process = new ScriptedProcessManager();
+        var metricsDatabase = Path.Combine(folder, "metrics.db");
+        // As the program's container joins them, with the test's OpenVPN, profiles and metrics database.
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(process).As<IProcessManager>();
+        builder.RegisterType<ConnectWindowViewModel>().AsSelf().SingleInstance();
+        builder.RegisterType<ConnectableProfileViewModel>().AsSelf().InstancePerLifetimeScope();
+        builder.RegisterType<ConnectionManager>().As<IConnectionManager>().WithParameter("wpfStateNames", true).InstancePerDependency().ExternallyOwned();
+        CoreContainer.RegisterTypes(builder);
+        builder.RegisterInstance(profiles).As<IConnectionProfileManager>();
+        builder.RegisterInstance(new MetricsClient(null, null, null, metricsDatabase)).As<IMetricsClient>();
+        WpfAppContainer.Container = builder.Build();
+        new App();
+        var window = WpfAppContainer.Container.Resolve<ConnectWindowViewModel>();
+        var row = window.ConnectableProfiles.Single();
+        var shown = new BlockingCollection<ConnectionState>();
+        row.PropertyChanged += (_, _) => shown.Add(row.ConnectionState);
+        ConnectionState Next() => shown.TryTake(out var state, TimeSpan.FromSeconds(10)) ? state : throw new TimeoutException();
+        string Label() => (string)new ConnectionStatusToLabelConverter().Convert(row.ConnectionState, typeof(string), null, CultureInfo.InvariantCulture);
+        (object, object) Button() => (new ConnectionStatusToButtonTextConverter().Convert(row.ConnectionState, typeof(string), null, CultureInfo.InvariantCulture),
+            new ConnectionStatusToButtonIsEnabledConverter().Convert(row.ConnectionState, typeof(bool), null, CultureInfo.InvariantCulture));
+
+        row.ConnectButtonCommand.Execute(null);
+        Assert.Equal(ConnectionState.Connecting, Next());
+        Assert.Equal((Strings.ConnectingEllipsis, (Strings.Connecting, (object)false)), (Label(), Button()));
+        using (var connection = DatabaseUtils.OpenConnection(metricsDatabase))
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "SELECT COUNT(*) FROM analytics WHERE name = 'UI_APP_VPN_CONNECT_ATTEMPT'";
+            Assert.Equal(1L, command.ExecuteScalar());
+        }
+        Assert.Equal(ConnectionState.Cancelling, Next());
+        process.Raise(">PASSWORD:Need 'Auth' username/password");
+        Assert.Equal(new[] { ConnectionState.Pausing, ConnectionState.Disconnected }, new[] { Next(), Next() });
+        Assert.Equal((Strings.Disconnected, (Strings.Connect, (object)true)), (Label(), Button()));
+        Assert.True(row.IsCurrentProfileActionable && window.ManageProfileButtonEnabled);
+        Assert.True(System.Windows.MessageBox.Shown.Remove(Strings.ConnectAttemptCancelled));
+
+        row.ConnectButtonCommand.Execute(null);
+        Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Cancelling }, new[] { Next(), Next() });
+        process.Raise(">STATE:1,CONNECTED,SUCCESS,10.214.0.2,192.0.2.1,1194,,");
+        process.Raise(">STATE:2,RECONNECTING,ping-restart,,,,,");
+        Assert.Equal(new[] { ConnectionState.Connected, ConnectionState.Reconnecting }, new[] { Next(), Next() });
+        Assert.Equal((Strings.ReconnectingEllipsis, (Strings.Disconnect, (object)true)), (Label(), Button()));
+        Assert.Same(row, window.ConnectedProfiles.Cast<object>().Single());
     }
 
     private static (LoginWindowViewModel ViewModel, TaskCompletionSource<Credentials> Task, Func<bool> Closed) Login(bool usingMfa = false, string echo = "1", string error = null)

@@ -203,9 +203,13 @@ public class ConnectableProfileBox : Box
         await this.HandleConnectionError(@event);
         ConnectionState = @event.ConnectionState; 
         Log.Debug($" Connection state {ConnectionState}, Profile Name: {OvpnProfile.ProfileName}");
-        if (ConnectionState == ConnectionState.AwaitingCredentials && _connectionManager != null)
+        if (ConnectionState == ConnectionState.AwaitingCredentials)
         {
             await _connectionManager.Connect((task, args) => GetCredentials(task, args, @event.ConnectionState));
+        }
+        else
+        {
+            this.OnProfileStateChanged();
         }
     }
 

@@ -69,9 +69,9 @@ namespace VELLAREN.GTK.ViewControllers
                 var profileName = profileBox.OvpnProfile.ProfileName;
                 _profileNameBoxMapping.Add(profileName, profileBox);
                 var connectionDetailsTextViewBox = new ConnectionDetailsTextViewBox();
-                _connectionDetailsStack.AddTitled(connectionDetailsTextViewBox, profileName, profileName);
                 profileBox.ConnectionDetailsChanged += OnConnectionDetailsChanged;
                 _profileTextViewBoxMapping.Add(profileName, connectionDetailsTextViewBox);
+                _connectionDetailsStack.AddTitled(connectionDetailsTextViewBox, profileName, profileName);
             }
         }
 

@@ -66,6 +66,8 @@ namespace VELLAREN.WPF.DI
 			b.RegisterType<ConnectWindow>().AsSelf().SingleInstance();
 			b.RegisterType<TrayIcon>().AsSelf().SingleInstance();
 			b.RegisterType<App>().AsSelf().SingleInstance();
+			// The library's connection raises its states under the names this program's rows read.
+			b.RegisterType<ConnectionManager>().As<IConnectionManager>().WithParameter("wpfStateNames", true).InstancePerDependency().ExternallyOwned();
 
 			// Core registrations come after the WPF ones; Autofac takes the last registration of a
 			// service as its default, so any core service registered here again would override the

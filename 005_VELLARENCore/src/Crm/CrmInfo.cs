@@ -102,7 +102,10 @@ namespace VELLAREN.Core.Crm
                 foreach (var route in Options("route"))
                 {
                     var gateway = route.ElementAtOrDefault(3);
-                    if (gateway == "net_gateway") continue;
+                    if (gateway == "net_gateway")
+                    {
+                        continue;
+                    }
                     var mask = IPAddress.Parse(route.ElementAtOrDefault(2) ?? "255.255.255.255");
                     Add(NetworkUtils.DeriveCidrFromIPAndMask(IPAddress.Parse(route[1]), mask),
                         gateway == null || gateway == "vpn_gateway" || gateway == "default" ? vpnGateway : gateway);

@@ -46,9 +46,15 @@ namespace VELLAREN.Core.Crm
             get => connectionManager;
             set
             {
-                if (connectionManager != null) connectionManager.StateHandler -= OnConnectionStateChanged;
+                if (connectionManager != null)
+                {
+                    connectionManager.StateHandler -= OnConnectionStateChanged;
+                }
                 connectionManager = value;
-                if (connectionManager != null) connectionManager.StateHandler += OnConnectionStateChanged;
+                if (connectionManager != null)
+                {
+                    connectionManager.StateHandler += OnConnectionStateChanged;
+                }
             }
         }
 
@@ -162,8 +168,14 @@ namespace VELLAREN.Core.Crm
         {
             return Task.Run(() =>
             {
-                if (IsIPv4) SnapshotRoutingTable(AddressFamily.IPv4);
-                if (IsIPv6) SnapshotRoutingTable(AddressFamily.IPv6);
+                if (IsIPv4)
+                {
+                    SnapshotRoutingTable(AddressFamily.IPv4);
+                }
+                if (IsIPv6)
+                {
+                    SnapshotRoutingTable(AddressFamily.IPv6);
+                }
             });
         }
 
@@ -258,8 +270,14 @@ namespace VELLAREN.Core.Crm
             }
 
             metricsClient.RecordMetric("CRM_ENABLED");
-            if (crmInfo.IsIPv4) ScanRoutingTable(true, AddressFamily.IPv4);
-            if (crmInfo.IsIPv6) ScanRoutingTable(true, AddressFamily.IPv6);
+            if (crmInfo.IsIPv4)
+            {
+                ScanRoutingTable(true, AddressFamily.IPv4);
+            }
+            if (crmInfo.IsIPv6)
+            {
+                ScanRoutingTable(true, AddressFamily.IPv6);
+            }
             metricsClient.RecordMetric("CRM_CONNECTED_EVENT_PROCESSING_TIME", timer.ElapsedMilliseconds);
         }
 

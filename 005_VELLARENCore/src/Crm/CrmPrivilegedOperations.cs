@@ -113,6 +113,11 @@ namespace VELLAREN.Core.Crm
             var result = new ScanRoutingTableResult();
             try
             {
+                if (backupFixedRoutes)
+                {
+                    result.RoutesBackupChecksum = BackupRoutes(ovpnPid, addressFamily, new List<RouteInfo>(), out _);
+                }
+
                 var crmInfo = ReadConnectionInfoFile(ovpnPid, crmInfoSha256Checksum);
                 List<RouteInfo> routes;
                 try
@@ -130,11 +135,6 @@ namespace VELLAREN.Core.Crm
                 result.ConflictRoutes = routes.Where(r => !otherVpnInterfaces.Contains(r.NetworkInterfaceId) && crmInfo.IsConflictingRoute(r, vpnRoutes, interfaceId)).ToList();
                 result.MissedVpnRoutes = vpnRoutes.Where(v => !CrmInfo.ContainsRoute(routes, v)).ToList();
                 Log.Debug($"Scan found {result.ConflictRoutes.Count} conflicting and {result.MissedVpnRoutes.Count} missing VPN route(s)".Prepend(addressFamily));
-
-                if (backupFixedRoutes)
-                {
-                    result.RoutesBackupChecksum = BackupRoutes(ovpnPid, addressFamily, new List<RouteInfo>(), out _);
-                }
 
                 if (result.ConflictRoutes.Count == 0 && result.MissedVpnRoutes.Count == 0)
                 {
@@ -263,7 +263,8 @@ namespace VELLAREN.Core.Crm
 
         /// <summary>
         /// When the VPN has stopped: adds the backed-up routes of each family back, if their backup
-        /// still has the checksum the client was given, and removes the connection's CRM files.
+        /// still has the checksum the client was given, and removes the connection's CRM files (a backup
+        /// only when its checksum was given).
         /// </summary>
         public void RestoreRoutes(int ovpnPid, string routesBackupChecksumV4, string routesBackupChecksumV6, GtkServiceStopResult stopResult)
         {
@@ -291,9 +292,10 @@ namespace VELLAREN.Core.Crm
                         skipped.AddRange(routes.Where(route => !RestoreRoute(route)));
                         Log.Information($"Restored {routes.Count - skipped.Count} of {routes.Count} backed-up route(s)".Prepend(addressFamily));
                     }
+
+                    DeleteFile(path);
                 }
 
-                DeleteFile(path);
                 addressFamily.Map(
                     () => { stopResult.CrmRestoreRoutesMissingFileV4 = missingFile; stopResult.CrmRestoreRoutesChecksumMismatchV4 = checksumMismatch; stopResult.CrmRestoreRoutesSkippedV4 = skipped; },
                     () => { stopResult.CrmRestoreRoutesMissingFileV6 = missingFile; stopResult.CrmRestoreRoutesChecksumMismatchV6 = checksumMismatch; stopResult.CrmRestoreRoutesSkippedV6 = skipped; });
@@ -424,7 +426,10 @@ namespace VELLAREN.Core.Crm
                 try
                 {
                     var id = path != ConnectionInfoFilePath(ovpnPid) ? FindInterface(CrmInfo.Deserialize(File.ReadAllText(path)), out _)?.Id : null;
-                    if (id != null) ids.Add(id);
+                    if (id != null)
+                    {
+                        ids.Add(id);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -34,7 +34,7 @@ namespace VELLAREN.Core.DI
             builder.RegisterType<Saml.SamlAcs>().As<Saml.ISamlAcs>();
             builder.RegisterType<Saml.SamlManager>().As<Saml.ISamlManager>();
             builder.RegisterType<Saml.SamlAuthenticator>().AsSelf();
-            builder.RegisterType<ConnectionManager>().As<IConnectionManager>().InstancePerDependency().ExternallyOwned();
+            builder.RegisterType<ConnectionManager>().As<IConnectionManager>().InstancePerDependency().ExternallyOwned().PreserveExistingDefaults();
             builder.RegisterType<ConnectionCoordinator>().As<IConnectionCoordinator>().SingleInstance();
             builder.RegisterType<Auth.AuthenticatorFactory>().As<Auth.IAuthenticatorFactory>().SingleInstance();
             builder.RegisterType<Auth.AuthenticationManager>().As<Auth.IAuthenticationManager>().SingleInstance();

@@ -31,7 +31,5 @@ namespace VELLAREN.Core.Logging
         public static void Error(string message) => Context.Error(message);
 
         public static void Error(string message, Exception e) => Context.Error(e, message);
-
-        public static void Fatal(string message) => Context.Fatal(message);
     }
 }

@@ -42,6 +42,6 @@ namespace VELLAREN.Core.Metrics
             new AmazonCloudWatchLogsClient(credentials, new AmazonCloudWatchLogsConfig { ServiceURL = CloudSettings.ServiceUrl, RegionEndpoint = regionManager.GetRegionEndpoint() });
 
         public AmazonPinpointClient GetPinpointClient() =>
-            new AmazonPinpointClient(credentials, new AmazonPinpointConfig { ServiceURL = CloudSettings.AnalyticsEventsServiceUrl, RegionEndpoint = regionManager.GetRegionEndpoint() });
+            new AmazonPinpointClient(credentials, new AmazonPinpointConfig { ServiceURL = CloudSettings.ServiceUrl, RegionEndpoint = regionManager.GetRegionEndpoint() });
     }
 }

@@ -80,7 +80,10 @@ namespace VELLAREN.Core.Metrics
         {
             lock (storeLock)
             {
-                if (store == null) LoadAttributesStoreFromFile();
+                if (store == null)
+                {
+                    LoadAttributesStoreFromFile();
+                }
                 return store[key];
             }
         }
@@ -89,7 +92,10 @@ namespace VELLAREN.Core.Metrics
         {
             lock (storeLock)
             {
-                if (store == null) LoadAttributesStoreFromFile();
+                if (store == null)
+                {
+                    LoadAttributesStoreFromFile();
+                }
                 store[key] = value;
                 Save();
             }

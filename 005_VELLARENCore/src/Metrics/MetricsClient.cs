@@ -18,6 +18,7 @@ namespace VELLAREN.Core.Metrics
         private readonly ICloudwatchMetricsProcessor metricsProcessor;
         private readonly ICloudWatchAnalyticsProcessor logsAnalyticsProcessor;
         private readonly IPinpointAnalyticsProcessor eventsAnalyticsProcessor;
+        private bool tablesCreated;
 
         public string DatabaseFilePath { get; }
 
@@ -168,6 +169,12 @@ namespace VELLAREN.Core.Metrics
         {
             try
             {
+                // A program may record before it initializes the database (the WPF program's start does).
+                if (!tablesCreated)
+                {
+                    DatabaseUtils.InitializeTables(DatabaseFilePath);
+                    tablesCreated = true;
+                }
                 using var connection = DatabaseUtils.OpenConnection(DatabaseFilePath);
                 using var command = connection.CreateCommand();
                 prepare(command);

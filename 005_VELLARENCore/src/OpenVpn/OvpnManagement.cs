@@ -20,9 +20,6 @@ namespace VELLAREN.Core.OpenVpn
 
         public event EventHandler<string> MessageHandler;
 
-        /// <summary>Raised when OpenVPN closes the management connection.</summary>
-        public event EventHandler Closed;
-
         /// <summary>
         /// Connects to the management port of the OpenVPN process ovpnPid, retrying while the port
         /// is not yet open, for at most timeoutMilliseconds.
@@ -91,15 +88,6 @@ namespace VELLAREN.Core.OpenVpn
                 }
             }
             Log.Debug($"Management connection of OpenVPN {source.OvpnPid} closed");
-            bool current;
-            lock (_socketLock)
-            {
-                current = _socket == source;
-            }
-            if (current)
-            {
-                Closed?.Invoke(this, EventArgs.Empty);
-            }
         }
 
         public void Send(string message)

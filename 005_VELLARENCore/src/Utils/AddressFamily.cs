@@ -18,8 +18,14 @@ namespace VELLAREN.Core.Utils
 
         public static AddressFamily FromString(string value)
         {
-            if (string.Equals(value, IPv4.name, StringComparison.OrdinalIgnoreCase)) return IPv4;
-            if (string.Equals(value, IPv6.name, StringComparison.OrdinalIgnoreCase)) return IPv6;
+            if (string.Equals(value, IPv4.name, StringComparison.OrdinalIgnoreCase))
+            {
+                return IPv4;
+            }
+            if (string.Equals(value, IPv6.name, StringComparison.OrdinalIgnoreCase))
+            {
+                return IPv6;
+            }
             throw new ArgumentException($"Unknown address family: {value}");
         }
 
@@ -30,7 +36,14 @@ namespace VELLAREN.Core.Utils
 
         public void Map(Action ipv4, Action ipv6)
         {
-            if (this == IPv6) ipv6(); else ipv4();
+            if (this == IPv6)
+            {
+                ipv6();
+            }
+            else
+            {
+                ipv4();
+            }
         }
 
         public override string ToString()

@@ -50,8 +50,14 @@ namespace VELLAREN.Core.Utils
             if (logStdout || logStderr)
             {
                 var log = $"{process.StartInfo.FileName} exit code: {exitCode}";
-                if (logStdout) log = $"{log}\nstdout: {stdout}";
-                if (logStderr) log = $"{log}\nstderr: {stderr}";
+                if (logStdout)
+                {
+                    log = $"{log}\nstdout: {stdout}";
+                }
+                if (logStderr)
+                {
+                    log = $"{log}\nstderr: {stderr}";
+                }
                 Log.Debug(log);
             }
 

@@ -20,9 +20,18 @@ namespace VELLAREN.Core.Utils
 
         public static string GetOsPlatform()
         {
-            if (OperatingSystem.IsWindows()) return "Windows";
-            if (OperatingSystem.IsMacOS()) return "macOS";
-            if (OperatingSystem.IsLinux()) return "Linux";
+            if (OperatingSystem.IsWindows())
+            {
+                return "Windows";
+            }
+            if (OperatingSystem.IsMacOS())
+            {
+                return "macOS";
+            }
+            if (OperatingSystem.IsLinux())
+            {
+                return "Linux";
+            }
             return RuntimeInformation.OSDescription;
         }
 

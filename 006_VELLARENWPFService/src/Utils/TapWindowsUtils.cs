@@ -503,7 +503,9 @@ public class TapWindowsUtils
                 }
             }
             
-            if (renamed) continue;
+            if (renamed) {
+                continue;
+            }
             // If we exhaust all attempts, throw an error
             Core.Logging.Log.Error($"Failed to rename {name} after {maxAttempts} attempts due to duplicate names.");
             // Reached only after three consecutive clashes; any other non-zero exit has already

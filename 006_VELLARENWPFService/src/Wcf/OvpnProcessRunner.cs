@@ -134,7 +134,16 @@ public partial class OvpnProcessRunner : IOvpnProcessRunner
         process.Start();
         runningProcesses[process.Id] = (process, new[] { configFile, passwordFile });
 
-        var failure = WaitForManagementPort(process, managementPort);
+        string failure;
+        try
+        {
+            failure = WaitForManagementPort(process, managementPort);
+        }
+        catch
+        {
+            StopProcess(process.Id);
+            throw;
+        }
         if (failure != null)
         {
             StopProcess(process.Id);

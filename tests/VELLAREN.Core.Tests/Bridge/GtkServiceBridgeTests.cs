@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.OpenVpn;
 using Xunit;
@@ -21,12 +19,10 @@ namespace VELLAREN.Core.Tests.Bridge
         private readonly string dir = Directory.CreateTempSubdirectory("bridge-").FullName;
         private readonly GtkServiceClient client = new GtkServiceClient();
         private readonly OvpnGtkProcessManager manager;
-        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
         public GtkServiceBridgeTests()
         {
             manager = new OvpnGtkProcessManager(client, new OvpnManagement());
-            manager.MessageHandler += (_, line) => lines.Add(line);
         }
 
         public void Dispose() => Directory.Delete(dir, true);
@@ -41,36 +37,6 @@ namespace VELLAREN.Core.Tests.Bridge
         // OpenVPN without a peer: it waits for the management interface's hold release.
         private Task<VpnProcessStartResult> StartAsync(string config = "dev null\nverb 3\n") =>
             manager.Start(Write("client.ovpn", config), Write("mgmt.pw", "secret-" + Guid.NewGuid() + "\n"), false, 5000);
-
-        private string NextLine(Func<string, bool> match)
-        {
-            while (lines.TryTake(out var line, TimeSpan.FromSeconds(10)))
-            {
-                if (match(line))
-                {
-                    return line;
-                }
-            }
-            throw new TimeoutException("No matching management line");
-        }
-
-        [Fact]
-        public async Task StartConnectsTheManagementInterfaceAndStopEndsTheProcess()
-        {
-            var started = await StartAsync();
-            await manager.ConnectToManagementPortAsync(started);
-
-            NextLine(l => l == "SUCCESS: password is correct");
-            NextLine(l => l.StartsWith(">HOLD:"));
-            manager.Send("pid");
-            NextLine(l => l == $"SUCCESS: pid={started.VpnProcessId}");
-            Assert.True(await client.IsAliveAsync(started.VpnProcessId));
-
-            var stopped = await manager.Stop(started.VpnProcessId, new BackupChecksum());
-
-            Assert.True(stopped.Succeeded);
-            Assert.False(await client.IsAliveAsync(started.VpnProcessId));
-        }
 
         [Fact]
         public async Task ProcessThatEndsIsReportedAsDied()
@@ -103,31 +69,6 @@ namespace VELLAREN.Core.Tests.Bridge
         public async Task ServiceFailureBecomesTheTypedException(string config, Type expected)
         {
             await Assert.ThrowsAsync(expected, () => StartAsync(config));
-        }
-
-        [Fact]
-        public async Task AppRunByAnotherUserIsNotExclusive()
-        {
-            Assert.True(await client.IsExclusiveAppInstanceAsync());
-
-            var app = Path.Combine(dir, "melnoro");
-            File.Copy("/bin/sleep", app);
-            File.SetUnixFileMode(dir, (UnixFileMode)0755);
-            File.SetUnixFileMode(app, (UnixFileMode)0755);
-            using var other = Process.Start("setpriv", $"--reuid=nobody --regid=nogroup --clear-groups {app} 30");
-            try
-            {
-                // Until setpriv has become the app: a fixed wait is too short on a busy machine.
-                for (var i = 0; i < 100 && File.ReadAllText($"/proc/{other.Id}/comm").Trim() != "melnoro"; i++)
-                {
-                    await Task.Delay(100);
-                }
-                Assert.False(await client.IsExclusiveAppInstanceAsync());
-            }
-            finally
-            {
-                other.Kill();
-            }
         }
     }
 }

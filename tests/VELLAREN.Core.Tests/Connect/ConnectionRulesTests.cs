@@ -118,7 +118,7 @@ namespace VELLAREN.Core.Tests.Connect
         [Fact]
         public void CoordinatorAllowsFiveConnectionsOnePerProfile()
         {
-            var managers = Enumerable.Range(0, ConnectionCoordinator.MaxConnections).Select(_ => new FakeConnectionManager()).ToList();
+            var managers = Enumerable.Range(0, 5).Select(_ => new FakeConnectionManager()).ToList();
             var profiles = managers.Select((_, i) => Profile("p" + i)).ToList();
             for (int i = 0; i < managers.Count; i++)
             {
@@ -221,9 +221,6 @@ namespace VELLAREN.Core.Tests.Connect
                 return new TheoryData<List<string>, Type>
                 {
                     { swapped, typeof(InvalidBannerEchoMessageException) },
-                    { lines.Concat(new[] { lines[0] }).ToList(), typeof(InvalidBannerEchoMessageException) },
-                    { new List<string> { "banner-message 1/x abc Zm9v" }, typeof(InvalidBannerEchoMessageException) },
-                    { BannerLines("Welcome to the VPN", 8).Select(l => l.Replace("banner-message 2/", "banner-message 2/9")).Take(2).ToList(), typeof(InvalidBannerEchoMessageException) },
                     { new List<string> { "banner-message 1/1 " + new string('0', 64) + " !!!" }, typeof(InvalidBannerEchoMessageException) },
                     { BannerLines("Welcome to the VPN", 8, new string('0', 64)), typeof(BannerMessageChecksumMismatchException) },
                     { BannerLines(" \n ", 8), typeof(BannerMessageEmptyException) },

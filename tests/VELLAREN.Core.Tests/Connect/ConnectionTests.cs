@@ -151,5 +151,29 @@ namespace VELLAREN.Core.Tests.Connect
             Assert.Equal(ConnectionState.Acquiring, e.ConnectionState);
             Assert.Equal(ConnectionState.ReadyToConnect, Next().ConnectionState);
         }
+
+        [Fact]
+        public async Task OptionOpenVpnRefusesEndsTheAttemptOnceAndTheNextConnectStartsAgain()
+        {
+            // An absolute path: NewConnection's Path.Combine keeps it.
+            var config = Path.Combine(Path.GetTempPath(), "connect-test-refused.ovpn");
+            File.WriteAllText(config, File.ReadAllText(StandIn("client-password.ovpn")) + "no-such-option 1\n");
+            var manager = NewConnection(config);
+
+            await manager.Connect(Answer()).WaitAsync(Wait);
+
+            Assert.Equal(ConnectionState.ConnectPending, Next().ConnectionState);
+            var failed = Next();
+            Assert.IsType<OvpnProcessDiedException>(failed.Exception);
+            Assert.Equal(ConnectionState.Acquiring, failed.ConnectionState);
+            Assert.Equal(ConnectionState.ReadyToConnect, Until(ConnectionState.ReadyToConnect).Single());
+
+            File.Copy(StandIn("client-password.ovpn"), config, true);
+            await manager.Connect(Answer(new Credentials("testuser", "testpass")));
+            Assert.Equal(new[] { ConnectionState.ConnectPending, ConnectionState.Applying, ConnectionState.Connected }, Until(ConnectionState.Connected));
+            await manager.Disconnect();
+            Until(ConnectionState.ReadyToConnect);
+            File.Delete(config);
+        }
     }
 }

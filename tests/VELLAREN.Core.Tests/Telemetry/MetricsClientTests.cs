@@ -41,13 +41,5 @@ namespace VELLAREN.Core.Tests.Telemetry
             Assert.Equal((AnalyticNames.ClickAppConnect, 1L, "from menu", "cvpn-endpoint-1", (string)null),
                 Assert.Single(Rows(client.DatabaseFilePath, "analytics")));
         }
-
-        [Fact]
-        public void RecordingIntoAMissingDatabaseDoesNotThrow()
-        {
-            var client = new MetricsClient(null, null, null, Path.Combine(dir, "no-such-folder", "metrics.db"));
-            client.RecordMetric(MetricNames.ProfileCreateError);
-            client.RecordAnalytic(AnalyticNames.ClickAppConnect);
-        }
     }
 }

@@ -265,7 +265,6 @@ namespace VELLAREN.WPF.Service.Services.Authentication
                     
                     // store the hash with caller identity
                     var expiryTime = DateTime.UtcNow.AddSeconds(HashExpirationSeconds);
-                    if (_hashCache.TryRemove(payloadHash, out var replaced)) replaced.callerIdentity?.Dispose();
                     _hashCache[payloadHash] = (expiryTime, callerIdentity);
                     
                     Log.Verbose($"Payload hash registered: {payloadHash}");
