@@ -8,6 +8,7 @@ using VELLAREN.Core;
 using VELLAREN.Core.DataModels;
 using VELLAREN.Core.DI;
 using VELLAREN.Core.Metrics;
+using VELLAREN.Core.Tests.Crm;
 using VELLAREN.WPF;
 using VELLAREN.WPF.DI;
 using VELLAREN.WPF.Mvvm;
@@ -51,18 +52,6 @@ public class WpfRuleTests
         Assert.Equal(false, new ConnectionStatusToButtonIsEnabledConverter().Convert(unknown, typeof(bool), null, CultureInfo.InvariantCulture));
     }
 
-    /// <summary>OpenVPN as the test plays it: it starts at once and its management lines are raised by hand.</summary>
-    private class ScriptedProcessManager : IProcessManager
-    {
-        public event EventHandler<ProcessStateArgs> ProcessStateHandler;
-        public event EventHandler<string> MessageHandler;
-        public void Raise(string line) => MessageHandler?.Invoke(this, line);
-        public Task<VpnProcessStartResult> Start(string ovpnConfigPath, string managementPortPasswordFile, bool shouldSkipDns, int timeoutMilliseconds = 1000) => Task.FromResult(new VpnProcessStartResult());
-        public Task<VpnProcessStopResult> Stop(int vpnProcessId, BackupChecksum routesBackupChecksum) => Task.FromResult(new VpnProcessStopResult());
-        public Task ConnectToManagementPortAsync(VpnProcessStartResult startResult) => Task.CompletedTask;
-        public void Send(string message) { }
-    }
-
     [Fact]
     public void ProfileRow_FollowsTheLibrarysConnection_ACancelledLoginLeavesItConnectableAndAReconnectKeepsItConnected()
     {
@@ -70,7 +59,7 @@ public class WpfRuleTests
         File.WriteAllText(Path.Combine(folder, "a.ovpn"), "client\nremote 192.0.2.1 1194\nauth-user-pass\n");
         var profiles = new ConnectionProfileManager(Path.Combine(folder, "profiles"));
         profiles.AddProfile("row", Path.Combine(folder, "a.ovpn"));
-        var process = new ScriptedProcessManager();
+        var process = new FakeProcessManager();
         var metricsDatabase = Path.Combine(folder, "metrics.db");
         // As the program's container joins them, with the test's OpenVPN, profiles and metrics database.
         var builder = new ContainerBuilder();
@@ -88,13 +77,15 @@ public class WpfRuleTests
         var shown = new BlockingCollection<ConnectionState>();
         row.PropertyChanged += (_, _) => shown.Add(row.ConnectionState);
         ConnectionState Next() => shown.TryTake(out var state, TimeSpan.FromSeconds(10)) ? state : throw new TimeoutException();
-        string Label() => (string)new ConnectionStatusToLabelConverter().Convert(row.ConnectionState, typeof(string), null, CultureInfo.InvariantCulture);
-        (object, object) Button() => (new ConnectionStatusToButtonTextConverter().Convert(row.ConnectionState, typeof(string), null, CultureInfo.InvariantCulture),
-            new ConnectionStatusToButtonIsEnabledConverter().Convert(row.ConnectionState, typeof(bool), null, CultureInfo.InvariantCulture));
+        string Label(ConnectionState state) => (string)new ConnectionStatusToLabelConverter().Convert(state, typeof(string), null, CultureInfo.InvariantCulture);
+        (object, object) Button(ConnectionState state) => (new ConnectionStatusToButtonTextConverter().Convert(state, typeof(string), null, CultureInfo.InvariantCulture),
+            new ConnectionStatusToButtonIsEnabledConverter().Convert(state, typeof(bool), null, CultureInfo.InvariantCulture));
 
         row.ConnectButtonCommand.Execute(null);
-        Assert.Equal(ConnectionState.Connecting, Next());
-        Assert.Equal((Strings.ConnectingEllipsis, (Strings.Connecting, (object)false)), (Label(), Button()));
+        // What the row shows when it changes: the attempt goes on meanwhile.
+        var connecting = Next();
+        Assert.Equal(ConnectionState.Connecting, connecting);
+        Assert.Equal((Strings.ConnectingEllipsis, (Strings.Connecting, (object)false)), (Label(connecting), Button(connecting)));
         using (var connection = DatabaseUtils.OpenConnection(metricsDatabase))
         using (var command = connection.CreateCommand())
         {
@@ -104,7 +95,7 @@ public class WpfRuleTests
         Assert.Equal(ConnectionState.Cancelling, Next());
         process.Raise(">PASSWORD:Need 'Auth' username/password");
         Assert.Equal(new[] { ConnectionState.Pausing, ConnectionState.Disconnected }, new[] { Next(), Next() });
-        Assert.Equal((Strings.Disconnected, (Strings.Connect, (object)true)), (Label(), Button()));
+        Assert.Equal((Strings.Disconnected, (Strings.Connect, (object)true)), (Label(row.ConnectionState), Button(row.ConnectionState)));
         Assert.True(row.IsCurrentProfileActionable && window.ManageProfileButtonEnabled);
         Assert.True(System.Windows.MessageBox.Shown.Remove(Strings.ConnectAttemptCancelled));
 
@@ -113,7 +104,7 @@ public class WpfRuleTests
         process.Raise(">STATE:1,CONNECTED,SUCCESS,10.214.0.2,192.0.2.1,1194,,");
         process.Raise(">STATE:2,RECONNECTING,ping-restart,,,,,");
         Assert.Equal(new[] { ConnectionState.Connected, ConnectionState.Reconnecting }, new[] { Next(), Next() });
-        Assert.Equal((Strings.ReconnectingEllipsis, (Strings.Disconnect, (object)true)), (Label(), Button()));
+        Assert.Equal((Strings.ReconnectingEllipsis, (Strings.Disconnect, (object)true)), (Label(row.ConnectionState), Button(row.ConnectionState)));
         Assert.Same(row, window.ConnectedProfiles.Cast<object>().Single());
     }
 
