@@ -176,7 +176,10 @@ public class ServiceJobTests : IDisposable
         Events.Raise(processManager, ">LOG:1700000000,,tap-windows6 device [lo] opened");
         Events.Raise(processManager, ">LOG:1700000000,,PUSH: Received control message: 'PUSH_REPLY," + crmInfo.PushReply + "'");
         Events.Raise(connection, new ConnectionStateEvent(ConnectionState.Connected));
-        for (var i = 0; i < 50 && manager.RoutesBackupChecksum.IPv4 == null; i++) Thread.Sleep(100);
+        for (var i = 0; i < 50 && manager.RoutesBackupChecksum.IPv4 == null; i++)
+        {
+            Thread.Sleep(100);
+        }
         Assert.DoesNotContain(otherConflictingRoute, runner.Routes);
 
         runner.FailRoutingTableRead = true;
