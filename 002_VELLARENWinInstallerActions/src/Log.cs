@@ -31,7 +31,7 @@ namespace VELLAREN.WinInstallerActions
             // AppendText creates the file if it is missing, but not its folder.
             using (StreamWriter writer = File.AppendText(this.logFilePath))
             {
-                writer.WriteLine($"{DateTime.Now:MMMM-dd-yyyy hh:mm:ss K} [{logLevel}] {message}");
+                writer.WriteLine($"{DateTime.Now:MMMM-dd-yyyy HH:mm:ss K} [{logLevel}] {message}");
             }
         }
 

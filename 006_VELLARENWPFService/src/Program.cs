@@ -1,5 +1,7 @@
+using VELLAREN.Core.Client.Wpf.Interceptors;
 using VELLAREN.WPF.Service.Interceptors;
 using VELLAREN.WPF.Service.Services;
+using VELLAREN.WPF.Service.Services.Authentication;
 using VELLAREN.WPF.Service.Utils;
 using VELLAREN.WPF.Service.Wcf;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -21,6 +23,10 @@ internal static class Program
         builder.Services.AddSingleton<IOvpnProcessRunner, OvpnProcessRunner>();
         builder.Services.AddSingleton<ProcessValidationInterceptor>();
         builder.Services.AddSingleton<LogContextGrpcServerInterceptor>();
+        builder.Services.AddSingleton<IAuthenticationInterceptorHelper, AuthenticationInterceptorHelper>();
+        builder.Services.AddSingleton<IAuthenticationBroker, AuthenticationBroker>();
+        builder.Services.AddHostedService<AuthenticationBrokerHostedService>();
+        builder.Services.AddSingleton<AuthenticationServerInterceptor>();
 
         // Configure gRPC services
         builder.Services.AddGrpc(options =>
@@ -29,6 +35,7 @@ internal static class Program
             options.MaxSendMessageSize = 1024 * 1024; // 1 MB
             options.Interceptors.Add<ProcessValidationInterceptor>();
             options.Interceptors.Add<LogContextGrpcServerInterceptor>();
+            options.Interceptors.Add<AuthenticationServerInterceptor>();
         });
 
         // Configure named pipes to listen on

@@ -26,7 +26,8 @@ namespace VELLAREN.Service.Tests;
 
 /// <summary>
 /// The service's gRPC host as Program builds it, on a Unix socket instead of the Windows named
-/// pipe, with the generated client on the other end.
+/// pipe and without the authentication broker and its interceptor (the broker's pipe needs
+/// Windows), with the generated client on the other end.
 /// </summary>
 public sealed class ServiceHost : IAsyncDisposable
 {

@@ -33,6 +33,7 @@ public class WpfRuleTests
     [InlineData(ConnectionState.Pausing, nameof(Strings.Cancel), false, nameof(Strings.ConnectingEllipsis))]
     [InlineData(ConnectionState.Paused, nameof(Strings.Connect), false, nameof(Strings.ConnectingEllipsis))]
     [InlineData(ConnectionState.Disconnecting, nameof(Strings.Disconnecting), false, nameof(Strings.DisconnectingEllipsis))]
+    [InlineData(ConnectionState.UsernamePasswordIncorrect, nameof(Strings.Connect), true, nameof(Strings.UsernamePasswordIncorrectMessage))]
     public void ProfileRow_ShowsWhatAClickDoesInEachState(ConnectionState state, string buttonText, bool buttonEnabled, string label)
     {
         string Text(string name) => (string)typeof(Strings).GetProperty(name).GetValue(null);

@@ -174,7 +174,7 @@ namespace VELLAREN.GTK.ViewControllers
                 catch (OvpnFlagNotSupportedException e)
                 {
                     Log.Error("UI handled exception ovpn flag not supported " + e.Flag);
-                    DisplayNameError = string.Format(Strings.OvpnFlagNotSupportedMessage, e.Flag);
+                    VpnConfigPathError = string.Format(Strings.OvpnFlagNotSupportedMessage, e.Flag);
                     metricsClient.RecordMetric("PROFILE_CREATE_ERROR", 1);
                     string details = "Flag: " + e.Flag + ", " + e.ToString();
                     metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, details, "");
@@ -182,7 +182,7 @@ namespace VELLAREN.GTK.ViewControllers
                 catch (OvpnFlagNotFormattedCorrectlyException e)
                 {
                     Log.Error("UI handled exception ovpn flag not formatted correctly");
-                    DisplayNameError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, e.Flag);
+                    VpnConfigPathError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, e.Flag);
                     string details = "Flag: " + e.Flag + ", " + e.ToString();
                     metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, details, "");
                 }

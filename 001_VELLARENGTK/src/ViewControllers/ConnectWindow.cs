@@ -378,7 +378,7 @@ namespace VELLAREN.GTK.ViewControllers
                     AddProfileToBox(disconnectedProfilesBox, profile);
                 }
 
-                if (ConnectableProfiles.Count == 0)
+                if (_notConnectedProfiles.Count == 0)
                 {
                     // add the placeholder
                     disconnectedProfilesBox.PackStart(noneDisconnectedLabel, false, false, 5);
@@ -429,7 +429,14 @@ namespace VELLAREN.GTK.ViewControllers
         private async Task QuitApp()
         {
             Log.Verbose("Terminating all connections from QuitApp");
-            await Task.Run(() => DisconnectAllProfiles());
+            try
+            {
+                await Task.Run(() => DisconnectAllProfiles());
+            }
+            catch (Exception e)
+            {
+                Log.Error("Failed to disconnect all profiles before quitting", e);
+            }
             metricsAgent.Shutdown();
             Gtk.Application.Quit();
         }

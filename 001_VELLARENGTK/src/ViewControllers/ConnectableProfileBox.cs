@@ -496,11 +496,14 @@ public class ConnectableProfileBox : Box
 
     private void EnqueueError(string errorMessage)
     {
-        _errorQueue.Enqueue(errorMessage);
-        if (!_isErrorDialogActive)
+        Application.Invoke((b, e) =>
         {
-            DisplayNextError();
-        }
+            _errorQueue.Enqueue(errorMessage);
+            if (!_isErrorDialogActive)
+            {
+                DisplayNextError();
+            }
+        });
     }
 
     private void DisplayNextError()

@@ -40,6 +40,8 @@ namespace VELLAREN.WPF.DI
 
 			b.RegisterType<LogContextGrpcClientInterceptor>().AsSelf().SingleInstance();
 			b.RegisterType<GrpcClientMetricsInterceptor>().AsSelf().SingleInstance();
+			b.RegisterType<AuthenticationInterceptorHelper>().As<IAuthenticationInterceptorHelper>().SingleInstance();
+			b.RegisterType<AuthenticationClientInterceptor>().AsSelf().SingleInstance();
 			b.RegisterType<OvpnGrpcClient>().As<IOvpnGrpcClient>().SingleInstance();
 
 			b.RegisterType<OvpnWpfProcessManager>().As<IProcessManager>().InstancePerLifetimeScope();

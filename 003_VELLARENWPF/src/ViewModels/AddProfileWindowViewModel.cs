@@ -192,7 +192,7 @@ namespace VELLAREN.WPF.ViewModels
             catch (OvpnFlagNotSupportedException ex)
             {
                 Core.Logging.Log.Error("UI handled exception", ex);
-                DisplayNameError = string.Format(Strings.OvpnFlagNotSupportedMessage, ex.Flag);
+                VpnConfigurationError = string.Format(Strings.OvpnFlagNotSupportedMessage, ex.Flag);
                 metricsClient.RecordMetric("PROFILE_CREATE_ERROR", 1);
                 var errorDetails = "Flag: " + ex.Flag + ", " + ex;
                 metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, errorDetails);
@@ -200,14 +200,14 @@ namespace VELLAREN.WPF.ViewModels
             catch (OvpnFlagNotFormattedCorrectlyException ex)
             {
                 Core.Logging.Log.Error("UI handled exception", ex);
-                DisplayNameError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, ex.Flag);
+                VpnConfigurationError = string.Format(Strings.OvpnFlagIncorrectFormatMessage, ex.Flag);
                 var errorDetails = "Flag: " + ex.Flag + ", " + ex;
                 metricsClient.RecordAnalytic("PROFILE_CREATE_ERROR", 1, errorDetails);
             }
             catch (MutualAuthFlagsConflictException ex)
             {
                 Core.Logging.Log.Error("UI handled exception", ex);
-                DisplayNameError = Strings.MutualAuthFlagsConflictMessage;
+                VpnConfigurationError = Strings.MutualAuthFlagsConflictMessage;
             }
             catch (UnauthorizedAccessException ex)
             {

@@ -138,8 +138,10 @@ namespace VELLAREN.WPF.ViewModels
 
                     MessageBox.Show(errorMessage, Strings.ErrorState, MessageBoxButton.OK, MessageBoxImage.Error);
 
-                    // Shutdown is requested only after the user dismisses the modal error box.
+                    // Shutdown is requested only after the user dismisses the modal error box, and
+                    // the construction stops here: nothing below works without the profile manager.
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 metricsClient = scope.Resolve<IMetricsClient>();
@@ -732,7 +734,7 @@ namespace VELLAREN.WPF.ViewModels
                         // reappeared.
                         this.errorMessage = this.ConnectionStateMessage;
                         ConnectionStateMessageColor = Brushes.DarkRed;
-                        ConnectButtonText = Strings.Connected;
+                        ConnectButtonText = Strings.Connect;
                         ConnectButtonEnabled = true;
                         ProfilePickerEnabled = false;
                         LoadingIconVisibility = Visibility.Collapsed;

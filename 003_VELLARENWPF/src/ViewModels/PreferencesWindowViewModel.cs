@@ -98,8 +98,9 @@ namespace VELLAREN.WPF.ViewModels
         private void RefreshMetricsState()
         {
             // Writes the field rather than the property, so loading the stored value does not call
-            // SetMetricsStatus and save it back.
+            // SetMetricsStatus and save it back; the notification still redraws the checkbox.
             isMetricsEnabled = preferencesManager.IsMetricsEnabled();
+            OnPropertyChanged(nameof(IsMetricsEnabled));
         }
 
         private void ShowSavePreferencesToFileExceptionError(SavePreferencesToFileException e)

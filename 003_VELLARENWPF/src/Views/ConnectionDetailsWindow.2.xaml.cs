@@ -4,7 +4,7 @@
  * Connected, it asks the manager to start pushing details strings, and each one replaces the
  * displayed text. Every other state maps to a fixed status string. The window has to call
  * OnWindowLoaded to show the current state right away, and OnWindowClosing to stop the details
- * reporting.
+ * reporting and detach from the manager.
  */
 using Autofac;
 using System;
@@ -35,9 +35,9 @@ namespace VELLAREN.WPF.Views
         private string connectionDetailsError;
         /// <summary>
         /// Kept in step with connectionDetailsError by that property's setter, and collapsed
-        /// directly when fresh details arrive.
+        /// directly when fresh details arrive. Starts collapsed, as no error is set yet.
         /// </summary>
-        private Visibility connectionDetailsErrorVisible;
+        private Visibility connectionDetailsErrorVisible = Visibility.Collapsed;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -200,6 +200,10 @@ namespace VELLAREN.WPF.Views
 
             // This call ensures that the management client polling thread is stopped.
             connectionManager.EndConnectionDetails();
+            // The manager outlives the window: detach so it neither keeps this view model nor
+            // restarts details reporting on a later Connected state.
+            connectionManager.StateHandler -= OnStateChanged;
+            connectionManager.DetailsHandler = null;
         }
 
         /// <summary>

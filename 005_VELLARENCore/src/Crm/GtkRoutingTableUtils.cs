@@ -390,9 +390,10 @@ public class GtkRoutingTableUtils
     public static bool AddSystemRoute(byte[] payload, bool deallocUnmanagedMemory, GtkRoutingTableUtilsWrapper wrapper)
     {
         {
+            var routePtr = IntPtr.Zero;
             try
             {
-                var routePtr = Marshal.AllocHGlobal(payload.Length);
+                routePtr = Marshal.AllocHGlobal(payload.Length);
                 Marshal.Copy(payload, 0, routePtr, payload.Length);
 
                 var returnCode =
@@ -405,17 +406,19 @@ public class GtkRoutingTableUtils
                         $"Could not create a route. Netlink error code: {returnCode}");
                 }
 
-                if (deallocUnmanagedMemory)
-                {
-                    Marshal.FreeHGlobal(routePtr);
-                }
-
                 return true;
             }
             catch (Exception e)
             {
                 Log.Error("Could not create a route. ", e);
                 return false;
+            }
+            finally
+            {
+                if (deallocUnmanagedMemory)
+                {
+                    Marshal.FreeHGlobal(routePtr);
+                }
             }
         }
     }

@@ -86,6 +86,7 @@ namespace VELLAREN.Core.Crm
                         };
                     }
 
+                    sw.Flush();
                     cryptoStream.FlushFinalBlock();
                     byte[] hashBytes = sha256.Hash;
                     StringBuilder hashBuilder = new StringBuilder();

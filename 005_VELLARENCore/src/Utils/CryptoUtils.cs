@@ -48,7 +48,7 @@ namespace VELLAREN.Core.Utils
 				processStartInfo.EnvironmentVariables[kv.Key] = kv.Value;
 			}
 
-			Process process = new Process { StartInfo = processStartInfo };
+			using Process process = new Process { StartInfo = processStartInfo };
 			process.Start();
 			string providerList = process.StandardOutput.ReadToEnd();
 			process.WaitForExit();

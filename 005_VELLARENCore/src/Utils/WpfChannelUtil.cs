@@ -52,11 +52,13 @@ namespace VELLAREN.Core.Utils
 
                 var state = ((IClientChannel)wcfChannel).State;
                 Log.Debug($"WCF channel is in {state}. Not usable for communication. Sleeping 500 ms before creating a new one");
+                ((ICommunicationObject)wcfChannel).Abort();
                 System.Threading.Thread.Sleep(500);
                 Log.Debug("Creating a WCF channel");
                 wcfChannel = wcfChannelFactory.CreateChannel();
                 retry++;
             }
+            ((ICommunicationObject)wcfChannel).Abort();
             throw new Exception($"WCF channel failed to reach {CommunicationState.Opened} state after {WcfChannelReadyRetry} retries");
         }
 

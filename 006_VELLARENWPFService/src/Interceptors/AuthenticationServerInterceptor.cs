@@ -35,12 +35,13 @@ namespace VELLAREN.WPF.Service.Interceptors
             ServerCallContext context,
             UnaryServerMethod<TRequest, TResponse> continuation)
         {
+            WindowsIdentity callerIdentity;
             try
             {
                 var requestHash = _authHelper.ComputePayloadHash(request);
                 Log.Verbose($"[AUTH] Computed request payload hash (Hash: {requestHash})");
                 
-                var callerIdentity = _authenticationBroker.ValidateAndConsumeHash(requestHash);
+                callerIdentity = _authenticationBroker.ValidateAndConsumeHash(requestHash);
                 
                 if (callerIdentity == null)
                 {
@@ -52,17 +53,6 @@ namespace VELLAREN.WPF.Service.Interceptors
                 Log.Verbose($"[AUTH] Caller identity validated: {callerIdentity.Name}");
                 
                 Log.Verbose($"[AUTH] Request authentication successful (Hash: {requestHash})");
-                
-                // continue with the actual RPC method
-                try
-                {
-                    return await continuation(request, context);
-                }
-                finally
-                {
-                    // dispose the caller WindowsIdentity after the request is complete
-                    callerIdentity?.Dispose();
-                }
             }
             catch (RpcException)
             {
@@ -72,6 +62,17 @@ namespace VELLAREN.WPF.Service.Interceptors
             {
                 Log.Error("[AUTH] Error during request authentication", ex);
                 throw new RpcException(new Status(StatusCode.Unauthenticated, "Authentication failed: Authentication error occurred"));
+            }
+
+            // continue with the actual RPC method
+            try
+            {
+                return await continuation(request, context);
+            }
+            finally
+            {
+                // dispose the caller WindowsIdentity after the request is complete
+                callerIdentity?.Dispose();
             }
         }
     }

@@ -13,7 +13,7 @@ public class ProcessValidationUtils
     {
         #pragma warning disable CA1416
         Log.Verbose($"Checking if the binary path of PID: {pid} is {path}");
-        var targetProcess = Process.GetProcessById(pid);
+        using var targetProcess = Process.GetProcessById(pid);
         if (targetProcess.MainModule!.FileName != path)
         {
             throw new ArgumentException($"Binary path of PID: {pid} is {targetProcess.MainModule.FileName}, not {path}");

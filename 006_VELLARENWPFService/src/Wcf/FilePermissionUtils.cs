@@ -32,10 +32,11 @@ public static class FilePermissionUtils
         return allowedRules > 0;
     }
 
-    // Returns a particular ACE for the user being impersonated.
-    private static FileSystemAccessRule? GetACEForPrincipal(IdentityReference principal, string path)
+    // Returns every ACE for the principal: one may allow and a later one deny.
+    private static List<FileSystemAccessRule> GetACEsForPrincipal(IdentityReference principal, string path)
     {
         var fileSecurity = new FileSecurity(path, AccessControlSections.Access);
+        var rules = new List<FileSystemAccessRule>();
 
         foreach (var value in fileSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
         {
@@ -43,11 +44,11 @@ public static class FilePermissionUtils
 
             if (rule != null && rule.IdentityReference.Value.Equals(principal.Value))
             {
-                return rule;
+                rules.Add(rule);
             }
         }
 
-        return null;
+        return rules;
     }
 
     // Returns a list of ACEs for the user being impersonated.
@@ -55,17 +56,11 @@ public static class FilePermissionUtils
     {
         List<FileSystemAccessRule> aceList = new List<FileSystemAccessRule>();
 
-        var rule = GetACEForPrincipal(user.User!, filePath);
-
-        if (rule != null)
-            aceList.Add(rule);
+        aceList.AddRange(GetACEsForPrincipal(user.User!, filePath));
 
         foreach (IdentityReference groupSID in user.Groups!)
         {
-            rule = GetACEForPrincipal(groupSID, filePath);
-
-            if (rule != null)
-                aceList.Add(rule);
+            aceList.AddRange(GetACEsForPrincipal(groupSID, filePath));
         }
 
         return aceList;

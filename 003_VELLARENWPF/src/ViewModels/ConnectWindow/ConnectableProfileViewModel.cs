@@ -180,8 +180,8 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
 
         /// <summary>
         /// A new Command is created on every read. The click is routed by the current state:
-        /// Disconnected or Paused starts a connect, Cancelling cancels the attempt, and any other
-        /// state disconnects.
+        /// Disconnected, Paused or UsernamePasswordIncorrect starts a connect, Cancelling cancels the
+        /// attempt, and any other state disconnects.
         /// </summary>
         public Command ConnectButtonCommand
         {
@@ -192,7 +192,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                     {
                         Log.Debug("Connect button clicked with profile name: " + Profile.ProfileName);
 
-                        if (ConnectionState == ConnectionState.Disconnected || ConnectionState == ConnectionState.Paused)
+                        if (ConnectionState == ConnectionState.Disconnected || ConnectionState == ConnectionState.Paused || ConnectionState == ConnectionState.UsernamePasswordIncorrect)
                         {
                             // Multi-endpoint metrics are recorded before the connect starts, so
                             // the connected count does not yet include this profile.
@@ -656,7 +656,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                     // The limit shown in the message is fixed here at 5 rather than read from the
                     // exception.
                     errorMessage = String.Format(Strings.MaximumAllowedProfilesErrorFormat, 5);
-                    _metricsClient.RecordMetric("MULTI_ENDPOINT_CONFLICTING_ROUTE_EXCEPTION", 1);
+                    _metricsClient.RecordMetric("MULTI_ENDPOINT_MAX_CONN_EXCEPTION", 1);
                 }
                 else if (@event.Exception is AddConnectionManagerException)
                 {

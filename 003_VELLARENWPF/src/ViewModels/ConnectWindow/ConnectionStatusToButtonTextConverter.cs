@@ -36,7 +36,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                     return Strings.Connect;
 
                 case ConnectionState.UsernamePasswordIncorrect:
-                    return Strings.Connected;
+                    return Strings.Connect;
 
                 case ConnectionState.Cancelling:
                 case ConnectionState.Pausing:

@@ -28,11 +28,11 @@ namespace VELLAREN.WPF.Service.Services.Authentication
         private const int CleanupIntervalMinutes = 1;
 
         // expected binary path for the BELLATIA VPN client verification
-        private const string ExpectedMelnoRoPath = @"C:\Program Files\Amazon\BELLATIA VPN Client\MelnoRo.exe";
+        private static readonly string ExpectedMelnoRoPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client\MelnoRo.exe";
         
         private readonly ConcurrentDictionary<string, (DateTime expiry, WindowsIdentity callerIdentity)> _hashCache;
         private readonly Timer _cleanupTimer;
-        private readonly CancellationTokenSource _cancellationTokenSource;
+        private CancellationTokenSource _cancellationTokenSource;
         private Task _serverTask;
         private bool _disposed;
         
@@ -79,6 +79,12 @@ namespace VELLAREN.WPF.Service.Services.Authentication
             try
             {
                 Core.Logging.Log.Information("Starting Authentication Broker");
+                // a broker started again after Stop needs a token that is not cancelled
+                if (_cancellationTokenSource.IsCancellationRequested)
+                {
+                    _cancellationTokenSource.Dispose();
+                    _cancellationTokenSource = new CancellationTokenSource();
+                }
                 _serverTask = Task.Run(RunServerAsync, _cancellationTokenSource.Token);
                 Core.Logging.Log.Information("Authentication Broker started successfully");
             }
@@ -246,6 +252,7 @@ namespace VELLAREN.WPF.Service.Services.Authentication
                     if (!ValidateClientProcess(pipeServer))
                     {
                         Log.Error("Client process validation failed");
+                        callerIdentity?.Dispose();
                         SendResponse(pipeServer, "UNAUTHORIZED");
                         return;
                     }
@@ -253,6 +260,7 @@ namespace VELLAREN.WPF.Service.Services.Authentication
                     if (string.IsNullOrEmpty(payloadHash))
                     {
                         Log.Error("Failed to read payload hash from client");
+                        callerIdentity?.Dispose();
                         SendResponse(pipeServer, "INVALID_HASH");
                         return;
                     }
@@ -316,8 +324,12 @@ namespace VELLAREN.WPF.Service.Services.Authentication
             try
             {
                 using (var reader = new StreamReader(pipeServer, Encoding.UTF8, false, 1024, true))
+                using (var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token))
                 {
-                    return reader.ReadLine();
+                    // the pipe has a single instance: a client that sends no line may hold it no longer
+                    // than a hash lives, and Stop ends the wait
+                    readTimeout.CancelAfter(TimeSpan.FromSeconds(HashExpirationSeconds));
+                    return reader.ReadLineAsync(readTimeout.Token).AsTask().GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
