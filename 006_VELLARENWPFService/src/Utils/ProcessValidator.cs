@@ -15,7 +15,7 @@ namespace VELLAREN.WPF.Service.Utils;
 /// </summary>
 public class ProcessValidator : IProcessValidator
 {
-    private static readonly string ExpectedClientPath =
+    internal static readonly string ExpectedClientPath =
         Environment.ExpandEnvironmentVariables("%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client\MelnoRo.exe";
 
     private static readonly string[] TrustedModuleFolders =

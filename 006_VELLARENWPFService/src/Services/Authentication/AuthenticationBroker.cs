@@ -28,7 +28,7 @@ namespace VELLAREN.WPF.Service.Services.Authentication
         private const int CleanupIntervalMinutes = 1;
 
         // expected binary path for the BELLATIA VPN client verification
-        private static readonly string ExpectedMelnoRoPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%") + @"\Amazon\BELLATIA VPN Client\MelnoRo.exe";
+        private static readonly string ExpectedMelnoRoPath = ProcessValidator.ExpectedClientPath;
         
         private readonly ConcurrentDictionary<string, (DateTime expiry, WindowsIdentity callerIdentity)> _hashCache;
         private readonly Timer _cleanupTimer;
