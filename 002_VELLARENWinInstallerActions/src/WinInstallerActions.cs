@@ -113,24 +113,24 @@ namespace VELLAREN.WinInstallerActions
         /// </summary>
         private bool TAPInstalled()
         {
-            var tapctl = new Process { StartInfo = {
+            var tapinstall = new Process { StartInfo = {
                 FileName = Path.Combine(tapWindowsFolder, "bin", "tapinstall.exe"),
                 Arguments = "findall tap0901",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true
             } };
-            using (tapctl)
+            using (tapinstall)
             {
                 try
                 {
-                    log.Info($"Listing all TAP devices with command: {tapctl.StartInfo.FileName} {tapctl.StartInfo.Arguments}");
-                    tapctl.Start();
+                    log.Info($"Listing all TAP devices with command: {tapinstall.StartInfo.FileName} {tapinstall.StartInfo.Arguments}");
+                    tapinstall.Start();
                     // Reads until the tool closes its output and returns at the first matching
                     // line.
-                    while (!tapctl.StandardOutput.EndOfStream)
+                    while (!tapinstall.StandardOutput.EndOfStream)
                     {
-                        var line = tapctl.StandardOutput.ReadLine();
+                        var line = tapinstall.StandardOutput.ReadLine();
                         log.Info($"tapinstall.exe message: {line}");
                         if (line.Contains("No matching devices found."))
                         {
@@ -155,22 +155,22 @@ namespace VELLAREN.WinInstallerActions
         /// </summary>
         private void InstallTAP()
         {
-            var tapctl = new Process { StartInfo = {
+            var tapinstall = new Process { StartInfo = {
                 FileName = Path.Combine(tapWindowsFolder, "bin", "tapinstall.exe"),
                 Arguments = "install \"" + Path.Combine(tapWindowsFolder, "driver", "OemVista.inf") + "\" tap0901",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true
             } };
-            using (tapctl)
+            using (tapinstall)
             {
                 try
                 {
-                    log.Info($"Installing TAP-Windows. Running command: {tapctl.StartInfo.FileName} {tapctl.StartInfo.Arguments}");
-                    tapctl.Start();
-                    while (!tapctl.StandardOutput.EndOfStream)
+                    log.Info($"Installing TAP-Windows. Running command: {tapinstall.StartInfo.FileName} {tapinstall.StartInfo.Arguments}");
+                    tapinstall.Start();
+                    while (!tapinstall.StandardOutput.EndOfStream)
                     {
-                        var line = tapctl.StandardOutput.ReadLine();
+                        var line = tapinstall.StandardOutput.ReadLine();
                         log.Info($"tapinstall.exe message: {line}");
                     }
                 }
@@ -213,15 +213,15 @@ namespace VELLAREN.WinInstallerActions
                 return "under 4.5";
             }
 
-            using (var registryHive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
+            using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
             {
                 // A missing key or a missing Release value is treated as no 4.5-or-later runtime
                 // and also aborts.
-                if (registryHive != null && registryHive.GetValue("Release") != null)
+                if (ndpKey != null && ndpKey.GetValue("Release") != null)
                 {
                     // Unboxing cast: a Release value stored as anything other than an int throws
                     // InvalidCastException.
-                    var releaseKey = (int)registryHive.GetValue("Release");
+                    var releaseKey = (int)ndpKey.GetValue("Release");
                     if (releaseKey < RequiredDotNetReleaseKey)
                     {
                         // For example, a release of 460798 produces a message naming 4.7.2 as
