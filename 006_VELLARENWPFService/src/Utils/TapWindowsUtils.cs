@@ -473,14 +473,14 @@ public class TapWindowsUtils
             Core.Logging.Log.Information($"Renaming {name} with BELLATIA name");
             
             int maxAttempts = 3;
-            // Despite its name, this variable holds the highest existing number;
+            // This holds the highest existing number;
             // FormatNextTapAdapterName adds one, so existing #1 and #4 make the first attempt #5.
-            int intMaxAvailableTapPlusOne = GetMaxAvailableTapNumber();
-            Core.Logging.Log.Debug($"Max available TAP adapter number: {intMaxAvailableTapPlusOne}");
+            int maxTapNumber = GetMaxAvailableTapNumber();
+            Core.Logging.Log.Debug($"Max available TAP adapter number: {maxTapNumber}");
             
             bool renamed = false;
             for (int attempt = 0; attempt < maxAttempts; attempt++) {
-                string newTapAdapterFormatted = FormatNextTapAdapterName(intMaxAvailableTapPlusOne);
+                string newTapAdapterFormatted = FormatNextTapAdapterName(maxTapNumber);
                 Core.Logging.Log.Information($"Attempt {attempt + 1}: Trying to rename {name} to {newTapAdapterFormatted}");
                 
                 // Run the rename command
@@ -492,7 +492,7 @@ public class TapWindowsUtils
                 }
                 else if (exitCode == 1) {
                     Core.Logging.Log.Warning($"Attempt {attempt + 1} failed due to duplicate name. Retrying with a new name.");
-                    intMaxAvailableTapPlusOne++;  // Increment number for next attempt
+                    maxTapNumber++;  // Increment number for next attempt
                     Thread.Sleep(1000);  // Short delay before retrying
                 }
                 else {
@@ -519,22 +519,22 @@ public class TapWindowsUtils
     /// with no branded adapters the result is 0.
     /// </summary>
     private static int GetMaxAvailableTapNumber() {
-        var avlTaplist = NetworkUtils.GetAllNetworkInterfaces().Select(iface => iface.Name)
+        var tapNames = NetworkUtils.GetAllNetworkInterfaces().Select(iface => iface.Name)
             .Where(name => name.StartsWith(CvpnTapNamePrefix, StringComparison.OrdinalIgnoreCase))
             .ToList();
-        int intMaxAvailableTap = 0;
-        foreach (var item in avlTaplist)
+        int maxTapNumber = 0;
+        foreach (var item in tapNames)
         {
             // Only digits at the very end of the name count, so a name with text after the number
             // is ignored.
             Match match = Regex.Match(item, @"#(\d+)$");
             if (match.Success && int.TryParse(match.Groups[1].Value, out int number))
             {
-                intMaxAvailableTap = Math.Max(intMaxAvailableTap, number);
+                maxTapNumber = Math.Max(maxTapNumber, number);
             }
         }
 
-        return intMaxAvailableTap;
+        return maxTapNumber;
     }
 
     /// <summary>
@@ -576,8 +576,8 @@ public class TapWindowsUtils
                             }
 
                             Core.Logging.Log.Information("Found TAP Windows driver");
-                            string key1 = @"FriendlyName";
-                            string? currentDescription = (string)adapter.GetValue(key1);
+                            string friendlyNameKey = @"FriendlyName";
+                            string? currentDescription = (string)adapter.GetValue(friendlyNameKey);
                             Core.Logging.Log.Information("Current TAP Windows driver description: " + currentDescription);
                             // Keeps the update idempotent: an adapter that already carries the
                             // CVPN description is neither rewritten nor restarted.
@@ -592,7 +592,7 @@ public class TapWindowsUtils
                             // before and 2 after means the new description did not take effect,
                             // and the method throws.
                             int cvpnTapDescriptionCountBefore = GetCvpnTapDescriptionCount();
-                            adapter.SetValue(key1, CvpnTapDescription);
+                            adapter.SetValue(friendlyNameKey, CvpnTapDescription);
                             Core.Logging.Log.Information($"Successfully updated TAP Windows driver description to {CvpnTapDescription}");
                             // The new FriendlyName is not seen as the interface description until
                             // the device restarts, so the count is taken only after
@@ -682,7 +682,7 @@ public class TapWindowsUtils
     private static List<string> GetInterfaceNamesByDescription(string description)
     {
         Core.Logging.Log.Information("Finding all adapter names with description: " + description);
-        List<string> noDescriptionAdapterNames = new List<string>();
+        List<string> adapterNames = new List<string>();
         foreach (NetworkInterface networkInterface in NetworkUtils.GetAllNetworkInterfaces())
         {
             string? currentDescription = networkInterface.Description;
@@ -696,15 +696,15 @@ public class TapWindowsUtils
             if (currentDescription != null && currentDescription.Contains(description))
             {
                 Core.Logging.Log.Debug("Adapter matches description.");
-                noDescriptionAdapterNames.Add(networkInterface.Name);
+                adapterNames.Add(networkInterface.Name);
             }
         }
-        return noDescriptionAdapterNames;
+        return adapterNames;
     }
 
     private static void RefreshNetworkAdapter(string adapterNumber)
     {
-        Process diableProcess = new Process
+        Process restartProcess = new Process
         {
             StartInfo = new ProcessStartInfo()
             {
@@ -715,9 +715,9 @@ public class TapWindowsUtils
             }
         };
 
-        using (diableProcess)
+        using (restartProcess)
         {
-            var (stdout, stderr, exitCode) = ProcessUtils.StartAndReadProcessOutput(diableProcess, true, true);
+            var (stdout, stderr, exitCode) = ProcessUtils.StartAndReadProcessOutput(restartProcess, true, true);
             // A non-zero exit throws, which UpdateTapWindowsAdapterDescriptionImpl catches and
             // re-wraps.
             if (exitCode != 0)
