@@ -21,6 +21,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
+using VELLAREN.WPF.Service.Wcf;
 
 namespace VELLAREN.WPF.Service.Utils;
 
@@ -310,7 +311,7 @@ public class TapWindowsUtils
         {
             StartInfo = new ProcessStartInfo
             {
-                FileName = @"C:\Windows\System32\netsh.exe",
+                FileName = Constants.NetShFullPath,
                 Arguments = arguments
             }
         };
@@ -412,7 +413,7 @@ public class TapWindowsUtils
         {
             StartInfo =
             {
-                FileName = @"C:\Windows\System32\netsh.exe",
+                FileName = Constants.NetShFullPath,
                 Arguments = cmd,
             }
         };
@@ -442,7 +443,7 @@ public class TapWindowsUtils
         {
             StartInfo =
             {
-                FileName = @"C:\Windows\System32\netsh.exe",
+                FileName = Constants.NetShFullPath,
                 Arguments = cmd,
             }
         };
