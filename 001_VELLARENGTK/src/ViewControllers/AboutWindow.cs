@@ -1,6 +1,7 @@
 using VELLAREN.Core;
 using VELLAREN.Core.Logging;
 using VELLAREN.Core.Utils;
+using VELLAREN.GTK.Util;
 using Gtk;
 using System;
 using System.Diagnostics;
@@ -40,7 +41,7 @@ namespace VELLAREN.GTK.ViewControllers
 
             try
             {
-                vellarenIconImage.File = "/opt/melnoro/Resources/vellaren-64.png";
+                vellarenIconImage.File = LinuxConstants.ResourcesLogoImagePath;
             }
             catch(Exception e)
             {

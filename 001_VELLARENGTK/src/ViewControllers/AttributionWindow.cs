@@ -1,5 +1,6 @@
 using VELLAREN.Core;
 using VELLAREN.Core.Logging;
+using VELLAREN.GTK.Util;
 using Gtk;
 using System;
 using System.IO;
@@ -27,7 +28,7 @@ namespace VELLAREN.GTK.ViewControllers
 
             try
             {
-                attributionTextView.Buffer.Text = File.ReadAllText("/opt/melnoro/Resources/THIRD-PARTY-LICENSES-GTK.txt");
+                attributionTextView.Buffer.Text = File.ReadAllText(LinuxConstants.AttributionTextPath);
             }
             catch(Exception e)
             {

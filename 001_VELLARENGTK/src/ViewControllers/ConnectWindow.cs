@@ -8,6 +8,7 @@ using VELLAREN.Core.Diagnostics;
 using VELLAREN.Core.Metadata;
 using VELLAREN.Core.Metrics;
 using VELLAREN.GTK.DI;
+using VELLAREN.GTK.Util;
 using Autofac;
 using Gtk;
 using Builder = Gtk.Builder;
@@ -131,7 +132,7 @@ namespace VELLAREN.GTK.ViewControllers
             try
             {
                 SetIconFromFile(
-                    "/opt/melnoro/Resources/vellaren-64.png");
+                    LinuxConstants.ResourcesLogoImagePath);
             }
             catch (Exception exception)
             {

@@ -12,6 +12,7 @@ using VELLAREN.Core.Metrics;
 using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Saml;
 using VELLAREN.GTK.DI;
+using VELLAREN.GTK.Util;
 using Autofac;
 using Gdk;
 using Gtk;
@@ -646,8 +647,8 @@ public class ConnectableProfileBox : Box
         if(this._connectionStateIconStack.VisibleChild == _connectionStateIcon)
         {
             var assetPath = ConnectionState == ConnectionState.Connected
-                ? "/opt/melnoro/Resources/green-dot.png"
-                : "/opt/melnoro/Resources/grey-dot.png";
+                ? LinuxConstants.ResourcesConnectedLogoImagePath
+                : LinuxConstants.ResourcesDisconnectedLogoImagePath;
             try
             {
                 Pixbuf newPixbuf = new Pixbuf(assetPath);

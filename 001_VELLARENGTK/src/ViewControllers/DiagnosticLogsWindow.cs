@@ -3,6 +3,7 @@ using VELLAREN.Core;
 using VELLAREN.Core.Diagnostics;
 using VELLAREN.Core.Logging;
 using VELLAREN.GTK.DI;
+using VELLAREN.GTK.Util;
 using Autofac;
 using Amazon.S3;
 using Gtk;
@@ -39,7 +40,7 @@ namespace VELLAREN.GTK.ViewControllers
             
             try
             {
-                vellarenIconImage.File = "/opt/melnoro/Resources/vellaren-64.png";
+                vellarenIconImage.File = LinuxConstants.ResourcesLogoImagePath;
             }
             catch (Exception exception)
             {
