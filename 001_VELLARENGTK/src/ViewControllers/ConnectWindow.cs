@@ -97,7 +97,7 @@ namespace VELLAREN.GTK.ViewControllers
             noneDisconnectedLabel.Text = Strings.DisconnectedProfilesListEmptyPlaceholder;
             connectedProfilesLabel.Text = Strings.Connected;
             disconnectedProfilesLabel.Text = Strings.Disconnected;
-            maxProfilesAllowedLabel.Text = string.Format(Strings.MaximumAllowedProfilesLabel, 5);
+            maxProfilesAllowedLabel.Text = string.Format(Strings.MaximumAllowedProfilesLabel, ConnectionCoordinator.MaxConnections);
             Title = Strings.AppName;
 
             ConnectableProfiles = new List<ConnectableProfileBox>();
@@ -185,8 +185,7 @@ namespace VELLAREN.GTK.ViewControllers
 
             messageDialog.Response += (_, responseArgs) =>
             {
-                // `-8` corresponds to the "Yes" response in GTK
-                if ((int)responseArgs.ResponseId == -8)
+                if (responseArgs.ResponseId == ResponseType.Yes)
                 {
                     QuitApp();
                 }

@@ -453,7 +453,7 @@ public class ConnectableProfileBox : Box
             }
             else if (@event.Exception is MaxConnectionRegisteredException maxConnectionRegisteredException)
             {
-                errorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, 5);
+                errorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, ConnectionCoordinator.MaxConnections);
                 _metricsClient.RecordMetric("MULTI_ENDPOINT_MAX_CONN_EXCEPTION");
             }
 

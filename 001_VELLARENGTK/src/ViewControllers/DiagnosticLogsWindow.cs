@@ -77,7 +77,7 @@ namespace VELLAREN.GTK.ViewControllers
 
                 dialog.Response += (_, responseArgs) =>
                 {
-                    if ((int)responseArgs.ResponseId == -8)
+                    if (responseArgs.ResponseId == ResponseType.Yes)
                     {
                         CopyReferenceIdToClipboardAndShowPopup(referenceId);
                     }
@@ -102,7 +102,7 @@ namespace VELLAREN.GTK.ViewControllers
                 
                 dialog.Response += (_, responseArgs) =>
                 {
-                    if ((int)responseArgs.ResponseId == -8)
+                    if (responseArgs.ResponseId == ResponseType.Yes)
                     {
                         CopyReferenceIdToClipboardAndShowPopup(fde.ReferenceId);
                     }
