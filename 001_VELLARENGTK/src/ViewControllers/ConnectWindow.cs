@@ -262,7 +262,7 @@ namespace VELLAREN.GTK.ViewControllers
 
         private void ProcessDeletedProfile(OvpnConnectionProfile profile)
         {
-            var connectableProfile = ConnectableProfiles.FirstOrDefault(vm => vm.OvpnProfile == profile);
+            var connectableProfile = ConnectableProfiles.FirstOrDefault(p => p.OvpnProfile == profile);
             if (connectableProfile != null)
             {
                 UnregisterProfileEvents(connectableProfile);
@@ -458,8 +458,8 @@ namespace VELLAREN.GTK.ViewControllers
         private void ShowConnectionDetailsWindow(object o, EventArgs args)
         {
             metricsClient.RecordAnalytic("CLICK_MENU_CONNECTION_DETAILS", 1, "", "");
-            var connectionWindowViewController = new ConnectionDetailsWindow(this);
-            connectionWindowViewController.Show();
+            var connectionDetailsWindow = new ConnectionDetailsWindow(this);
+            connectionDetailsWindow.Show();
         }
 
         private void ExitApp(object o, EventArgs args)
@@ -487,8 +487,8 @@ namespace VELLAREN.GTK.ViewControllers
         
         private void ShowSendDiagnosticLogsWindow(object o, EventArgs args)
         {
-            var connectionWindowViewController = new DiagnosticLogsWindow();
-            connectionWindowViewController.Show();
+            var diagnosticLogsWindow = new DiagnosticLogsWindow();
+            diagnosticLogsWindow.Show();
         }
         #endregion
 

@@ -40,8 +40,8 @@ namespace VELLAREN.GTK.ViewControllers
             Gtk.Application.Invoke((_, _) =>
             {
                 Log.Verbose(details);
-                _profileTextViewBoxMapping.TryGetValue(profileName, out var profile);
-                profile?.SetConnectionDetails(details);
+                _profileTextViewBoxMapping.TryGetValue(profileName, out var textViewBox);
+                textViewBox?.SetConnectionDetails(details);
             });
             #pragma warning restore CA1416
         }
