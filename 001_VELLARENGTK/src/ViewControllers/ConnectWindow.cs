@@ -173,15 +173,12 @@ namespace VELLAREN.GTK.ViewControllers
 
         private void ShowQuitConfirmationDialog()
         {
-            var message = Strings.LinuxQuitConfirmationMessage;
-            const MessageType messageType = MessageType.Warning;
-
             using var messageDialog = new MessageDialog(
                 this,
                 DialogFlags.Modal,
-                messageType,
+                MessageType.Warning,
                 ButtonsType.YesNo,
-                message);
+                Strings.LinuxQuitConfirmationMessage);
 
             messageDialog.Response += (_, responseArgs) =>
             {
