@@ -8,6 +8,7 @@ using VELLAREN.Core.Diagnostics;
 using VELLAREN.Core.Metadata;
 using VELLAREN.Core.Metrics;
 using VELLAREN.GTK.DI;
+using VELLAREN.GTK.Util;
 using Autofac;
 using Gtk;
 using Builder = Gtk.Builder;
@@ -96,7 +97,7 @@ namespace VELLAREN.GTK.ViewControllers
             noneDisconnectedLabel.Text = Strings.DisconnectedProfilesListEmptyPlaceholder;
             connectedProfilesLabel.Text = Strings.Connected;
             disconnectedProfilesLabel.Text = Strings.Disconnected;
-            maxProfilesAllowedLabel.Text = string.Format(Strings.MaximumAllowedProfilesLabel, 5);
+            maxProfilesAllowedLabel.Text = string.Format(Strings.MaximumAllowedProfilesLabel, ConnectionCoordinator.MaxConnections);
             Title = Strings.AppName;
 
             ConnectableProfiles = new List<ConnectableProfileBox>();
@@ -131,7 +132,7 @@ namespace VELLAREN.GTK.ViewControllers
             try
             {
                 SetIconFromFile(
-                    "/opt/melnoro/Resources/vellaren-64.png");
+                    LinuxConstants.ResourcesLogoImagePath);
             }
             catch (Exception exception)
             {
@@ -172,20 +173,16 @@ namespace VELLAREN.GTK.ViewControllers
 
         private void ShowQuitConfirmationDialog()
         {
-            var message = Strings.LinuxQuitConfirmationMessage;
-            const MessageType messageType = MessageType.Warning;
-
             using var messageDialog = new MessageDialog(
                 this,
                 DialogFlags.Modal,
-                messageType,
+                MessageType.Warning,
                 ButtonsType.YesNo,
-                message);
+                Strings.LinuxQuitConfirmationMessage);
 
             messageDialog.Response += (_, responseArgs) =>
             {
-                // `-8` corresponds to the "Yes" response in GTK
-                if ((int)responseArgs.ResponseId == -8)
+                if (responseArgs.ResponseId == ResponseType.Yes)
                 {
                     QuitApp();
                 }
@@ -262,7 +259,7 @@ namespace VELLAREN.GTK.ViewControllers
 
         private void ProcessDeletedProfile(OvpnConnectionProfile profile)
         {
-            var connectableProfile = ConnectableProfiles.FirstOrDefault(vm => vm.OvpnProfile == profile);
+            var connectableProfile = ConnectableProfiles.FirstOrDefault(p => p.OvpnProfile == profile);
             if (connectableProfile != null)
             {
                 UnregisterProfileEvents(connectableProfile);
@@ -458,8 +455,8 @@ namespace VELLAREN.GTK.ViewControllers
         private void ShowConnectionDetailsWindow(object o, EventArgs args)
         {
             metricsClient.RecordAnalytic("CLICK_MENU_CONNECTION_DETAILS", 1, "", "");
-            var connectionWindowViewController = new ConnectionDetailsWindow(this);
-            connectionWindowViewController.Show();
+            var connectionDetailsWindow = new ConnectionDetailsWindow(this);
+            connectionDetailsWindow.Show();
         }
 
         private void ExitApp(object o, EventArgs args)
@@ -487,8 +484,8 @@ namespace VELLAREN.GTK.ViewControllers
         
         private void ShowSendDiagnosticLogsWindow(object o, EventArgs args)
         {
-            var connectionWindowViewController = new DiagnosticLogsWindow();
-            connectionWindowViewController.Show();
+            var diagnosticLogsWindow = new DiagnosticLogsWindow();
+            diagnosticLogsWindow.Show();
         }
         #endregion
 

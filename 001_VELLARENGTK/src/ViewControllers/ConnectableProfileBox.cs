@@ -12,6 +12,7 @@ using VELLAREN.Core.Metrics;
 using VELLAREN.Core.OpenVpn;
 using VELLAREN.Core.Saml;
 using VELLAREN.GTK.DI;
+using VELLAREN.GTK.Util;
 using Autofac;
 using Gdk;
 using Gtk;
@@ -452,7 +453,7 @@ public class ConnectableProfileBox : Box
             }
             else if (@event.Exception is MaxConnectionRegisteredException maxConnectionRegisteredException)
             {
-                errorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, 5);
+                errorMessage = string.Format(Strings.MaximumAllowedProfilesErrorFormat, ConnectionCoordinator.MaxConnections);
                 _metricsClient.RecordMetric("MULTI_ENDPOINT_MAX_CONN_EXCEPTION");
             }
 
@@ -646,8 +647,8 @@ public class ConnectableProfileBox : Box
         if(this._connectionStateIconStack.VisibleChild == _connectionStateIcon)
         {
             var assetPath = ConnectionState == ConnectionState.Connected
-                ? "/opt/melnoro/Resources/green-dot.png"
-                : "/opt/melnoro/Resources/grey-dot.png";
+                ? LinuxConstants.ResourcesConnectedLogoImagePath
+                : LinuxConstants.ResourcesDisconnectedLogoImagePath;
             try
             {
                 Pixbuf newPixbuf = new Pixbuf(assetPath);
