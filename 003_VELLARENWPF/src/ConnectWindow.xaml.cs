@@ -54,7 +54,7 @@ namespace VELLAREN.WPF
 
         /// <summary>
         /// Both commands take the view model so their enabled state follows its
-        /// ManageProfileButtonEnabled and ShowConnetionDetailsButtonEnabled flags.
+        /// ManageProfileButtonEnabled and ShowConnectionDetailsButtonEnabled flags.
         /// </summary>
         public ConnectWindow(IMetricsClient metricsClient, ConnectWindowViewModel viewModel)
         {
@@ -76,7 +76,7 @@ namespace VELLAREN.WPF
                     // ShowDialog blocks this window until the details window closes.
                     ConnectionDetailsWindow.ShowDialog();
                 },
-                () => viewModel.ShowConnetionDetailsButtonEnabled,
+                () => viewModel.ShowConnectionDetailsButtonEnabled,
                 viewModel);
 
             // Key bindings mirror the InputGestureText shown in the menu; the menu text alone does

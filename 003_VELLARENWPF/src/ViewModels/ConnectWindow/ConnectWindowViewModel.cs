@@ -111,7 +111,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
             get { return ConnectableProfiles.All(p => p.ConnectionState == ConnectionState.Disconnected); }
         }
 
-        public bool ShowConnetionDetailsButtonEnabled
+        public bool ShowConnectionDetailsButtonEnabled
         {
             // Any returns false for an empty list.
             get { return ConnectableProfiles.Any(p => p.ShouldShowConnectionDetails); }
@@ -132,7 +132,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NotConnectedProfiles)));
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentlyConnectingProfile)));
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ManageProfileButtonEnabled)));
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowConnetionDetailsButtonEnabled)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowConnectionDetailsButtonEnabled)));
                 }));
             };
 
