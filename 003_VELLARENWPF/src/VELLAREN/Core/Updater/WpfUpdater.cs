@@ -38,7 +38,7 @@ namespace VELLAREN.Core.Updater
         /// Makes the install metric fire at most once per updater instance, even if
         /// DownloadFinished is raised again.
         /// </summary>
-        private bool _updateCheckRecorded;
+        private bool _updateInstallRecorded;
 
         /// <summary>
         /// ARM64 processes get the ARM64 feed path; every other architecture, including x86 and
@@ -70,7 +70,7 @@ namespace VELLAREN.Core.Updater
             _profileManager = profileManager;
             var assemblyName = Assembly.GetEntryAssembly().ManifestModule.FullyQualifiedName;
             Log.Debug($"Assembly name: {assemblyName}");
-            var uiFactory = new UIFactory(TryGreateIconImageSource(assemblyName))
+            var uiFactory = new UIFactory(TryCreateIconImageSource(assemblyName))
             {
                 HideSkipButton = true,
                 ReleaseNotesHTMLTemplate = $"<div style=\"border: #ccc 1px solid;\"><div style=\"background: {{3}}; background-color: {{3}}; padding: 5px; padding-top: 10px; font-weight:bold;\">{{0}}</div><div style=\"padding: 5px;\"><div style=\"font-size:105%;\">{Strings.ReleaseNotesLink}:</div><div>{ReleaseNotesLink}</div></div></div>"
@@ -88,8 +88,8 @@ namespace VELLAREN.Core.Updater
 
             _sparkle.DownloadFinished += (AppCastItem sender, string path) =>
             {
-                if (_updateCheckRecorded) return;
-                _updateCheckRecorded = true;
+                if (_updateInstallRecorded) return;
+                _updateInstallRecorded = true;
                 Log.Debug($"Update download finished: {path}, appcastUrl={_sparkle.AppCastUrl}");
                 _metricsClient.RecordMetric("CLICK_UPDATE_INSTALL", 1);
             };
@@ -149,7 +149,7 @@ namespace VELLAREN.Core.Updater
         /// icon. The metric records 0 on success and 1 on failure, so the error rate can be
         /// measured.
         /// </summary>
-        private System.Windows.Media.ImageSource TryGreateIconImageSource(string manifestModuleName)
+        private System.Windows.Media.ImageSource TryCreateIconImageSource(string manifestModuleName)
         {
             try
             {
