@@ -51,9 +51,7 @@ namespace VELLAREN.WPF.ViewModels
         {
             // Opened modally with no owner set, so this handler blocks until the notices window is
             // closed.
-            var openAttritubtionWindow = new Views.AttributionWindow();
-
-            openAttritubtionWindow.ShowDialog();
+            new Views.AttributionWindow().ShowDialog();
         }
     }
 }

@@ -121,9 +121,8 @@ namespace VELLAREN.WPF.ViewModels
         {
             Log.Debug("Add profile button in manage profiles page clicked");
             PromptAddProfileWindow();
-            string metricName = "PROFILE_ADDED";
             // One PROFILE_ADDED analytic is recorded per click, after the prompt delegate returns.
-            metricsClient.RecordAnalytic(metricName, 1);
+            metricsClient.RecordAnalytic("PROFILE_ADDED", 1);
 
         }
 
@@ -137,8 +136,7 @@ namespace VELLAREN.WPF.ViewModels
                     // Profiles are removed by name. The displayed list is not touched here; it
                     // changes only through RefreshProfileList, which runs on ProfileListChanged.
                     profileManager.RemoveProfile(SelectedProfile.ProfileName);
-                    string metricName = "PROFILE_DELETED";
-                    metricsClient.RecordAnalytic(metricName, 1);
+                    metricsClient.RecordAnalytic("PROFILE_DELETED", 1);
                     // PROFILE_DELETE_ERROR is recorded as 0 on success and 1 on failure, so every
                     // attempt yields one data point. The failure path also sends the exception
                     // text as an analytic.
