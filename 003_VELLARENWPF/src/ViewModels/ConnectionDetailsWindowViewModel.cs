@@ -27,16 +27,16 @@ namespace VELLAREN.WPF.ViewModels
             // The view is built on the first access of Profiles, not in the constructor.
             _shouldShowConnectionDetailsProfilesLazy = new Lazy<ICollectionView>(() =>
             {
-                var sortedProfiles = new CollectionViewSource
+                var filteredProfiles = new CollectionViewSource
                 {
                     Source = connectWindowViewModel.ConnectableProfiles
                 }.View;
 
                 // A profile whose ShouldShowConnectionDetails changes later is not filtered again
                 // until the view refreshes, which OnWindowLoaded does each time the window loads.
-                sortedProfiles.Filter = (object cp) => ((ConnectableProfileViewModel)cp).ShouldShowConnectionDetails;
+                filteredProfiles.Filter = (object cp) => ((ConnectableProfileViewModel)cp).ShouldShowConnectionDetails;
 
-                return sortedProfiles;
+                return filteredProfiles;
             });
         }
 
