@@ -146,6 +146,6 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
 
         public string AboutAppString => string.Format(Strings.AboutApp_FORMAT, Strings.AppName);
 
-        public string MaximumAllowedProfilesLabel => string.Format(Strings.MaximumAllowedProfilesLabel, 5);
+        public string MaximumAllowedProfilesLabel => string.Format(Strings.MaximumAllowedProfilesLabel, ConnectionCoordinator.MaxConnections);
     }
 }

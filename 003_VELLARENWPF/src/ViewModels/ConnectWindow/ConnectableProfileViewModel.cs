@@ -653,9 +653,9 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                 }
                 else if (@event.Exception is MaxConnectionRegisteredException)
                 {
-                    // The limit shown in the message is fixed here at 5 rather than read from the
-                    // exception.
-                    errorMessage = String.Format(Strings.MaximumAllowedProfilesErrorFormat, 5);
+                    // The limit shown in the message is the coordinator's constant rather than read
+                    // from the exception.
+                    errorMessage = String.Format(Strings.MaximumAllowedProfilesErrorFormat, ConnectionCoordinator.MaxConnections);
                     _metricsClient.RecordMetric("MULTI_ENDPOINT_MAX_CONN_EXCEPTION", 1);
                 }
                 else if (@event.Exception is AddConnectionManagerException)
