@@ -25,10 +25,4 @@ namespace VELLAREN.Core.Crm
         /// </summary>
         RouteMonitoringAlreadyActive = 3,
     }
-
-    public interface IRoutesBackupWriter : IDisposable
-    {
-        void AddRoute(RouteInfo route);
-        RoutesBackupResult CompleteWrite();
-    }
 }

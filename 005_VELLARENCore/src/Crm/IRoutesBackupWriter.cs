@@ -1,0 +1,10 @@
+using VELLAREN.Core.DataModels;
+
+namespace VELLAREN.Core.Crm
+{
+    public interface IRoutesBackupWriter : IDisposable
+    {
+        void AddRoute(RouteInfo route);
+        RoutesBackupResult CompleteWrite();
+    }
+}
