@@ -21,7 +21,7 @@ namespace VELLAREN.Core.Crm
         private static readonly Regex REMOTE_ADDRESS_REGEX = new Regex(@"link remote: \[AF_INET6?\](?<address>\S+):\d+\s*$");
 
         protected readonly IMetricsClient metricsClient;
-        protected readonly CrmTestOSPlatform osPlatform;
+        protected readonly CrmOSPlatform osPlatform;
         private readonly ICrmEventDispatcher dispatcher;
         private readonly object crmLock = new object();
         private readonly object stateLock = new object();
@@ -31,7 +31,7 @@ namespace VELLAREN.Core.Crm
         private volatile CrmInfo currentCrmInfo;
         private CrmInfo startingCrmInfo;
 
-        protected CrmManagerBase(IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager, CrmTestOSPlatform osPlatform)
+        protected CrmManagerBase(IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager, CrmOSPlatform osPlatform)
         {
             this.metricsClient = metricsClient;
             this.dispatcher = dispatcher;

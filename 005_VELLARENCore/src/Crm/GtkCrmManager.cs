@@ -51,7 +51,7 @@ namespace VELLAREN.Core.Crm
         private readonly ProcessUtilsWrapper processUtilsWrapper;
 
         public GtkCrmManager(IGtkServiceClient serviceClient, ProcessUtilsWrapper processUtilsWrapper, IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager)
-            : base(metricsClient, dispatcher, processManager, CrmTestOSPlatform.Linux)
+            : base(metricsClient, dispatcher, processManager, CrmOSPlatform.Linux)
         {
             this.serviceClient = serviceClient;
             this.processUtilsWrapper = processUtilsWrapper;

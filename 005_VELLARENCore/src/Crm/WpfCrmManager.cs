@@ -19,7 +19,7 @@ namespace VELLAREN.Core.Crm
         private readonly IOvpnGrpcClient grpcClient;
         private readonly ProcessUtilsWrapper processUtilsWrapper;
 
-        public WpfCrmManager(IOvpnGrpcClient grpcClient, OvpnManagement port, ProcessUtilsWrapper processUtilsWrapper, IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager) : base(metricsClient, dispatcher, processManager, CrmTestOSPlatform.Windows)
+        public WpfCrmManager(IOvpnGrpcClient grpcClient, OvpnManagement port, ProcessUtilsWrapper processUtilsWrapper, IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager) : base(metricsClient, dispatcher, processManager, CrmOSPlatform.Windows)
         {
             this.grpcClient = grpcClient;
             this.port = port;

@@ -1,6 +1,6 @@
 namespace VELLAREN.Core.Crm
 {
-    public enum CrmTestOSPlatform
+    public enum CrmOSPlatform
     {
         Linux,
         OSX,
