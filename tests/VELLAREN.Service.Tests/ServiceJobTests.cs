@@ -287,7 +287,7 @@ public class ServiceJobTests : IDisposable
         var wrongAddress = new CrmInfo { PushReply = crmInfo.PushReply.Replace("127.0.0.1", "127.0.0.9"), VpnNetworkInterfaceId = crmInfo.VpnNetworkInterfaceId };
         runner.InitCrm(pid, wrongAddress.Serialized);
         checksum = wrongAddress.SHA256Checksum;
-        Assert.Equal(ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH, Scan());
+        Assert.Equal(ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISMATCH, Scan());
 
         var noInterface = new CrmInfo { PushReply = crmInfo.PushReply, VpnNetworkInterfaceId = 99999 };
         runner.InitCrm(pid, noInterface.Serialized);

@@ -464,7 +464,7 @@ namespace VELLAREN.Core.Crm
             if (expected != null && !found.Value.Interface.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(IPAddress.Parse(expected))))
             {
                 error = $"VPN network interface {found.Value.Id} doesn't have the address {expected}";
-                return ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH;
+                return ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISMATCH;
             }
 
             return ScanRoutingTableResult.SUCCESS;

@@ -30,7 +30,7 @@ namespace VELLAREN.Core.Crm
             [ScanRoutingTableResult.FAILED_TO_ADD_VPN_ROUTE] = ("CRM_SCAN_ERRORS_SCAN_FAILED_TO_FIX_MISSING_VPN_ROUTE", "Scan failed to add missing vpn routes back.", (m, _, af) => new Exceptions.ScanRoutingTableAddMissingVpnRouteBackException(m, af)),
             [ScanRoutingTableResult.TARGET_OVPN_PROCESS_DOES_NOT_EXIST_BUT_CRM_PROCESS_DOES] = ("CRM_SCAN_OVPN_PROCESS_DOES_NOT_EXIST", "Scan didn't fix a conflict because OpenVPN process wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnProcessDoesNotExistException(m, c, af)),
             [ScanRoutingTableResult.TARGET_OVPN_INTERFACE_DOES_NOT_EXIST] = ("CRM_SCAN_OVPN_INTERFACE_DOES_NOT_EXIST", "Scan didn't fix a conflict because expected TUN interface wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceDoesNotExistException(m, c, af)),
-            [ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH] = ("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", "Scan didn't fix a conflict because expected TUN interface ip address wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(m, c, af)),
+            [ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISMATCH] = ("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", "Scan didn't fix a conflict because expected TUN interface ip address wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceIpMismatchException(m, c, af)),
             [ScanRoutingTableResult.FAILED] = ("CRM_SCAN_ERRORS_SCAN_FAILED", "Scan failed with error", (m, _, af) => new Exceptions.ScanRoutingTableFailedException(m, af)),
         };
 
@@ -43,7 +43,7 @@ namespace VELLAREN.Core.Crm
             [ValidateRouteChangeResult.FAILED_TO_FIX_CONFLICTING_ROUTE] = ("CRM_VALIDATE_ERRORS_VALIDATE_FAILED_TO_FIX_CONFLICTING_ROUTE", "Validate failed to fix conflicting route", (m, _, af) => new Exceptions.ValidateRouteChangeFixConflictingRouteException(m, af)),
             [ValidateRouteChangeResult.TARGET_OVPN_PROCESS_DOES_NOT_EXIST_BUT_CRM_PROCESS_DOES] = ("CRM_VALIDATE_OVPN_PROCESS_DOES_NOT_EXIST", "Validate didn't fix a conflict because OpenVPN process wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnProcessDoesNotExistException(m, c, af)),
             [ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_DOES_NOT_EXIST] = ("CRM_VALIDATE_OVPN_INTERFACE_DOES_NOT_EXIST", "Validate didn't fix a conflict because expected TUN interface wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceDoesNotExistException(m, c, af)),
-            [ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH] = ("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", "Validate didn't fix a conflict because expected TUN interface ip address wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(m, c, af)),
+            [ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISMATCH] = ("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", "Validate didn't fix a conflict because expected TUN interface ip address wasn't found.", (m, c, af) => new Exceptions.FixRouteOvpnInterfaceIpMismatchException(m, c, af)),
             [ValidateRouteChangeResult.FAILED] = ("CRM_VALIDATE_ERRORS_VALIDATE_FAILED", "Validate failed with error", (m, _, af) => new Exceptions.ValidateRouteChangeFailedException(m, af)),
         };
 

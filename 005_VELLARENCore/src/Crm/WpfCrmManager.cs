@@ -234,12 +234,12 @@ namespace VELLAREN.Core.Crm
                         addressFamily
                     ));
                 }
-                else if (crmResult.StatusCode == ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH)
+                else if (crmResult.StatusCode == ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISMATCH)
                 {
                     Log.Warning("Scan routing table didn't fix a conflict because expected TUN interface ip address wasn't found. Error: " + crmResult.ErrorMessage);
                     this.metricsClient.RecordMetric("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", 1L, addressFamily);
                     this.metricsClient.RecordAnalytic("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", 1L, addressFamily, crmResult.ErrorMessage, this.CvpnEndpointId);
-                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(
+                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMismatchException(
                         "Scan didn't fix a conflict because expected TUN interface ip address wasn't found.",
                         crmInfo,
                         addressFamily
@@ -473,12 +473,12 @@ namespace VELLAREN.Core.Crm
                         routeInfo.AddressFamily
                     ));
                 }
-                else if (crmResult.StatusCode == ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH)
+                else if (crmResult.StatusCode == ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISMATCH)
                 {
                     Log.Warning("Validate didn't fix a conflict because expected TUN interface ip address wasn't found. Error: " + crmResult.ErrorMessage);
                     this.metricsClient.RecordMetric("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", 1L, routeInfo.AddressFamily);
                     this.metricsClient.RecordAnalytic("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", 1L, routeInfo.AddressFamily, crmResult.ErrorMessage, this.CvpnEndpointId);
-                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(
+                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMismatchException(
                         "Validate didn't fix a conflict because expected TUN interface ip address wasn't found.",
                         crmInfo,
                         routeInfo.AddressFamily

@@ -9,7 +9,7 @@ namespace VELLAREN.Core.DataModels
         public const int CrmOperationFailed = 1;
         public const int OvpnProcessNotRunning = 100;
         public const int OvpnNetworkInterfaceDoesNotExist = 101;
-        public const int OvpnNetworkInterfaceAddressMissMatch = 102;
+        public const int OvpnNetworkInterfaceAddressMismatch = 102;
         public const int NexthopHasInvalidGateway = 103;
     }
 }

@@ -23,7 +23,7 @@ namespace VELLAREN.Core.DataModels
         public const int FAILED_TO_ADD_VPN_ROUTE = ScanRoutingTableResultStatus.ScanRoutingTableAddMissingVpnRouteBackFailed;
         public const int TARGET_OVPN_PROCESS_DOES_NOT_EXIST_BUT_CRM_PROCESS_DOES = CrmOperationStatus.OvpnProcessNotRunning;
         public const int TARGET_OVPN_INTERFACE_DOES_NOT_EXIST = CrmOperationStatus.OvpnNetworkInterfaceDoesNotExist;
-        public const int TARGET_OVPN_INTERFACE_IP_MISSMATCH = CrmOperationStatus.OvpnNetworkInterfaceAddressMissMatch;
+        public const int TARGET_OVPN_INTERFACE_IP_MISMATCH = CrmOperationStatus.OvpnNetworkInterfaceAddressMismatch;
 
         public int StatusCode { get; set; }
         public string ErrorMessage { get; set; }
@@ -44,7 +44,7 @@ namespace VELLAREN.Core.DataModels
         public const int FAILED_TO_FIX_CONFLICTING_ROUTE = ValidateRouteChangeResultStatus.ValidateRouteChangeFixConflictingRouteFailed;
         public const int TARGET_OVPN_PROCESS_DOES_NOT_EXIST_BUT_CRM_PROCESS_DOES = CrmOperationStatus.OvpnProcessNotRunning;
         public const int TARGET_OVPN_INTERFACE_DOES_NOT_EXIST = CrmOperationStatus.OvpnNetworkInterfaceDoesNotExist;
-        public const int TARGET_OVPN_INTERFACE_IP_MISSMATCH = CrmOperationStatus.OvpnNetworkInterfaceAddressMissMatch;
+        public const int TARGET_OVPN_INTERFACE_IP_MISMATCH = CrmOperationStatus.OvpnNetworkInterfaceAddressMismatch;
 
         public int StatusCode { get; set; }
         public bool IsRouteChangeValid { get; set; }

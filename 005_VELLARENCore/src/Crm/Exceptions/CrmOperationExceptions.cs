@@ -141,9 +141,9 @@ namespace VELLAREN.Core.Crm.Exceptions
             : base(message, crmInfo, addressFamily, "CRM_FATAL_NO_INTERFACE_ERROR") { }
     }
 
-    public class FixRouteOvpnInterfaceIpMissmatchException : FixRouteOvpnException
+    public class FixRouteOvpnInterfaceIpMismatchException : FixRouteOvpnException
     {
-        public FixRouteOvpnInterfaceIpMissmatchException(string message, CrmInfo crmInfo, AddressFamily addressFamily)
+        public FixRouteOvpnInterfaceIpMismatchException(string message, CrmInfo crmInfo, AddressFamily addressFamily)
             : base(message, crmInfo, addressFamily, "CRM_FATAL_IP_MISSMATCH_ERROR") { }
     }
 }
