@@ -67,7 +67,7 @@ namespace VELLAREN.Core.Client.Wpf.Interceptors
                 
                 using (var pipeClient = this._pipeClientFactory.CreateClient(
                     ".",
-                    "VELLAREN_Auth_Broker",
+                    WcfAuthenticationConstants.AuthBrokerPipeName,
                     PipeDirection.InOut))
                 {
                     pipeClient.Connect(PipeTimeoutMs);
@@ -82,7 +82,7 @@ namespace VELLAREN.Core.Client.Wpf.Interceptors
                         // Check the response
                         var response = reader.ReadLine();
                         
-                        if (response == "SUCCESS")
+                        if (response == WcfAuthenticationConstants.ResponseCodes.Success)
                         {
                             return; // Success - continue with the request
                         }
