@@ -88,7 +88,7 @@ namespace VELLAREN.Core.Crm
 
         public override void ScanRoutingTable(bool backupFixedRoutes, AddressFamily addressFamily)
         {
-            var crmScanRoutingTableResult = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
+            var performed = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
             {
                 Log.Debug("Routing table scan started");
                 var timer = Stopwatch.StartNew();
@@ -114,7 +114,7 @@ namespace VELLAREN.Core.Crm
                 return scanRoutingTableResult;
             }, out var crmResult, out var crmInfo);
 
-            if (!crmScanRoutingTableResult)
+            if (!performed)
             {
                 return;
             }
@@ -340,7 +340,7 @@ namespace VELLAREN.Core.Crm
 
         public override void ValidateRouteChange(RouteInfo routeInfo, string action)
         {
-            var crmRouteValidationResult = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
+            var performed = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
             {
                 Log.Debug($"Detected route change: {action} - {routeInfo}");
                 var validateRouteChangeResult = this.grpcClient.ValidateRouteChange(routeInfo, action, currentCrmInfo.SHA256Checksum, currentOvpnPid);
@@ -348,7 +348,7 @@ namespace VELLAREN.Core.Crm
                 return validateRouteChangeResult;
             }, out var crmResult, out var crmInfo);
 
-            if (!crmRouteValidationResult)
+            if (!performed)
             {
                 return;
             }
