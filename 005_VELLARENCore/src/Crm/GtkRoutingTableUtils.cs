@@ -248,31 +248,31 @@ public class GtkRoutingTableUtils
             () => wrapper.start_listening_for_routing_table_events_v6(processRouteTableEventDelegate, logsCallback,
                 publishAnalyticsCallbackDelegate));
 
-        if (ret == 0)
+        if (ret == (int)GtkRoutingTableListeningStatus.RoutingTableListeningCompletedSuccessfully)
         {
             Log.Debug("Route monitoring completed successfully".Prepend(addressFamily));
         }
-        else if (ret == 1)
+        else if (ret == (int)GtkRoutingTableListeningStatus.RoutingTableListeningFailedToCreateSocket)
         {
             Log.Debug("Route monitoring failed to open socket".Prepend(addressFamily));
             throw new GtkRouteMonitoringSocketCreationFailedException("Failed to open a Netlink socket");
         }
-        else if (ret == 2)
+        else if (ret == (int)GtkRoutingTableListeningStatus.RoutingTableListeningFailedToBindSocket)
         {
             Log.Debug("Route monitoring failed to bind socket".Prepend(addressFamily));
             throw new GtkRouteMonitoringSocketBindingFailedException("Failed to bind a Netlink socket");
         }
-        else if (ret == 3)
+        else if (ret == (int)GtkRoutingTableListeningStatus.RoutingTableListeningFailedWhileListening)
         {
             Log.Debug("Route monitoring failed to read netlink message".Prepend(addressFamily));
             throw new GtkRouteMonitoringFailedWhileListeningException("Failed to send a request to Netlink socket");
         }
-        else if (ret == 4)
+        else if (ret == (int)GtkRoutingTableListeningStatus.RoutingTableListeningFailedRouteParsingFailed)
         {
             Log.Debug("Route monitoring failed: Couldn't parse system route".Prepend(addressFamily));
             throw new GtkRouteMonitoringParseRouteFailureException("Route monitoring failed: Couldn't parse system route");
         }
-        else if (ret == 5)
+        else if (ret == (int)GtkRoutingTableListeningStatus.ConcurrentAccessDenied)
         {
             Log.Debug("Route monitoring failed: Couldn't run multiple listeners".Prepend(addressFamily));
             throw new GtkRouteMonitoringConcurrentAccessException("Route monitoring failed: Couldn't run multiple listeners");
@@ -425,36 +425,36 @@ public class GtkRoutingTableUtils
 
     private static void EnsureNoRoutingTableUtilsCommonErrors(int cUtilResult)
     {
-        if (cUtilResult == -1)
+        if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableUtilFailedToOpenSocket)
         {
             throw new GtkNetlinkFailedWithSocketRequest("Failed to open a Netlink socket.");
         }
-        else if (cUtilResult == -2)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableUtilFailedToBindSocket)
         {
             throw new GtkNetlinkFailedWithSocketRequest("Failed to bind a Netlink socket.");
         }
-        else if (cUtilResult == -3)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableUtilFailedToSendRequest)
         {
             throw new GtkNetlinkFailedWithSocketRequest("Failed to send a request to Netlink socket.");
         }
-        else if (cUtilResult == -4)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableUtilFailedWithDumpInterrupted)
         {
             throw new GtkNetlinkFailedWithSocketRequest("Netlink request failed while reading from Netlink socket.");
         }
-        else if (cUtilResult == -5)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableUtilAckInterrupted)
         {
             throw new GtkNetlinkFailedWithSocketRequest(
                 "Netlink request failed while reading result of operation from Netlink socket.");
         }
-        else if (cUtilResult == -6)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.GetRoutingTableResultTooLarge)
         {
             throw new GtkGetSystemRoutesFailedToParseRoutesException("Too many routes in the local routing table.");
         }
-        else if (cUtilResult == -7)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.ConcurrentAccessDenied)
         {
             throw new GtkRouteMonitoringConcurrentAccessException("Cannot perform the operation concurrently.");
         }
-        else if (cUtilResult == -8)
+        else if (cUtilResult == (int)GtkRoutingTableUtilsStatus.ParseRouteFailed)
         {
             throw new GtkRouteMonitoringParseRouteFailureException("Cannot parse system route.");
         }
