@@ -19,7 +19,7 @@ namespace VELLAREN.Core.Crm
         private readonly IOvpnGrpcClient grpcClient;
         private readonly ProcessUtilsWrapper processUtilsWrapper;
 
-        public WpfCrmManager(IOvpnGrpcClient grpcClient, OvpnManagement port, ProcessUtilsWrapper processUtilsWrapper, IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager) : base(metricsClient, dispatcher, processManager, CrmTestOSPlatform.Windows)
+        public WpfCrmManager(IOvpnGrpcClient grpcClient, OvpnManagement port, ProcessUtilsWrapper processUtilsWrapper, IMetricsClient metricsClient, ICrmEventDispatcher dispatcher, IProcessManager processManager) : base(metricsClient, dispatcher, processManager, CrmOSPlatform.Windows)
         {
             this.grpcClient = grpcClient;
             this.port = port;
@@ -88,7 +88,7 @@ namespace VELLAREN.Core.Crm
 
         public override void ScanRoutingTable(bool backupFixedRoutes, AddressFamily addressFamily)
         {
-            var crmScanRoutingTableResult = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
+            var performed = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
             {
                 Log.Debug("Routing table scan started");
                 var timer = Stopwatch.StartNew();
@@ -114,7 +114,7 @@ namespace VELLAREN.Core.Crm
                 return scanRoutingTableResult;
             }, out var crmResult, out var crmInfo);
 
-            if (!crmScanRoutingTableResult)
+            if (!performed)
             {
                 return;
             }
@@ -234,12 +234,12 @@ namespace VELLAREN.Core.Crm
                         addressFamily
                     ));
                 }
-                else if (crmResult.StatusCode == ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH)
+                else if (crmResult.StatusCode == ScanRoutingTableResult.TARGET_OVPN_INTERFACE_IP_MISMATCH)
                 {
                     Log.Warning("Scan routing table didn't fix a conflict because expected TUN interface ip address wasn't found. Error: " + crmResult.ErrorMessage);
                     this.metricsClient.RecordMetric("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", 1L, addressFamily);
                     this.metricsClient.RecordAnalytic("CRM_SCAN_OVPN_INTERFACE_MISSMATCH", 1L, addressFamily, crmResult.ErrorMessage, this.CvpnEndpointId);
-                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(
+                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMismatchException(
                         "Scan didn't fix a conflict because expected TUN interface ip address wasn't found.",
                         crmInfo,
                         addressFamily
@@ -340,7 +340,7 @@ namespace VELLAREN.Core.Crm
 
         public override void ValidateRouteChange(RouteInfo routeInfo, string action)
         {
-            var crmRouteValidationResult = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
+            var performed = this.PerformActionForCurrentCrmInfo((currentOvpnPid, currentCrmInfo) =>
             {
                 Log.Debug($"Detected route change: {action} - {routeInfo}");
                 var validateRouteChangeResult = this.grpcClient.ValidateRouteChange(routeInfo, action, currentCrmInfo.SHA256Checksum, currentOvpnPid);
@@ -348,7 +348,7 @@ namespace VELLAREN.Core.Crm
                 return validateRouteChangeResult;
             }, out var crmResult, out var crmInfo);
 
-            if (!crmRouteValidationResult)
+            if (!performed)
             {
                 return;
             }
@@ -473,12 +473,12 @@ namespace VELLAREN.Core.Crm
                         routeInfo.AddressFamily
                     ));
                 }
-                else if (crmResult.StatusCode == ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISSMATCH)
+                else if (crmResult.StatusCode == ValidateRouteChangeResult.TARGET_OVPN_INTERFACE_IP_MISMATCH)
                 {
                     Log.Warning("Validate didn't fix a conflict because expected TUN interface ip address wasn't found. Error: " + crmResult.ErrorMessage);
                     this.metricsClient.RecordMetric("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", 1L, routeInfo.AddressFamily);
                     this.metricsClient.RecordAnalytic("CRM_VALIDATE_OVPN_INTERFACE_MISSMATCH", 1L, routeInfo.AddressFamily, crmResult.ErrorMessage, this.CvpnEndpointId);
-                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMissmatchException(
+                    HandleCrmException(new Exceptions.FixRouteOvpnInterfaceIpMismatchException(
                         "Validate didn't fix a conflict because expected TUN interface ip address wasn't found.",
                         crmInfo,
                         routeInfo.AddressFamily
