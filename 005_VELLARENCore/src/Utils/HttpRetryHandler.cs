@@ -95,7 +95,7 @@ namespace VELLAREN.Core.Utils
         private static bool IsHttpStatusCodeRetryable(HttpStatusCode statusCode)
         {
             // 429 is included because it signals throttling rather than a bad request.
-            return ((int)statusCode >= 500 && (int)statusCode < 600) || statusCode == (HttpStatusCode)429;
+            return ((int)statusCode >= 500 && (int)statusCode < 600) || statusCode == HttpStatusCode.TooManyRequests;
         }
     }
 }
