@@ -163,12 +163,12 @@ namespace VELLAREN.Core
     /// <summary>A route of the new connection is already routed by another connected profile.</summary>
     public class ConflictingRouteException : Exception
     {
-        public string ConflitingProfileName { get; }
+        public string ConflictingProfileName { get; }
         public AddressFamily AddressFamily { get; }
 
-        public ConflictingRouteException(string message, string conflitingProfileName, AddressFamily addressFamily) : base(message)
+        public ConflictingRouteException(string message, string conflictingProfileName, AddressFamily addressFamily) : base(message)
         {
-            ConflitingProfileName = conflitingProfileName;
+            ConflictingProfileName = conflictingProfileName;
             AddressFamily = addressFamily;
         }
     }

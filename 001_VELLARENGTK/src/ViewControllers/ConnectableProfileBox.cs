@@ -440,7 +440,7 @@ public class ConnectableProfileBox : Box
             }
             else if (@event.Exception is ConflictingRouteException conflictingRouteException)
             {
-                errorMessage = string.Format(Strings.ConflictingRouteErrorFormat, conflictingRouteException.ConflitingProfileName);
+                errorMessage = string.Format(Strings.ConflictingRouteErrorFormat, conflictingRouteException.ConflictingProfileName);
                 _metricsClient.RecordMetric("MULTI_ENDPOINT_CONFLICTING_ROUTE_EXCEPTION");
                 _metricsClient.RecordMetric("MULTI_ENDPOINT_CONFLICTING_ROUTE_EXCEPTION", 1, conflictingRouteException.AddressFamily);
             }

@@ -110,7 +110,7 @@ namespace VELLAREN.Core.Tests.Connect
 
             Assert.True(states.TryTake(out var failed, Wait));
             var conflict = Assert.IsType<ConflictingRouteException>(failed.Exception);
-            Assert.Equal("first", conflict.ConflitingProfileName);
+            Assert.Equal("first", conflict.ConflictingProfileName);
             Assert.Equal(AddressFamily.IPv4, conflict.AddressFamily);
             Assert.True(first.IsDns);
         }
@@ -147,8 +147,8 @@ namespace VELLAREN.Core.Tests.Connect
             coordinator.RegisterRouteV4(b, Routes("10.2.0.0/255.255.0.0", "10.1.0.0/255.255.255.0"));
             var v4 = Assert.Throws<ConflictingRouteException>(() => coordinator.RegisterRouteV4(b, Routes("10.1.0.0/255.255.0.0")));
             var v6 = Assert.Throws<ConflictingRouteException>(() => coordinator.ResetConnectionInfo(b, Routes(), Routes("fd00::/ffff::"), false));
-            Assert.Equal(("a", AddressFamily.IPv4), (v4.ConflitingProfileName, v4.AddressFamily));
-            Assert.Equal(("a", AddressFamily.IPv6), (v6.ConflitingProfileName, v6.AddressFamily));
+            Assert.Equal(("a", AddressFamily.IPv4), (v4.ConflictingProfileName, v4.AddressFamily));
+            Assert.Equal(("a", AddressFamily.IPv6), (v6.ConflictingProfileName, v6.AddressFamily));
 
             coordinator.RemoveConnectionManager(a, aManager);
             coordinator.RegisterRouteV4(b, Routes("10.1.0.0/255.255.0.0"));

@@ -647,7 +647,7 @@ namespace VELLAREN.WPF.ViewModels.ConnectWindow
                     // call also passes the address family.
                     ConflictingRouteException e = (ConflictingRouteException)@event.Exception;
 
-                    errorMessage = String.Format(Strings.ConflictingRouteErrorFormat, e.ConflitingProfileName);
+                    errorMessage = String.Format(Strings.ConflictingRouteErrorFormat, e.ConflictingProfileName);
                     _metricsClient.RecordMetric("MULTI_ENDPOINT_CONFLICTING_ROUTE_EXCEPTION", 1);
                     _metricsClient.RecordMetric("MULTI_ENDPOINT_CONFLICTING_ROUTE_EXCEPTION", 1, e.AddressFamily);
                 }
